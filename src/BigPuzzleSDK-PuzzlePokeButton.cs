@@ -161,10 +161,10 @@ public class PuzzlePokeButton(System.IntPtr ptr) : PuzzleButtonBase(ptr)
 
         // Find the copy's CastableTarget so the poke patch can tell our button
         // apart from every other one in the game.
-        var target = copy.GetComponent<CastableTarget>();
-        if (target != null)
+        var copyTarget = copy.GetComponent<CastableTarget>();
+        if (copyTarget != null)
         {
-            targetId = target.GetInstanceID();
+            targetId = copyTarget.GetInstanceID();
             // Keyed by the instance id of the copy's own CastableTarget, which is how the poke
             // patch identifies this button.
             byTarget[targetId] = this;
@@ -270,7 +270,7 @@ public class PuzzlePokeButton(System.IntPtr ptr) : PuzzleButtonBase(ptr)
             var state = sw.trackedStateSystem;
             if (state == null) return;
             // specificState mode sets the switch's own value; every other mode sets 1.
-            int desired = sw.stateMode == PeckSwitch.StateMode.specificState ? sw.specificState : 1;
+            int desired = sw.stateMode == PeckSwitch.StateMode.SpecificState ? sw.specificState : 1;
             if (PuzzleSDK.IsHost) state.SetState(desired);
         }
         catch (System.Exception e)

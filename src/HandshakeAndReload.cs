@@ -229,16 +229,16 @@ namespace BigPuzzleSDK
             }
         }
 
-        private static void Send(NetworkConnection conn, string text)
+        internal static void Send(NetworkConnection conn, string text, ushort id = MessageId)
         {
             try
             {
                 var bytes = Encoding.UTF8.GetBytes(text);
                 var w = new NetworkWriter();
-                // These two bytes come before the length and are written on every send; ReadText
-                // does not read them.
-                w.WriteByte(93);
-                w.WriteByte(177);
+                // The message id comes before the length, lowest byte first (45405 is 93 177), on
+                // every send; ReadText does not read it.
+                w.WriteByte((byte)id);
+                w.WriteByte((byte)(id >> 8));
                 int len = bytes.Length;
                 // Length goes out as four bytes, lowest first; 300 becomes 44 1 0 0. ReadText
                 // rebuilds it in the same order.
@@ -252,7 +252,7 @@ namespace BigPuzzleSDK
             }
         }
 
-        private static string ReadText(NetworkReader reader)
+        internal static string ReadText(NetworkReader reader)
         {
             int len = 0;
             for (int i = 0; i < 4; i++) len |= ((int)reader.ReadByte()) << (8 * i);

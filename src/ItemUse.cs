@@ -142,6 +142,30 @@ internal static class ItemUse
         }
         else PlayerCommands.SendToHost("iu|" + id.ToString(CultureInfo.InvariantCulture) + "|" + (down ? "1" : "0"));
     }
+
+    /// <summary>
+    /// On the host, a client's "iu|id|down": raises the item's use events and announces the use
+    /// animation for that player, as Deliver does for the host's own press.
+    /// </summary>
+    internal static void OnClientMessage(int connectionId, string text)
+    {
+        if (!SdkHandshake.HasSameVersion(connectionId)) return;
+        string[] parts = text.Split('|');
+        if (parts.Length < 3 || !ulong.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out ulong id)) return;
+        PuzzlePlayer sender = null;
+        foreach (PuzzlePlayer player in PlayerRoster.View)
+        {
+            var conn = player.Networking != null ? player.Networking.connectionToClient : null;
+            if (conn != null && conn.connectionId == connectionId) { sender = player; break; }
+        }
+        foreach (PuzzleItem item in PuzzleItem.Items())
+        {
+            if (item.ItemId != id) continue;
+            item.RaiseUse(parts[2] == "1");
+            if (sender != null) ItemUseAnimation.Announce(sender, item, parts[2] == "1");
+            return;
+        }
+    }
 }
 
 /// <summary>

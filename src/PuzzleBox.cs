@@ -147,6 +147,27 @@ public partial class PuzzleBox(System.IntPtr ptr) : MonoBehaviour(ptr)
         SetupGourd();
     }
 
+    /// <summary>
+    /// The box's half of the gourd logic, as the vice keeps its own: a gourd the copied box carries is
+    /// taken out and parked asleep in the box, its network identity and vanilla home cleared, under a
+    /// number worked out from this box's transform, so every player reserves the same one. PlaceInBox
+    /// wakes it.
+    /// </summary>
+    private void SetupGourd()
+    {
+        Component found = transform.Find(CopyName)?.GetComponentInChildren(Il2CppType.Of<RewardGourd>(), true);
+        if (found == null) return;
+        realGourd = found.gameObject;
+        realGourd.SetActive(false);
+        realGourd.transform.SetParent(gourdHome != null ? gourdHome : transform, true);
+        realGourd.name = "PuzzleGourd";
+        PuzzleGourdVice.ResetIdentity(realGourd);
+        PuzzleGourdVice.DetachFromVanillaHome(realGourd);
+        gourdNetId = NetItems.IdFor(transform, "gourd");
+        NetItems.Prepare(realGourd, gourdNetId);
+        holdsGourd = true;
+    }
+
     private static Transform FindDeep(Transform parent, string childName)
     {
         for (int i = 0; i < parent.childCount; i++)

@@ -20,6 +20,11 @@ namespace BigPuzzleSDK {
 
         private PuzzleEvent onPickedUp;
         private PuzzleEvent onDropped;
+        // On Use and On Release: the holder put the use button down, and let it go again.
+        private PuzzleEvent onUse;
+        private PuzzleEvent onRelease;
+        // The animation the holder plays while using the item.
+        private PuzzleItemUseAnimation useAnimation;
 
         public PuzzleItem(nint ptr) : base(ptr) { }
 
@@ -257,6 +262,18 @@ namespace BigPuzzleSDK {
         }
 
         public bool SavesOnReload { get => savesOnReload; }
+
+        // The game's prop the item is made from.
+        internal Prop GameProp { get => prop; }
+
+        internal PuzzleItemUseAnimation UseAnimation { get => useAnimation; }
+
+        // On the host: the holder put the use button down (On Use) or let it go (On Release).
+        internal void RaiseUse(bool down) {
+            if (down) {
+                if (onUse != null) onUse.Invoke();
+            } else if (onRelease != null) onRelease.Invoke();
+        }
 
         public ulong ItemId { get => itemId; }
         public UnityEngine.MonoBehaviour Owner { get => this; }

@@ -673,15 +673,15 @@ public class PuzzleLight : MonoBehaviour
             try
             {
                 var settings = helper.colorSettings;
-                if (settings == null || settings.Length == 0) continue;
+                if (settings == null || settings.Count == 0) continue;
 
                 // Where the helper has emissive colours, only those are tinted.
                 bool hasEmissive = false;
                 // If any row is an emissive one, only the emissive rows are tinted, so base
                 // colours stay as built. If no row is emissive, every row is tinted.
-                for (int e = 0; e < settings.Length; e++)
+                for (int e = 0; e < settings.Count; e++)
                     if ((settings[e].propertyName ?? "").ToLowerInvariant().Contains("emis")) hasEmissive = true;
-                for (int i = 0; i < settings.Length; i++)
+                for (int i = 0; i < settings.Count; i++)
                 {
                     var row = settings[i];
                     if (hasEmissive && !(row.propertyName ?? "").ToLowerInvariant().Contains("emis")) continue;
@@ -880,12 +880,12 @@ public class PuzzleLight : MonoBehaviour
                 if (h == null) continue;
                 var setting = h.colorSettings;
                 sb.Append(" | helper '" + h.name + "' colours:");
-                if (setting != null) for (int i = 0; i < setting.Length; i++) sb.Append($" {setting[i].propertyName}={setting[i].color}");
+                if (setting != null) for (int i = 0; i < setting.Count; i++) sb.Append($" {setting[i].propertyName}={setting[i].color}");
                 var floats = h.floatSettings;
                 if (floats != null)
                 {
                     sb.Append(" floats:");
-                    for (int i = 0; i < floats.Length; i++) sb.Append($" {floats[i].propertyName}={floats[i].floatValue}");
+                    for (int i = 0; i < floats.Count; i++) sb.Append($" {floats[i].propertyName}={floats[i].floatValue}");
                 }
             }
             for (int i = 0; i < glowRenderers.Count; i++)

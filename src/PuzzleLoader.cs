@@ -90,6 +90,9 @@ namespace BigPuzzleSDK
                 };
                 // Exposed while the puzzle is built; cleared again in finally.
                 BuildRoot = root.transform;
+                BuildPackId = puzzlePack.id;
+                // The pack's synced links are numbered from the start again.
+                SyncedStore.BeginPuzzle(BuildPackId);
 
                 int firstTicket = Tickets.BeginPuzzle(puzzlePack.name, startTicket);
 
@@ -187,6 +190,7 @@ namespace BigPuzzleSDK
                 // Cleared on every exit so BuildRoot never points at a puzzle that failed or has
                 // finished building.
                 BuildRoot = null;
+                BuildPackId = null;
                 if (holder != null) UnityEngine.Object.Destroy(holder);
                 // The bundle is unloaded on every exit, success or failure, once the puzzle has
                 // been built from it.
@@ -415,6 +419,23 @@ namespace BigPuzzleSDK
         #region Shaders
 
         static readonly Dictionary<string, Shader> gameShaders = new Dictionary<string, Shader>();
+
+        // Gives every material of the built puzzle the game's shader of the same name; a bundle's own
+        // shaders do not draw in the game.
+        static void FixShaders(GameObject root)
+        {
+            foreach (Component c in root.GetComponentsInChildren(Il2CppType.Of<Renderer>(), true))
+            {
+                Renderer renderer = c != null ? c.TryCast<Renderer>() : null;
+                if (renderer == null) continue;
+                foreach (Material material in renderer.sharedMaterials)
+                {
+                    if (material == null || material.shader == null) continue;
+                    Shader shader = GameShader(material.shader.name);
+                    if (shader != null) material.shader = shader;
+                }
+            }
+        }
 
         // The game's shader of that name, or null when it has none. Results are cached.
         static Shader GameShader(string shaderName)
@@ -1046,6 +1067,8 @@ namespace BigPuzzleSDK
         }
 
         internal static Transform BuildRoot;
+        /// <summary>The id of the pack being built, set and cleared with BuildRoot.</summary>
+        internal static string BuildPackId;
         static string loadedName;
         const string ReloadRootNamespace = "PuzzleReload";
         static int renameCount;

@@ -172,7 +172,7 @@ public class PuzzlePegBoard(nint ptr) : MonoBehaviour(ptr)
                 slot._ticket_k__BackingField = ticket;
                 slot.shellReference = new SeaShell.ShellReference(ticket);
                 slot.pinnedProp = null;
-                slot.saveableHomeName = SaveableHomeName.None;
+                slot.saveableHomeName = SaveableHomeName.NONE;
                 slot.keepSavedWhenLeavingHome = false;
                 ModGourd.MakeCrossHome(slot);
                 slots.Add(slot);

@@ -176,6 +176,28 @@ public partial class PuzzlePegTile : MonoBehaviour
         reapplyAt = Time.time + 0.5f;   // the late one — see Update
     }
 
+    // Draws the tile's set and image on its face, from a copy of the artwork table with the custom
+    // sheet for a Custom tile, and records them as shown.
+    void ShowImage()
+    {
+        shownImage = image;
+        shownSet = imageSet;
+        if (face == null) return;
+        try
+        {
+            if (originalData == null) originalData = face.pegTileDataSet;
+            face.pegTileDataSet = imageSet == PuzzlePegSet.Custom && customSheet != null && originalData != null
+                ? PuzzleDisplay.BuildCustomData(originalData, customSheet, name)
+                : originalData;
+            face.propGroup = PuzzleDisplay.GroupFor((PuzzleImageSet)imageSet, image);
+            face.Refresh();
+        }
+        catch (Exception e)
+        {
+            Plugin.log.LogWarning($"[PuzzlePegTile] '{name}' could not show image {image}: {e.GetType().Name}: {e.Message}");
+        }
+    }
+
     void Update()
     {
         if (tile == null || face == null) return;

@@ -18,6 +18,8 @@ namespace BigPuzzleSDK;
 /// </summary>
 public class PuzzlePressInOrder : MonoBehaviour
 {
+    public PuzzlePressInOrder(IntPtr ptr) : base(ptr) { }
+
     // The pairs: lights[i] goes with buttons[i]. A pair missing its light or its button is
     // skipped with a warning.
     private List<PuzzleLight> lights;

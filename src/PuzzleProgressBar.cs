@@ -22,6 +22,8 @@ public class PuzzleProgressBar : MonoBehaviour
     private const string CopyName = "VanillaProgressBar";
     private const string PreferredPath = "CenturionSong";
 
+    public PuzzleProgressBar(IntPtr ptr) : base(ptr) { }
+
     /// <summary>Which game bar the copy is modelled on.</summary>
     private PuzzleBarStyle style;
 

@@ -471,6 +471,21 @@ internal static partial class PuzzleSave
     internal const string Lost = "lost";
 
     /// <summary>
+    /// Where a gourd is now: held by a player, pinned on a plinth of the tower, or else lost.
+    /// </summary>
+    internal static string WhereIs(GameObject gourd)
+    {
+        Prop prop = gourd != null ? gourd.GetComponent<Prop>() : null;
+        if (prop == null) return Lost;
+        if (prop.exclusiveHolder != null || prop.isInInventory) return Held;
+        PropHome home = prop.currentHome;
+        if (home == null) return Lost;
+        foreach (var plinth in TowerSlots())
+            if (plinth != null && plinth.Home != null && plinth.Home.Pointer == home.Pointer) return Tower;
+        return Lost;
+    }
+
+    /// <summary>
     /// What a record calls this gourd. Only two positions are saved: a
     /// record that names neither - written by an older version, or by nothing
     /// at all - counts as lost.

@@ -258,6 +258,16 @@ public partial class PuzzleSeat : MonoBehaviour
     }
 
     /// <summary>
+    /// The ticket inside a pose reference: its shell reference's ticket, or -1 when it has none.
+    /// </summary>
+    internal static int TicketIn(object poseReference, System.Reflection.BindingFlags flags)
+    {
+        object shell = MemberValue(poseReference, "shellReference", flags);
+        object ticket = shell != null ? MemberValue(shell, "ticket", flags) : null;
+        return ticket != null ? System.Convert.ToInt32(ticket) : -1;
+    }
+
+    /// <summary>
     /// Reads a parameterless property, else a field, by name; null when neither exists.
     /// </summary>
     internal static object MemberValue(object target, string member, System.Reflection.BindingFlags flags)

@@ -1,5 +1,4 @@
 using BepInEx.Logging;
-using BigPuzzleSDK.PuzzleComponents;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
 using Mirror;

@@ -106,13 +106,13 @@ namespace BigPuzzleSDK
         /// </summary>
         private void TrimToPuzzleCount()
         {
-            // Only active MilestoneRow puzzles count toward the slots to keep.
+            // Only active Puzzle-type puzzles count toward the slots to keep.
             int count = 0;
             foreach (var p in PuzzleSDK.all)
-                if (p != null && p.puzzleType == PuzzleSDK.PuzzleType.MilestoneRow
+                if (p != null && p.puzzleType == PuzzleType.Puzzle
                     && p.gameObject.activeInHierarchy) count++;
 
-            // Plinth i stays active only when i < count. Example: 5 plinths and 3 MilestoneRow
+            // Plinth i stays active only when i < count. Example: 5 plinths and 3 Puzzle-type
             // puzzles leaves plinths 0-2 active and switches off 3-4.
             for (int i = 0; i < plinths.Count; i++)
                 if (plinths[i] != null) plinths[i].gameObject.SetActive(i < count);

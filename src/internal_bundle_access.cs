@@ -65,6 +65,35 @@ internal static class BundleAccess
             ]);
     }
 
+    /// <summary>A texture of the bundle by name, tried the same ways as the prefab; null when every way fails.</summary>
+    public static Texture2D LoadTexture(AssetBundle bundle, string name) => LoadNamed<Texture2D>(bundle, name, "texture");
+
+    /// <summary>An audio clip of the bundle by name, tried the same ways as the prefab; null when every way fails.</summary>
+    public static AudioClip LoadAudioClip(AssetBundle bundle, string name) => LoadNamed<AudioClip>(bundle, name, "audio clip");
+
+    private static T LoadNamed<T>(AssetBundle bundle, string name, string what) where T : UnityEngine.Object
+    {
+        return TryEach<T>($"load the {what} '{name}'",
+            ["Direct icall LoadAsset", "AssetBundle.LoadAsset", "AssetBundle.LoadAssetAsync"],
+            [
+                () =>
+                {
+                    var ptr = NativeBundle.LoadAssetPointer(bundle, name, Il2CppType.Of<T>());
+                    return ptr == IntPtr.Zero ? null : new UnityEngine.Object(ptr).TryCast<T>();
+                },
+                () =>
+                {
+                    var loaded = bundle.LoadAsset(name, Il2CppType.Of<T>());
+                    return loaded != null ? loaded.TryCast<T>() : null;
+                },
+                () =>
+                {
+                    var loaded = bundle.LoadAssetAsync(name, Il2CppType.Of<T>())?.asset;
+                    return loaded != null ? loaded.TryCast<T>() : null;
+                },
+            ]);
+    }
+
     /// <summary>
     /// Unload the bundle, falling back to the direct call. If both fail, loading the same
     /// pack again fails until the game restarts.

@@ -1,0 +1,244 @@
+// Stand-in for the game's players and its managers: the character with hands, input and animator, its
+// networked half (held item, held switch, pose), seats (PlayerPose), the world start event, saving,
+// settings, lobby vision and the password screen. Plain data and the obvious steps.
+using System;
+using System.Runtime.CompilerServices;
+using Mirror;
+using UnityEngine;
+
+namespace Rewired
+{
+    /// <summary>A player's input: which actions are down this frame.</summary>
+    public class Player
+    {
+        internal readonly System.Collections.Generic.HashSet<int> down = new System.Collections.Generic.HashSet<int>();
+        public bool GetButton(int actionId) => down.Contains(actionId);
+    }
+}
+
+public static class RewiredConsts
+{
+    public static class Action
+    {
+        public const int use = 6;
+    }
+}
+
+public class PlayerCharacter : MonoBehaviour
+{
+    public PlayerCharacter(IntPtr pointer) : base(pointer) { }
+
+    public PlayerHands hands { get; set; }
+    public Rigidbody rb { get; set; }
+    public Animator myAnimator { get; set; }
+    [NonSerialized] private Rewired.Player input = new Rewired.Player();
+    public Rewired.Player inputPlayer => input;
+}
+
+/// <summary>What a player holds, as the network carries it.</summary>
+public class PlayerHeldInformation : Il2CppSystem.Object
+{
+    public enum HeldType { Nothing = 0, Prop = 1 }
+
+    public HeldType heldType { get; set; }
+    public NetworkIdentity identity { get; set; }
+
+    public Prop GetProp() => identity != null ? identity.GetComponent<Prop>() : null;
+}
+
+/// <summary>A reference to a ticketed piece, with the action number it was taken at.</summary>
+public struct ShellReferenceWithActionNumber
+{
+    public SeaShell.ShellReference shellReference;
+    public int actionNumber;
+}
+
+public class PlayerNetworking : NetworkBehaviour
+{
+    public PlayerNetworking(IntPtr pointer) : base(pointer) { }
+
+    public static int playerCount { get; internal set; }
+
+    public PlayerCharacter playerCharacter { get; set; }
+    public PlayerHeldInformation NetworkplayerHeldInformation { get; set; } = new PlayerHeldInformation();
+    public ShellReferenceWithActionNumber heldSwitch { get; set; }
+    public ShellReferenceWithActionNumber NetworkposeReference { get; set; }
+
+    /// <summary>The player pressed use while holding something.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CmdDudUseHeld() { }
+
+    /// <summary>The held item changed: the character shows it in hand.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnSetHeld(PlayerHeldInformation oldValue, PlayerHeldInformation newValue)
+    {
+        Prop prop = newValue?.GetProp();
+        if (prop != null && playerCharacter != null) prop.SetHeld(playerCharacter);
+    }
+
+    /// <summary>The held switch changed: the switch shows the player holding it.</summary>
+    public void OnSetHeldSwitch(ShellReferenceWithActionNumber oldValue, ShellReferenceWithActionNumber newValue)
+    {
+        var office = LobbyNetworking.TicketOffice.instance;
+        if (office != null && office.tickets.TryGetValue(newValue.shellReference.ticket, out var t) && t is PeckSwitch sw)
+            sw.playerHoldingThis = playerCharacter;
+    }
+
+    /// <summary>The pose changed: the player sits in the pose with that ticket.</summary>
+    public void OnSetPose(ShellReferenceWithActionNumber oldValue, ShellReferenceWithActionNumber newValue)
+    {
+        var office = LobbyNetworking.TicketOffice.instance;
+        if (office != null && office.tickets.TryGetValue(newValue.shellReference.ticket, out var t) && t is PlayerPose pose)
+            pose.occupant = playerCharacter;
+    }
+}
+
+/// <summary>A place a player sits or stands in a set pose.</summary>
+public class PlayerPose : MonoBehaviour, LobbyNetworking.ITicketed
+{
+    public PlayerPose(IntPtr pointer) : base(pointer) { }
+
+    public ushort ticket { get; set; }
+    public SeaShell.ShellReference shellReference { get; set; }
+    public PlayerCharacter occupant { get; set; }
+    public PlayerCharacter chosenPlayer { get; set; }
+    public PeckSwitch onEnterSwitch { get; set; }
+    public PeckSwitch onExitSwitch { get; set; }
+    public PeckSwitch onEnterAction { get; set; }
+    public TrackedPeckState directSystemControl { get; set; }
+    public int animatorPoseId { get; set; }
+    public Vector3 cameraOffset { get; set; }
+    public Vector3 localBumOffset { get; set; }
+}
+
+/// <summary>A radio's voice, which goes silent in a dead zone.</summary>
+public class RadioVoiceAssigner : MonoBehaviour
+{
+    public RadioVoiceAssigner(IntPtr pointer) : base(pointer) { }
+    public bool isInDeadZone { get; private set; }
+    public void SetIsInDeadZone(bool value) => isInDeadZone = value;
+}
+
+public static class WorldManager
+{
+    /// <summary>Raised when the game's world has started.</summary>
+    public static Il2CppSystem.Action OnWorldManagerStart;
+}
+
+/// <summary>One save of the game.</summary>
+public class SaveData : Il2CppSystem.Object
+{
+    public string filenameUid { get; set; }
+}
+
+public class SaveManager : MonoBehaviour
+{
+    public SaveManager(IntPtr pointer) : base(pointer) { }
+
+    public static SaveManager instance { get; private set; }
+    public SaveData currentData { get; set; }
+    public string folder { get; set; }
+
+    private void Awake() => instance = this;
+
+    private string FileOf(SaveData data) => System.IO.Path.Combine(folder, data.filenameUid + ".sav");
+
+    /// <summary>Writes the current save to its file.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void WriteCurrentSaveData()
+    {
+        if (currentData == null) return;
+        System.IO.Directory.CreateDirectory(folder);
+        System.IO.File.WriteAllText(FileOf(currentData), "saved " + DateTime.UtcNow.ToString("o"));
+    }
+
+    /// <summary>Deletes a save's file.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Delete(SaveData data)
+    {
+        if (data != null && System.IO.File.Exists(FileOf(data))) System.IO.File.Delete(FileOf(data));
+    }
+}
+
+public class SettingsWardrobe : MonoBehaviour
+{
+    public SettingsWardrobe(IntPtr pointer) : base(pointer) { }
+
+    public int masterVolume { get; private set; } = 10;
+    public int sfxVolume { get; private set; } = 10;
+
+    /// <summary>A slider step, 0 to 10, as a volume from 0 to 1.</summary>
+    public static float GetNormalizedVolume(int value) => Mathf.Clamp01(value / 10f);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ApplyVolume(int value) => masterVolume = value;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ApplyVolumeSfx(int value) => sfxVolume = value;
+}
+
+public class PostProcessingManager : MonoBehaviour
+{
+    public PostProcessingManager(IntPtr pointer) : base(pointer) { }
+    public static PostProcessingManager instance { get; private set; }
+    public UnityEngine.Rendering.Volume lobbyVisionPPVolume { get; set; }
+    private void Awake() => instance = this;
+}
+
+/// <summary>Turns lobby vision (the telescope filter) on and off.</summary>
+public class LobbyVisionToggler : MonoBehaviour
+{
+    public LobbyVisionToggler(IntPtr pointer) : base(pointer) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetLobbyVisionActive(bool active)
+    {
+        var manager = PostProcessingManager.instance;
+        if (manager != null && manager.lobbyVisionPPVolume != null)
+        {
+            manager.lobbyVisionPPVolume.gameObject.SetActive(active);
+            manager.lobbyVisionPPVolume.weight = active ? 1f : 0f;
+        }
+    }
+}
+
+/// <summary>Shows the layout for the lobby's player count.</summary>
+public class PlayerCountSwapper : MonoBehaviour
+{
+    public enum PlayerCount { Unset = 0, Two = 2, Three = 3, Four = 4 }
+
+    public PlayerCountSwapper(IntPtr pointer) : base(pointer) { }
+
+    public static PlayerCount playerCount { get; set; }
+    public GameObject target2 { get; set; }
+    public GameObject target3 { get; set; }
+    public GameObject target4 { get; set; }
+}
+
+/// <summary>The screen where a joining player types the lobby's password.</summary>
+public class PasswordMenu : MonoBehaviour
+{
+    public PasswordMenu(IntPtr pointer) : base(pointer) { }
+    public TMPro.TMP_InputField passwordField { get; set; }
+    public void Cancel() => gameObject.SetActive(false);
+}
+
+/// <summary>What the player chose to do: clicking a target carries out the first outcome that applies.</summary>
+public class PlayerDecisions : MonoBehaviour
+{
+    public PlayerDecisions(IntPtr pointer) : base(pointer) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UseCastableTarget(CastableTarget castableTarget)
+    {
+        PlayerCharacter me = GetComponent<PlayerCharacter>();
+        foreach (CastableOutcome outcome in castableTarget.outcomes)
+        {
+            if (outcome == null || !outcome.MatchesConditions(me)) continue;
+            if (outcome.propHome != null) me.hands.heldProp.ServerSetPinned(outcome.propHome);
+            else if (outcome.peckSwitch != null) outcome.peckSwitch.Peck(me);
+            else if (outcome.playerPose != null) outcome.playerPose.occupant = me;
+            return;
+        }
+    }
+}
