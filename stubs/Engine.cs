@@ -8,6 +8,8 @@ using System.Reflection;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("StandInGame")]
+
 namespace StandIn
 {
     public sealed class SceneData

@@ -195,7 +195,13 @@ namespace Mirror
             localConnection = new LocalConnectionToClient();
             connections[0] = localConnection;
             NetworkClient.StartLocal(localConnection);
-            handlers[MessageIds.Ready] = new NetworkMessageDelegate((conn, reader, channel) => conn.isReady = true);
+            // A client that is ready gets every object spawned so far.
+            handlers[MessageIds.Ready] = new NetworkMessageDelegate((conn, reader, channel) =>
+            {
+                conn.isReady = true;
+                foreach (NetworkIdentity identity in spawned.Values)
+                    if (identity != null) SendSpawnMessage(identity, conn);
+            });
             if (port <= 0) return;
             listener = new TcpListener(IPAddress.Parse(address), port);
             listener.Start();
@@ -262,9 +268,12 @@ namespace Mirror
             identity.netId = ++lastNetId;
             identity.connectionToClient = owner;
             if (owner != null) owner.identity = identity;
+            // The host's own client shares the server's objects.
+            if (owner != null && owner == localConnection) NetworkClient.localPlayer = identity;
             spawned[identity.netId] = identity;
+            NetworkClient.spawned[identity.netId] = identity;
             foreach (var entry in connections)
-                if (entry.Value.isReady) SendSpawnMessage(identity, entry.Value);
+                if (entry.Value.isReady && entry.Value != localConnection) SendSpawnMessage(identity, entry.Value);
         }
 
         public static void SendSpawnMessage(NetworkIdentity identity, NetworkConnection conn)

@@ -1,0 +1,114 @@
+// Stand-in for the player at the keyboard: each command is a player's or the game's own action on the
+// game's objects (keys, waiting, looking at an object), never a call into a plug-in.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Text;
+using BepInEx.Logging;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace StandInGame
+{
+    internal class Commands
+    {
+        private readonly ManualLogSource log;
+
+        internal Commands(ManualLogSource log) { this.log = log; }
+
+        /// <summary>Carries out one command; false for quit.</summary>
+        internal bool Run(string line)
+        {
+            if (line.Length == 0 || line.StartsWith("#")) return true;
+            string[] words = line.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+            string rest = words.Length > 1 ? words[1].Trim() : "";
+            try
+            {
+                switch (words[0])
+                {
+                    case "quit": return false;
+                    case "wait": Program.Wait(float.Parse(rest, CultureInfo.InvariantCulture)); break;
+                    case "key": Key(rest); break;
+                    case "show": Show(rest); break;
+                    default: log.LogWarning($"unknown command '{words[0]}'"); break;
+                }
+            }
+            catch (Exception e)
+            {
+                log.LogWarning($"'{line}' failed: {e.GetType().Name}: {e.Message}");
+            }
+            return true;
+        }
+
+        private static GameObject Need(string path) =>
+            World.Find(path) ?? throw new ArgumentException($"nothing at '{path}'");
+
+        /// <summary>"ctrl+F2": the modifiers are held while the key goes down for a frame and up again.</summary>
+        private void Key(string combo)
+        {
+            var held = new List<KeyCode>();
+            KeyCode key = KeyCode.None;
+            foreach (string part in combo.Split('+'))
+            {
+                KeyCode code = part.ToLowerInvariant() switch
+                {
+                    "ctrl" => KeyCode.LeftControl,
+                    "shift" => KeyCode.LeftShift,
+                    "alt" => KeyCode.LeftAlt,
+                    _ => Enum.Parse<KeyCode>(part, true),
+                };
+                if (key != KeyCode.None) held.Add(key);
+                key = code;
+            }
+            foreach (KeyCode k in held) StandIn.Engine.KeysHeld.Add(k);
+            StandIn.Engine.KeysHeld.Add(key);
+            StandIn.Engine.KeysDown.Add(key);
+            Program.Step();
+            StandIn.Engine.KeysHeld.Remove(key);
+            StandIn.Engine.KeysUp.Add(key);
+            Program.Step();
+            foreach (KeyCode k in held) StandIn.Engine.KeysHeld.Remove(k);
+        }
+
+        /// <summary>An object and everything below it: active flags, position and what each component shows.</summary>
+        private void Show(string path)
+        {
+            GameObject go = Need(path);
+            var sb = new StringBuilder();
+            Describe(go, 0, sb);
+            log.LogMessage("show " + path + "\n" + sb.ToString().TrimEnd());
+        }
+
+        private static void Describe(GameObject go, int depth, StringBuilder sb)
+        {
+            sb.Append(' ', depth * 2).Append(go.name)
+              .Append(go.activeSelf ? "" : " (inactive)")
+              .Append(" at ").Append(go.transform.position.ToString("0.##"));
+            var parts = new List<string>();
+            foreach (Component c in go.GetComponents<Component>())
+                if (!(c is Transform)) parts.Add(Component(c));
+            if (parts.Count > 0) sb.Append(": ").Append(string.Join(", ", parts));
+            sb.Append('\n');
+            foreach (Transform child in go.transform) Describe(child.gameObject, depth + 1, sb);
+        }
+
+        private static string Component(Component c)
+        {
+            string name = c.GetType().Name;
+            string state = c switch
+            {
+                TrackedPeckState s => $"state {s.currentPeckContext.state} ticket {s.ticket}",
+                PeckSwitch s => $"ticket {s.ticket}" + (s.playerHoldingThis != null ? " held" : ""),
+                Renderer r => r.enabled ? "on" : "off",
+                Collider col => col.enabled ? "on" : "off",
+                Light l => (l.enabled ? "on" : "off") + $" {l.color} x{l.intensity.ToString("0.##", CultureInfo.InvariantCulture)}",
+                AudioSource a => a.isPlaying ? "playing " + (a.clip != null ? a.clip.name : "?") : "silent",
+                ParticleSystem p => p.isPlaying ? "playing" : "stopped",
+                TMPro.TMP_Text t => "\"" + t.text + "\"",
+                Behaviour b => b.enabled ? "" : "disabled",
+                _ => "",
+            };
+            return state.Length > 0 ? name + " (" + state + ")" : name;
+        }
+    }
+}

@@ -1,0 +1,158 @@
+// Stand-in for the game and its mod loader: lays out a game folder, loads the plug-ins under
+// BepInEx/plugins as BepInEx does, loads the world (world.json), runs the frames, starts the world and
+// spawns the local player, then carries out the player's commands, one a line, from a script file or
+// standard input. A second instance joins the first over loopback TCP (--join).
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using BepInEx;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using BepInEx.Unity.IL2CPP;
+using Mirror;
+using StandIn;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace StandInGame
+{
+    public static class Program
+    {
+        private const float FrameSeconds = 1f / 60f;
+
+        private static bool fast;
+        private static readonly ManualLogSource game = new ManualLogSource("Game");
+
+        public static int Main(string[] args)
+        {
+            string folder = "game", script = null, address = "127.0.0.1", join = null;
+            int port = 7777;
+            for (int i = 0; i < args.Length; i++)
+            {
+                switch (args[i])
+                {
+                    case "--game": folder = args[++i]; break;
+                    case "--script": script = args[++i]; break;
+                    case "--fast": fast = true; break;
+                    case "--address": address = args[++i]; break;
+                    case "--port": port = int.Parse(args[++i]); break;
+                    case "--join": join = args[++i]; break;
+                    default:
+                        Console.Error.WriteLine("usage: StandInGame [--game folder] [--script file] [--fast] [--address ip] [--port n] [--join ip:port]");
+                        return 2;
+                }
+            }
+
+            Paths.GameRootPath = Path.GetFullPath(folder);
+            foreach (string dir in new[] { Paths.PluginPath, Paths.ConfigPath, Paths.CachePath, Path.Combine(Paths.GameRootPath, "AppData") })
+                Directory.CreateDirectory(dir);
+            Application.persistentDataPath = Path.Combine(Paths.GameRootPath, "AppData");
+
+            LoadPlugins();
+            Engine.Frame(FrameSeconds);
+            World.Load(Path.Combine(AppContext.BaseDirectory, "world.json"));
+
+            if (join != null)
+            {
+                string[] hostPort = join.Split(':');
+                NetworkClient.Connect(hostPort[0], hostPort.Length > 1 ? int.Parse(hostPort[1]) : port);
+                NetworkClient.OnDisconnected = () => game.LogWarning("the host closed the connection");
+                game.LogInfo($"joined the host at {join}");
+            }
+            else
+            {
+                NetworkServer.OnConnected = conn =>
+                {
+                    game.LogInfo($"a player joined (connection {conn.connectionId})");
+                    World.SpawnPlayer(conn);
+                };
+                NetworkServer.OnDisconnected = conn => game.LogInfo($"a player left (connection {conn.connectionId})");
+                NetworkServer.StartHost(address, port);
+                game.LogInfo($"hosting on {address}:{port}");
+            }
+
+            WorldManager.OnWorldManagerStart?.Invoke();
+            if (join == null) World.SpawnPlayer(NetworkServer.localConnection);
+
+            var commands = new Commands(game);
+            TextReader input = script != null ? new StreamReader(script) : Console.In;
+            var lines = new BlockingCollection<string>();
+            new Thread(() =>
+            {
+                string line;
+                while ((line = input.ReadLine()) != null) lines.Add(line);
+                lines.CompleteAdding();
+            }) { IsBackground = true }.Start();
+
+            while (true)
+            {
+                if (lines.TryTake(out string line))
+                {
+                    if (!commands.Run(line.Trim())) break;
+                    continue;
+                }
+                if (lines.IsCompleted) break;
+                Step();
+            }
+            game.LogInfo("quit");
+            return 0;
+        }
+
+        /// <summary>One frame: the network's messages, then the engine's frame, in real time unless --fast.</summary>
+        internal static void Step()
+        {
+            var clock = Stopwatch.StartNew();
+            NetworkServer.Update();
+            NetworkClient.Update();
+            Engine.Frame(FrameSeconds);
+            if (!fast)
+            {
+                int left = (int)(FrameSeconds * 1000 - clock.ElapsedMilliseconds);
+                if (left > 0) Thread.Sleep(left);
+            }
+        }
+
+        internal static void Wait(float seconds)
+        {
+            float until = Time.time + seconds;
+            while (Time.time < until) Step();
+        }
+
+        /// <summary>What BepInEx's chainloader does: each [BepInPlugin] class gets its log and config, then Load.</summary>
+        private static void LoadPlugins()
+        {
+            var loader = new ManualLogSource("BepInEx");
+            foreach (string dll in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories))
+            {
+                Type[] types;
+                try { types = Assembly.LoadFrom(dll).GetTypes(); }
+                catch (Exception e)
+                {
+                    loader.LogError($"Could not load {Path.GetFileName(dll)}: {e.GetType().Name}: {e.Message}");
+                    continue;
+                }
+                foreach (Type type in types)
+                {
+                    var info = type.GetCustomAttribute<BepInPlugin>();
+                    if (info == null || !typeof(BasePlugin).IsAssignableFrom(type)) continue;
+                    loader.LogMessage($"Loading [{info.Name} {info.Version}]");
+                    try
+                    {
+                        var plugin = (BasePlugin)Activator.CreateInstance(type);
+                        plugin.Log = new ManualLogSource(info.Name);
+                        plugin.Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"));
+                        plugin.Load();
+                    }
+                    catch (Exception e)
+                    {
+                        loader.LogError($"Error loading [{info.Name}]: {e}");
+                    }
+                }
+            }
+        }
+    }
+}
