@@ -357,6 +357,9 @@ public class BigPuzzleEditor : MonoBehaviour
 
         if (devHost && Input.GetKeyDown(KeyCode.F1))
             TeleportToPuzzle();
+
+        if (devHost && Input.GetKeyDown(KeyCode.F3))
+            TemplateDump.Run();
     }
 
     /// <summary>The loaded puzzles no longer belong to any host.</summary>

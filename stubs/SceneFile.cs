@@ -102,7 +102,12 @@ namespace StandIn
             if (root.TryGetProperty("assets", out JsonElement assetList))
                 foreach (JsonElement a in assetList.EnumerateArray()) ctx.DeclareAsset(a);
             if (root.TryGetProperty("objects", out JsonElement objects))
-                foreach (JsonElement o in objects.EnumerateArray()) ctx.roots.Add(ctx.Build(o, null, scene));
+                foreach (JsonElement o in objects.EnumerateArray())
+                {
+                    Transform parent = o.TryGetProperty("path", out JsonElement path) ? ctx.Place(path.GetString()) : null;
+                    GameObject built = ctx.Build(o, parent, scene);
+                    if (parent == null) ctx.roots.Add(built);
+                }
             foreach (var pair in ctx.prefabs) ctx.roots.Add(pair.Value);
             ctx.Fill();
             return ctx.assets;
@@ -135,6 +140,25 @@ namespace StandIn
                 if (scene == null && asset is Shader shader) shader.inBundle = true;
                 assets[name] = asset;
                 if (a.TryGetProperty("fields", out JsonElement fields)) toFill.Add((asset, fields));
+            }
+
+            /// <summary>The object at a path, made (empty) where it does not exist yet.</summary>
+            public Transform Place(string path)
+            {
+                Transform at = null;
+                foreach (string part in path.Split('/'))
+                {
+                    Transform next = at != null ? at.Find(part) : roots.Find(r => r.name == part)?.transform;
+                    if (next == null)
+                    {
+                        GameObject made = at == null && scene != null ? new GameObject(part) : Engine.CreateAsset(part);
+                        if (at == null) { if (scene != null && made.scene.data != scene) Engine.MoveToScene(made, scene); roots.Add(made); }
+                        else made.transform.SetParent(at, false);
+                        next = made.transform;
+                    }
+                    at = next;
+                }
+                return at;
             }
 
             public GameObject Build(JsonElement e, Transform parent, SceneData into)

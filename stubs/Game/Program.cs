@@ -72,7 +72,7 @@ namespace StandInGame
                 };
                 NetworkServer.OnDisconnected = conn => game.LogInfo($"a player left (connection {conn.connectionId})");
                 NetworkServer.StartHost(address, port);
-                game.LogInfo($"hosting on {address}:{port}");
+                game.LogInfo(port > 0 ? $"hosting on {address}:{port}" : "hosting, with no listener for other players");
             }
 
             WorldManager.OnWorldManagerStart?.Invoke();

@@ -21,6 +21,9 @@ namespace StandInGame
             NetworkIdentity identity = playerPrefab.GetComponent<NetworkIdentity>();
             NetworkClient.prefabs[identity.assetId] = playerPrefab;
             LobbyNetworking.TicketOffice.RegisterAll();
+            // The game has its first save loaded.
+            SaveManager.instance.folder = Path.Combine(Application.persistentDataPath, "Saves");
+            SaveManager.instance.currentData = new SaveData { filenameUid = "Save1" };
         }
 
         /// <summary>The host makes a player for a connection and spawns it for everyone.</summary>
