@@ -60,9 +60,31 @@ public class PlayerNetworking : NetworkBehaviour
     public static int playerCount { get; internal set; }
 
     public PlayerCharacter playerCharacter { get; set; }
-    public PlayerHeldInformation NetworkplayerHeldInformation { get; set; } = new PlayerHeldInformation();
-    public ShellReferenceWithActionNumber heldSwitch { get; set; }
-    public ShellReferenceWithActionNumber NetworkposeReference { get; set; }
+    [NonSerialized] private PlayerHeldInformation held = new PlayerHeldInformation();
+    [NonSerialized] private ShellReferenceWithActionNumber switchHeld, pose;
+
+    // Synced values: setting one runs its hook, as Mirror's generated setters do.
+    public PlayerHeldInformation NetworkplayerHeldInformation
+    {
+        get => held;
+        set { var old = held; held = value; OnSetHeld(old, value); }
+    }
+
+    public ShellReferenceWithActionNumber heldSwitch
+    {
+        get => switchHeld;
+        set { var old = switchHeld; switchHeld = value; OnSetHeldSwitch(old, value); }
+    }
+
+    public ShellReferenceWithActionNumber NetworkposeReference
+    {
+        get => pose;
+        set { var old = pose; pose = value; OnSetPose(old, value); }
+    }
+
+    private static T Ticketed<T>(ShellReferenceWithActionNumber reference) where T : class =>
+        !reference.shellReference.isEmpty && LobbyNetworking.TicketOffice.instance != null
+        && LobbyNetworking.TicketOffice.instance.tickets.TryGetValue(reference.shellReference.ticket, out var t) ? t as T : null;
 
     /// <summary>The player pressed use while holding something.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -76,20 +98,20 @@ public class PlayerNetworking : NetworkBehaviour
         if (prop != null && playerCharacter != null) prop.SetHeld(playerCharacter);
     }
 
-    /// <summary>The held switch changed: the switch shows the player holding it.</summary>
+    /// <summary>The held switch changed: the switch shows who holds it.</summary>
     public void OnSetHeldSwitch(ShellReferenceWithActionNumber oldValue, ShellReferenceWithActionNumber newValue)
     {
-        var office = LobbyNetworking.TicketOffice.instance;
-        if (office != null && office.tickets.TryGetValue(newValue.shellReference.ticket, out var t) && t is PeckSwitch sw)
-            sw.playerHoldingThis = playerCharacter;
+        PeckSwitch before = Ticketed<PeckSwitch>(oldValue), now = Ticketed<PeckSwitch>(newValue);
+        if (before != null && before.playerHoldingThis == playerCharacter) before.playerHoldingThis = null;
+        if (now != null) now.playerHoldingThis = playerCharacter;
     }
 
-    /// <summary>The pose changed: the player sits in the pose with that ticket.</summary>
+    /// <summary>The pose changed: the player leaves the old pose and takes the new one.</summary>
     public void OnSetPose(ShellReferenceWithActionNumber oldValue, ShellReferenceWithActionNumber newValue)
     {
-        var office = LobbyNetworking.TicketOffice.instance;
-        if (office != null && office.tickets.TryGetValue(newValue.shellReference.ticket, out var t) && t is PlayerPose pose)
-            pose.occupant = playerCharacter;
+        PlayerPose before = Ticketed<PlayerPose>(oldValue), now = Ticketed<PlayerPose>(newValue);
+        if (before != null && before.occupant == playerCharacter) before.occupant = null;
+        if (now != null) now.occupant = playerCharacter;
     }
 }
 
@@ -223,22 +245,92 @@ public class PasswordMenu : MonoBehaviour
     public void Cancel() => gameObject.SetActive(false);
 }
 
-/// <summary>What the player chose to do: clicking a target carries out the first outcome that applies.</summary>
+/// <summary>What the player chose to do: click a target, hold a switch, take or put down a prop, sit.</summary>
 public class PlayerDecisions : MonoBehaviour
 {
     public PlayerDecisions(IntPtr pointer) : base(pointer) { }
 
+    private PlayerCharacter Me => GetComponent<PlayerCharacter>();
+    private PlayerNetworking Net => GetComponent<PlayerNetworking>();
+
+    private static ShellReferenceWithActionNumber Reference(ushort ticket) =>
+        new ShellReferenceWithActionNumber { shellReference = new SeaShell.ShellReference(ticket), actionNumber = Time.frameCount };
+
+    /// <summary>A click: the first outcome that applies; a target with none pecks its own switch.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UseCastableTarget(CastableTarget castableTarget)
     {
-        PlayerCharacter me = GetComponent<PlayerCharacter>();
+        PlayerCharacter me = Me;
+        if (castableTarget.outcomes.Length == 0)
+        {
+            castableTarget.GetComponent<PeckSwitch>()?.Peck(me);
+            return;
+        }
         foreach (CastableOutcome outcome in castableTarget.outcomes)
         {
             if (outcome == null || !outcome.MatchesConditions(me)) continue;
-            if (outcome.propHome != null) me.hands.heldProp.ServerSetPinned(outcome.propHome);
+            if (outcome.propHome != null) PutIn(outcome.propHome);
             else if (outcome.peckSwitch != null) outcome.peckSwitch.Peck(me);
-            else if (outcome.playerPose != null) outcome.playerPose.occupant = me;
+            else if (outcome.playerPose != null) Sit(outcome.playerPose);
             return;
         }
+    }
+
+    /// <summary>Holds the switch down: it pecks its state, and shows this player holding it.</summary>
+    public void HoldSwitch(PeckSwitch sw)
+    {
+        ReleaseSwitch();
+        Net.heldSwitch = Reference(sw.ticket);
+        sw.Peck(Me);
+    }
+
+    /// <summary>Lets go of the held switch; a switch that set a specific state sets it back to 0.</summary>
+    public void ReleaseSwitch()
+    {
+        PeckSwitch sw = LobbyNetworking.TicketOffice.instance.tickets.TryGetValue(Net.heldSwitch.shellReference.ticket, out var t) ? t as PeckSwitch : null;
+        Net.heldSwitch = default;
+        if (sw != null && sw.stateMode == PeckSwitch.StateMode.SpecificState && sw.trackedStateSystem != null && Mirror.NetworkServer.active)
+            sw.trackedStateSystem.SetState(0, GetComponent<Mirror.NetworkIdentity>());
+    }
+
+    public void PickUp(Prop prop)
+    {
+        Drop();
+        Mirror.NetworkIdentity identity = prop.GetComponent<Mirror.NetworkIdentity>();
+        if (identity != null) Net.NetworkplayerHeldInformation = new PlayerHeldInformation { heldType = PlayerHeldInformation.HeldType.Prop, identity = identity };
+        else prop.SetHeld(Me);
+    }
+
+    /// <summary>Puts the held prop down in front of the player.</summary>
+    public void Drop()
+    {
+        Prop prop = Me.hands.heldProp;
+        Net.NetworkplayerHeldInformation = new PlayerHeldInformation();
+        if (prop == null) return;
+        prop.SetLoose();
+        prop.transform.position = transform.position + transform.forward + Vector3.up;
+    }
+
+    /// <summary>Puts the held prop into the home, when the home takes it.</summary>
+    public bool PutIn(PropHome home)
+    {
+        Prop prop = Me.hands.heldProp;
+        if (prop == null || !home.IsSafeToPlace(prop)) return false;
+        Net.NetworkplayerHeldInformation = new PlayerHeldInformation();
+        prop.ServerSetPinned(home);
+        return home.pinnedProp == prop;
+    }
+
+    public void Sit(PlayerPose pose)
+    {
+        Net.NetworkposeReference = Reference(pose.ticket);
+        pose.onEnterSwitch?.Peck(Me);
+    }
+
+    public void Stand()
+    {
+        PlayerPose pose = LobbyNetworking.TicketOffice.instance.tickets.TryGetValue(Net.NetworkposeReference.shellReference.ticket, out var t) ? t as PlayerPose : null;
+        Net.NetworkposeReference = default;
+        pose?.onExitSwitch?.Peck(Me);
     }
 }

@@ -30,6 +30,20 @@ namespace StandInGame
                     case "wait": Program.Wait(float.Parse(rest, CultureInfo.InvariantCulture)); break;
                     case "key": Key(rest); break;
                     case "show": Show(rest); break;
+                    case "walk": Walk(rest); break;
+                    case "press":
+                    case "poke": Me.UseCastableTarget(At<CastableTarget>(rest)); break;
+                    case "hold": Me.HoldSwitch(At<PeckSwitch>(rest)); break;
+                    case "release": Me.ReleaseSwitch(); break;
+                    case "pickup": Me.PickUp(At<Prop>(rest)); break;
+                    case "drop": Me.Drop(); break;
+                    case "pin": if (!Me.PutIn(At<PropHome>(rest))) log.LogInfo($"the held prop does not go into '{rest}'"); break;
+                    case "sit":
+                    case "look": Me.Sit(At<PlayerPose>(rest)); break;
+                    case "stand": Me.Stand(); break;
+                    case "use": Use(rest != "up"); break;
+                    case "save": SaveManager.instance.WriteCurrentSaveData(); break;
+                    case "delete-save": SaveManager.instance.Delete(SaveManager.instance.currentData); break;
                     default: log.LogWarning($"unknown command '{words[0]}'"); break;
                 }
             }
@@ -42,6 +56,35 @@ namespace StandInGame
 
         private static GameObject Need(string path) =>
             World.Find(path) ?? throw new ArgumentException($"nothing at '{path}'");
+
+        /// <summary>The first active component of the type at the path or below it.</summary>
+        private static T At<T>(string path) where T : Component =>
+            Need(path).GetComponentInChildren<T>() ?? throw new ArgumentException($"no {typeof(T).Name} at '{path}'");
+
+        private static GameObject Player => Mirror.NetworkClient.localPlayer.gameObject;
+        private static PlayerDecisions Me => Player.GetComponent<PlayerDecisions>();
+
+        /// <summary>"x y z": the local player walks there.</summary>
+        private static void Walk(string to)
+        {
+            string[] n = to.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            Player.transform.position = new Vector3(float.Parse(n[0], CultureInfo.InvariantCulture),
+                float.Parse(n[1], CultureInfo.InvariantCulture), float.Parse(n[2], CultureInfo.InvariantCulture));
+            Program.Step();
+        }
+
+        /// <summary>The use button, down (it stays down) or up.</summary>
+        private static void Use(bool down)
+        {
+            Rewired.Player input = Player.GetComponent<PlayerCharacter>().inputPlayer;
+            if (down)
+            {
+                input.down.Add(RewiredConsts.Action.use);
+                Player.GetComponent<PlayerNetworking>().CmdDudUseHeld();
+            }
+            else input.down.Remove(RewiredConsts.Action.use);
+            Program.Step();
+        }
 
         /// <summary>"ctrl+F2": the modifiers are held while the key goes down for a frame and up again.</summary>
         private void Key(string combo)
