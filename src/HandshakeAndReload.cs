@@ -174,7 +174,7 @@ namespace BigPuzzleSDK
         }
 
         /// <summary>The protocol's separators, out of the readable parts: a '|' inside would shift every field, a ';' inside a pack would invent two, and a ':' would shift its parts.</summary>
-        private static string Clean(string text) => (text ?? "").Replace("|", "/").Replace(";", ",").Replace(":", "-");
+        internal static string Clean(string text) => (text ?? "").Replace("|", "/").Replace(";", ",").Replace(":", "-");
 
         internal static bool HasAnswered(int connectionId) => players.TryGetValue(connectionId, out var player) && player.answer != null;
 

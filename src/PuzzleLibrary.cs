@@ -165,10 +165,11 @@ internal static class PuzzleLibrary
     {
         // Matching on id plus hash means a client with a different build of the same puzzle finds
         // nothing rather than the wrong content.
-        PuzzlePack found = packs.Find(p => p.id + ":" + p.hash == key);
+        // The id is compared as the host sends it, with the protocol's separators replaced.
+        PuzzlePack found = packs.Find(p => SdkHandshake.Clean(p.id) + ":" + p.hash == key);
         // The built-in tower may not be in packs when a profile tower or a same-id pack replaced
         // it, yet a host can still name it.
-        if (found == null && builtInTower != null && builtInTower.id + ":" + builtInTower.hash == key) found = builtInTower;
+        if (found == null && builtInTower != null && SdkHandshake.Clean(builtInTower.id) + ":" + builtInTower.hash == key) found = builtInTower;
         return found;
     }
 

@@ -130,11 +130,11 @@ internal class SyncedValue
     {
         if (toRegister.Count > 0)
         {
-            // The queue is iterated from a copy because Register calls Notify, which runs outside
-            // code that could queue more. The whole queue is then cleared, including anything
-            // added meanwhile.
-            foreach (var v in toRegister.ToArray()) v.Register();
+            // The queue is emptied into a copy first because Register calls Notify, which runs
+            // outside code that could queue more; a value still inactive queues itself again.
+            var queued = toRegister.ToArray();
             toRegister.Clear();
+            foreach (var v in queued) v.Register();
         }
 
         // Without the hook, everything gets looked at ten times a second instead.
@@ -372,9 +372,9 @@ internal class SyncedValue
     internal void Register()
     {
         if (state == null) return;
-        // An inactive object is left unregistered for now. If the activity check itself throws,
-        // registration still goes ahead.
-        try { if (!state.gameObject.activeInHierarchy) return; } catch (Exception) { }
+        // An inactive object is left unregistered until it is active: it goes back in the queue.
+        // If the activity check itself throws, registration still goes ahead.
+        try { if (!state.gameObject.activeInHierarchy) { RegisterSoon(); return; } } catch (Exception) { }
         var office = TicketOffice.instance;
         if (office == null) { Plugin.log.LogWarning($"[Sync] '{label}': no ticket office"); return; }
         try { office.tickets[ticket] = state.Cast<ITicketed>(); }

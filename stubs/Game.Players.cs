@@ -41,7 +41,14 @@ public class PlayerHeldInformation : Il2CppSystem.Object
     public enum HeldType { Nothing = 0, Prop = 1 }
 
     public HeldType heldType { get; set; }
-    public NetworkIdentity identity { get; set; }
+    [NonSerialized] internal uint identityNetId;
+
+    /// <summary>The held prop's identity, looked up by net id each time, as a synced identity is.</summary>
+    public NetworkIdentity identity
+    {
+        get => identityNetId != 0 && NetworkClient.spawned.TryGetValue(identityNetId, out var i) ? i : null;
+        set => identityNetId = value != null ? value.netId : 0;
+    }
 
     public Prop GetProp() => identity != null ? identity.GetComponent<Prop>() : null;
 }
@@ -63,23 +70,51 @@ public class PlayerNetworking : NetworkBehaviour
     [NonSerialized] private PlayerHeldInformation held = new PlayerHeldInformation();
     [NonSerialized] private ShellReferenceWithActionNumber switchHeld, pose;
 
-    // Synced values: setting one runs its hook, as Mirror's generated setters do.
+    // Synced values: setting one runs its hook, as Mirror's generated setters do, and the host sends it on.
     public PlayerHeldInformation NetworkplayerHeldInformation
     {
         get => held;
-        set { var old = held; held = value; OnSetHeld(old, value); }
+        set { var old = held; held = value; OnSetHeld(old, value); SetDirty(); }
     }
 
     public ShellReferenceWithActionNumber heldSwitch
     {
         get => switchHeld;
-        set { var old = switchHeld; switchHeld = value; OnSetHeldSwitch(old, value); }
+        set { var old = switchHeld; switchHeld = value; OnSetHeldSwitch(old, value); SetDirty(); }
     }
 
     public ShellReferenceWithActionNumber NetworkposeReference
     {
         get => pose;
-        set { var old = pose; pose = value; OnSetPose(old, value); }
+        set { var old = pose; pose = value; OnSetPose(old, value); SetDirty(); }
+    }
+
+    protected internal override void SerializeSyncVars(NetworkWriter writer)
+    {
+        writer.WriteInt((int)held.heldType);
+        writer.WriteUInt(held.identityNetId);
+        foreach (var r in new[] { switchHeld, pose })
+        {
+            writer.WriteUShort(r.shellReference.ticket);
+            writer.WriteInt(r.actionNumber);
+        }
+    }
+
+    protected internal override void DeserializeSyncVars(NetworkReader reader, bool initialState)
+    {
+        var newHeld = new PlayerHeldInformation { heldType = (PlayerHeldInformation.HeldType)reader.ReadInt(), identityNetId = reader.ReadUInt() };
+        var refs = new ShellReferenceWithActionNumber[2];
+        for (int i = 0; i < 2; i++)
+            refs[i] = new ShellReferenceWithActionNumber { shellReference = new SeaShell.ShellReference(reader.ReadUShort()), actionNumber = reader.ReadInt() };
+        PlayerHeldInformation oldHeld = held;
+        ShellReferenceWithActionNumber oldSwitch = switchHeld, oldPose = pose;
+        held = newHeld;
+        switchHeld = refs[0];
+        pose = refs[1];
+        if (initialState) return;
+        if (oldHeld.heldType != newHeld.heldType || oldHeld.identityNetId != newHeld.identityNetId) OnSetHeld(oldHeld, newHeld);
+        if (!oldSwitch.Equals(refs[0])) OnSetHeldSwitch(oldSwitch, refs[0]);
+        if (!oldPose.Equals(refs[1])) OnSetPose(oldPose, refs[1]);
     }
 
     private static T Ticketed<T>(ShellReferenceWithActionNumber reference) where T : class =>

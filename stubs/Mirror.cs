@@ -159,17 +159,23 @@ namespace Mirror
         public bool isServer => NetworkServer.active;
         public NetworkConnectionToClient connectionToClient => netIdentity?.connectionToClient;
 
-        /// <summary>Marks the behaviour's synced values as changed, so they are sent again.</summary>
-        public void SetDirty() => OnSerializeRequested();
+        /// <summary>Marks the behaviour's synced values as changed: the host sends them to every client again.</summary>
+        public void SetDirty()
+        {
+            if (NetworkServer.active && netIdentity != null && netIdentity.netId != 0) NetworkServer.SendSyncVars(this, null, false);
+        }
 
-        /// <summary>Where a game behaviour sends its synced values; the stand-in game's types override it.</summary>
-        protected virtual void OnSerializeRequested() { }
+        /// <summary>The behaviour's synced values, as the host writes them for the clients.</summary>
+        protected internal virtual void SerializeSyncVars(NetworkWriter writer) { }
+
+        /// <summary>A client takes the host's values; with the object's spawn (initialState) no hooks run, as in Mirror.</summary>
+        protected internal virtual void DeserializeSyncVars(NetworkReader reader, bool initialState) { }
     }
 
     /// <summary>The messages Mirror itself sends, by id.</summary>
     internal static class MessageIds
     {
-        internal const ushort Spawn = 1, Destroy = 2, Ready = 3;
+        internal const ushort Spawn = 1, Destroy = 2, Ready = 3, SyncVars = 4;
     }
 
     public static class NetworkServer
@@ -287,6 +293,21 @@ namespace Mirror
             w.WriteVector3(identity.transform.position);
             w.WriteQuaternion(identity.transform.rotation);
             conn.Send(w.ToArraySegment(), 0);
+            foreach (NetworkBehaviour behaviour in identity.GetComponents<NetworkBehaviour>()) SendSyncVars(behaviour, conn, true);
+        }
+
+        /// <summary>A behaviour's synced values, to one connection or to every ready client.</summary>
+        internal static void SendSyncVars(NetworkBehaviour behaviour, NetworkConnection only, bool initialState)
+        {
+            var w = new NetworkWriter();
+            w.WriteUShort(MessageIds.SyncVars);
+            w.WriteUInt(behaviour.netIdentity.netId);
+            w.WriteInt(Array.IndexOf(behaviour.GetComponents<NetworkBehaviour>().ToArray(), behaviour));
+            w.WriteBool(initialState);
+            behaviour.SerializeSyncVars(w);
+            if (only != null) only.Send(w.ToArraySegment(), 0);
+            else foreach (var entry in connections)
+                    if (entry.Value.isReady && entry.Value != localConnection) entry.Value.Send(w.ToArraySegment(), 0);
         }
 
         public static void Destroy(GameObject obj)
@@ -347,6 +368,14 @@ namespace Mirror
         private static void RegisterBuiltIns()
         {
             handlers[MessageIds.Spawn] = new NetworkMessageDelegate((conn, reader, channel) => OnSpawn(reader));
+            handlers[MessageIds.SyncVars] = new NetworkMessageDelegate((conn, reader, channel) =>
+            {
+                if (!spawned.TryGetValue(reader.ReadUInt(), out NetworkIdentity identity) || identity == null) return;
+                NetworkBehaviour[] behaviours = identity.GetComponents<NetworkBehaviour>().ToArray();
+                int index = reader.ReadInt();
+                bool initial = reader.ReadBool();
+                if (index >= 0 && index < behaviours.Length) behaviours[index].DeserializeSyncVars(reader, initial);
+            });
             handlers[MessageIds.Destroy] = new NetworkMessageDelegate((conn, reader, channel) =>
             {
                 if (spawned.Remove(reader.ReadUInt(), out NetworkIdentity identity) && identity != null)

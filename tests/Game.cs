@@ -52,14 +52,33 @@ public sealed class Game : IDisposable
     /// <summary>Runs the game on these commands, in fast time and single player, and returns its log.</summary>
     public string Run(params string[] commands) => Start(commands, "--fast", "--port", "0").Finish();
 
-    public Process Start(string[] commands, params string[] options)
+    /// <summary>Starts the game on these commands (ending with quit); its log is read as it comes.</summary>
+    public Running Start(string[] commands, params string[] options)
     {
         string script = Path.Combine(Folder, $"script{Guid.NewGuid():N}.txt");
         File.WriteAllLines(script, commands.Append("quit"));
         var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
         foreach (string a in new[] { Path.Combine(Bin, "StandInGame.dll"), "--game", Folder, "--script", script }.Concat(options))
             info.ArgumentList.Add(a);
-        return Process.Start(info);
+        return new Running(Process.Start(info));
+    }
+
+    /// <summary>The game reading its commands as they are sent; multiplayer tests drive two of these.</summary>
+    public Running Live(params string[] options)
+    {
+        var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+        foreach (string a in new[] { Path.Combine(Bin, "StandInGame.dll"), "--game", Folder }.Concat(options))
+            info.ArgumentList.Add(a);
+        return new Running(Process.Start(info));
+    }
+
+    /// <summary>This game hosting on a free port and the other joining it once it listens.</summary>
+    public (Running host, Running client) HostFor(Game client)
+    {
+        string port = FreePort().ToString();
+        Running host = Live("--port", port);
+        host.WaitFor("hosting on");
+        return (host, client.Live("--join", "127.0.0.1:" + port));
     }
 
     public static int FreePort()
@@ -73,18 +92,59 @@ public sealed class Game : IDisposable
 
     public void Dispose()
     {
+        if (Environment.GetEnvironmentVariable("BPSDK_KEEP") != null) return;
         try { Directory.Delete(Folder, true); } catch (IOException) { }
     }
 }
 
-public static class ProcessExtensions
+/// <summary>A game process and its log so far.</summary>
+public sealed class Running : IDisposable
 {
-    /// <summary>The whole log once the game has quit (stderr after stdout).</summary>
-    public static string Finish(this Process p, int seconds = 120)
+    private readonly Process process;
+    private readonly System.Text.StringBuilder log = new();
+
+    public Running(Process process)
     {
-        var output = p.StandardOutput.ReadToEndAsync();
-        var errors = p.StandardError.ReadToEndAsync();
-        if (!p.WaitForExit(seconds * 1000)) { p.Kill(true); throw new TimeoutException("the game did not quit:\n" + output.Result); }
-        return output.Result + errors.Result;
+        this.process = process;
+        process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (log) log.AppendLine(e.Data); };
+        process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (log) log.AppendLine(e.Data); };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+    }
+
+    public string Log { get { lock (log) return log.ToString(); } }
+
+    /// <summary>Commands for a game reading standard input.</summary>
+    public void Send(params string[] commands)
+    {
+        foreach (string c in commands) process.StandardInput.WriteLine(c);
+        process.StandardInput.Flush();
+    }
+
+    /// <summary>Waits until the log holds the text (so many times).</summary>
+    public void WaitFor(string text, int seconds = 60, int times = 1)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (Log.Split(text).Length <= times)
+        {
+            if (process.HasExited || DateTime.UtcNow > until) throw new TimeoutException($"no '{text}' in:\n{Log}");
+            Thread.Sleep(50);
+        }
+    }
+
+    /// <summary>The whole log once the game has quit (a game reading standard input is told to).</summary>
+    public string Finish(int seconds = 120)
+    {
+        if (process.StartInfo.RedirectStandardInput) Send("quit");
+        if (!process.WaitForExit(seconds * 1000)) { process.Kill(true); throw new TimeoutException("the game did not quit:\n" + Log); }
+        process.WaitForExit();
+        if (Environment.GetEnvironmentVariable("BPSDK_KEEP") != null) File.WriteAllText(Path.Combine(Path.GetTempPath(), $"bpsdk-log-{process.Id}.txt"), Log);
+        return Log;
+    }
+
+    public void Dispose()
+    {
+        if (!process.HasExited) process.Kill(true);
+        process.Dispose();
     }
 }

@@ -83,17 +83,17 @@ public class StartTests
             formatVersion = 5, rootName = "Anon",
             scripts = new object[] { new { path = "", typeName = "BigPuzzleSDK.PuzzleSDK", enabled = true, fields = new[] { teleport } } },
         }, Bundle);
-        string[] keys = { "wait 3", "key ctrl+F1", "show PlayerCharacter", "key ctrl+F3", "key ctrl+F2", "wait 1" };
+        string[] keys = { "wait 3", "key ctrl+F1", "show me", "key ctrl+F3", "key ctrl+F2", "wait 1" };
 
         string off = game.Run(keys);
         Assert.Single(AllOf(off, "1 of 1 puzzle(s) loaded"));
         Assert.DoesNotContain("Ctrl+F", off);
-        Assert.Contains("PlayerCharacter at (0, 0, 0)", off);
+        Assert.Contains("PlayerCharacter(Clone) at (0, 0, 0)", off);
 
         game.Config("[Creator]\nDevKeys = true\n");
         string on = game.Run(keys);
         Assert.Contains("[Puzzle] Ctrl+F1: teleporting to 'Anon'", on);
-        Assert.Contains("PlayerCharacter at (3, 0, 4)", on);
+        Assert.Contains("PlayerCharacter(Clone) at (3, 0, 4)", on);
         Assert.Contains("[Puzzle] Ctrl+F3: dumped 1 template(s)", on);
         Assert.True(File.Exists(Path.Combine(game.Folder, "BepInEx", "BigPuzzleSDK_TemplateDump.txt")));
         Assert.True(File.Exists(Path.Combine(game.Folder, "BepInEx", "config", "BigPuzzleSDK_ScanTargets.txt")));

@@ -12,9 +12,24 @@ namespace StandInGame
 {
     internal class Commands
     {
+        /// <summary>The message that carries a client player's action to the host.</summary>
+        internal const ushort PlayerAction = 21;
+
+        private static readonly HashSet<string> actions = new HashSet<string> { "press", "poke", "hold", "release", "pickup", "drop", "pin", "sit", "look", "stand", "walk" };
+
         private readonly ManualLogSource log;
+        private GameObject actingPlayer;
 
         internal Commands(ManualLogSource log) { this.log = log; }
+
+        /// <summary>On the host: a client player's action, carried out as that player.</summary>
+        internal void RunAs(Mirror.NetworkIdentity player, string line)
+        {
+            if (player == null) return;
+            actingPlayer = player.gameObject;
+            try { Run(line); }
+            finally { actingPlayer = null; }
+        }
 
         /// <summary>Carries out one command; false for quit.</summary>
         internal bool Run(string line)
@@ -24,6 +39,15 @@ namespace StandInGame
             string rest = words.Length > 1 ? words[1].Trim() : "";
             try
             {
+                // A client's action goes to the host, which carries it out, as the game's commands do.
+                if (actions.Contains(words[0]) && Mirror.NetworkClient.active && !Mirror.NetworkServer.active)
+                {
+                    var w = new Mirror.NetworkWriter();
+                    w.WriteUShort(PlayerAction);
+                    w.WriteString(line);
+                    Mirror.NetworkClient.Send(w.ToArraySegment());
+                    if (words[0] != "walk") { Program.Step(); return true; }
+                }
                 switch (words[0])
                 {
                     case "quit": return false;
@@ -54,18 +78,19 @@ namespace StandInGame
             return true;
         }
 
-        private static GameObject Need(string path) =>
-            World.Find(path) ?? throw new ArgumentException($"nothing at '{path}'");
+        /// <summary>The object at a scene path; "me" is this player.</summary>
+        private GameObject Need(string path) =>
+            (path == "me" ? Player : World.Find(path)) ?? throw new ArgumentException($"nothing at '{path}'");
 
         /// <summary>The first active component of the type at the path or below it.</summary>
-        private static T At<T>(string path) where T : Component =>
+        private T At<T>(string path) where T : Component =>
             Need(path).GetComponentInChildren<T>() ?? throw new ArgumentException($"no {typeof(T).Name} at '{path}'");
 
-        private static GameObject Player => Mirror.NetworkClient.localPlayer.gameObject;
-        private static PlayerDecisions Me => Player.GetComponent<PlayerDecisions>();
+        private GameObject Player => actingPlayer != null ? actingPlayer : Mirror.NetworkClient.localPlayer.gameObject;
+        private PlayerDecisions Me => Player.GetComponent<PlayerDecisions>();
 
         /// <summary>"x y z": the local player walks there.</summary>
-        private static void Walk(string to)
+        private void Walk(string to)
         {
             string[] n = to.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             Player.transform.position = new Vector3(float.Parse(n[0], CultureInfo.InvariantCulture),
@@ -74,7 +99,7 @@ namespace StandInGame
         }
 
         /// <summary>The use button, down (it stays down) or up.</summary>
-        private static void Use(bool down)
+        private void Use(bool down)
         {
             Rewired.Player input = Player.GetComponent<PlayerCharacter>().inputPlayer;
             if (down)

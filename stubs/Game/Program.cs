@@ -56,6 +56,7 @@ namespace StandInGame
             Engine.Frame(FrameSeconds);
             World.Load(Path.Combine(AppContext.BaseDirectory, "world.json"));
 
+            var commands = new Commands(game);
             if (join != null)
             {
                 string[] hostPort = join.Split(':');
@@ -72,13 +73,13 @@ namespace StandInGame
                 };
                 NetworkServer.OnDisconnected = conn => game.LogInfo($"a player left (connection {conn.connectionId})");
                 NetworkServer.StartHost(address, port);
+                NetworkServer.handlers[Commands.PlayerAction] = new NetworkMessageDelegate((conn, reader, channel) => commands.RunAs(conn.identity, reader.ReadString()));
                 game.LogInfo(port > 0 ? $"hosting on {address}:{port}" : "hosting, with no listener for other players");
             }
 
             WorldManager.OnWorldManagerStart?.Invoke();
             if (join == null) World.SpawnPlayer(NetworkServer.localConnection);
 
-            var commands = new Commands(game);
             TextReader input = script != null ? new StreamReader(script) : Console.In;
             var lines = new BlockingCollection<string>();
             new Thread(() =>
@@ -102,18 +103,27 @@ namespace StandInGame
             return 0;
         }
 
-        /// <summary>One frame: the network's messages, then the engine's frame, in real time unless --fast.</summary>
+        private static readonly Stopwatch clock = Stopwatch.StartNew();
+        private static double lastFrame;
+
+        /// <summary>
+        /// One frame: the network's messages, then the engine's frame. Unless --fast, frames keep to the
+        /// wall clock, so two game processes share one time however busy the machine is.
+        /// </summary>
         internal static void Step()
         {
-            var clock = Stopwatch.StartNew();
             NetworkServer.Update();
             NetworkClient.Update();
-            Engine.Frame(FrameSeconds);
+            float delta = FrameSeconds;
             if (!fast)
             {
-                int left = (int)(FrameSeconds * 1000 - clock.ElapsedMilliseconds);
-                if (left > 0) Thread.Sleep(left);
+                double left = lastFrame + FrameSeconds - clock.Elapsed.TotalSeconds;
+                if (left > 0) Thread.Sleep((int)Math.Ceiling(left * 1000));
+                double now = clock.Elapsed.TotalSeconds;
+                delta = (float)Math.Min(now - lastFrame, 0.25);
+                lastFrame = now;
             }
+            Engine.Frame(delta);
         }
 
         internal static void Wait(float seconds)

@@ -17,7 +17,7 @@ namespace StandInGame
         {
             SceneData scene = Engine.LoadScene("World");
             Dictionary<string, Object> assets = SceneFile.Read(File.ReadAllText(file), scene);
-            playerPrefab = (GameObject)assets["Player"];
+            playerPrefab = (GameObject)assets["PlayerCharacter"];
             NetworkIdentity identity = playerPrefab.GetComponent<NetworkIdentity>();
             NetworkClient.prefabs[identity.assetId] = playerPrefab;
             LobbyNetworking.TicketOffice.RegisterAll();
@@ -31,7 +31,6 @@ namespace StandInGame
         {
             Transform spawn = Find("SpawnPoint")?.transform;
             GameObject player = (GameObject)Object.Instantiate(playerPrefab, spawn != null ? spawn.position : Vector3.zero, Quaternion.identity);
-            player.name = "PlayerCharacter";
             NetworkServer.Spawn(player, owner);
             int count = 0;
             foreach (PlayerNetworking p in Resources.FindObjectsOfTypeAll<PlayerNetworking>())
