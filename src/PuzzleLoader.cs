@@ -847,8 +847,10 @@ namespace BigPuzzleSDK
                 if (call == null || string.IsNullOrEmpty(call.method)) continue;
 
                 // Any IL2CPP object is accepted as the target, so both GameObjects and components
-                // can receive calls.
-                object target = ResolveReference(call.target, typeof(Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase), ctx);
+                // can receive calls. A malformed index counts as a missing target.
+                object target = null;
+                try { target = ResolveReference(call.target, typeof(Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase), ctx); }
+                catch (Exception) { }
                 if (target == null)
                 {
                     Plugin.log.LogWarning($"[PuzzleEvent] '{field.name}': target for '{call.method}' was not found (is its script missing in game?). Entry skipped.");
