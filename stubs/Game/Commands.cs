@@ -142,7 +142,7 @@ namespace StandInGame
             {
                 TrackedPeckState s => $"state {s.currentPeckContext.state} ticket {s.ticket}",
                 PeckSwitch s => $"ticket {s.ticket}" + (s.playerHoldingThis != null ? " held" : ""),
-                Renderer r => r.enabled ? "on" : "off",
+                Renderer r => (r.enabled ? "on" : "off") + Shaders(r),
                 Collider col => col.enabled ? "on" : "off",
                 Light l => (l.enabled ? "on" : "off") + $" {l.color} x{l.intensity.ToString("0.##", CultureInfo.InvariantCulture)}",
                 AudioSource a => a.isPlaying ? "playing " + (a.clip != null ? a.clip.name : "?") : "silent",
@@ -152,6 +152,15 @@ namespace StandInGame
                 _ => "",
             };
             return state.Length > 0 ? name + " (" + state + ")" : name;
+        }
+
+        /// <summary>The shaders of a renderer's materials; a bundle's own shader is marked, as it does not draw in the game.</summary>
+        private static string Shaders(Renderer r)
+        {
+            var names = new List<string>();
+            foreach (Material m in r.sharedMaterials)
+                if (m != null && m.shader != null) names.Add(m.shader.name + (m.shader.inBundle ? " from the bundle" : ""));
+            return names.Count > 0 ? ", shader " + string.Join(", ", names) : "";
         }
     }
 }
