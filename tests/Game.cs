@@ -52,12 +52,13 @@ public sealed class Game : IDisposable
     /// <summary>Runs the game on these commands, in fast time and single player, and returns its log.</summary>
     public string Run(params string[] commands) => Start(commands, "--fast", "--port", "0").Finish();
 
+    /// <summary>Starts the game on these commands; with none, the test types them on its standard input.</summary>
     public Process Start(string[] commands, params string[] options)
     {
         string script = Path.Combine(Folder, $"script{Guid.NewGuid():N}.txt");
-        File.WriteAllLines(script, commands.Append("quit"));
-        var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-        foreach (string a in new[] { Path.Combine(Bin, "StandInGame.dll"), "--game", Folder, "--script", script }.Concat(options))
+        if (commands != null) File.WriteAllLines(script, commands.Append("quit"));
+        var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = commands == null, UseShellExecute = false };
+        foreach (string a in new[] { Path.Combine(Bin, "StandInGame.dll"), "--game", Folder }.Concat(commands != null ? ["--script", script] : []).Concat(options))
             info.ArgumentList.Add(a);
         return Process.Start(info);
     }
