@@ -256,11 +256,12 @@ public class PlayerDecisions : MonoBehaviour
     private static ShellReferenceWithActionNumber Reference(ushort ticket) =>
         new ShellReferenceWithActionNumber { shellReference = new SeaShell.ShellReference(ticket), actionNumber = Time.frameCount };
 
-    /// <summary>A click: the first outcome that applies; a target with none pecks its own switch.</summary>
+    /// <summary>A click: the first outcome that applies; a target with none pecks its own switch; a switched-off target does nothing.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UseCastableTarget(CastableTarget castableTarget)
     {
         PlayerCharacter me = Me;
+        if (!castableTarget.enabled) return;
         if (castableTarget.outcomes.Length == 0)
         {
             castableTarget.GetComponent<PeckSwitch>()?.Peck(me);

@@ -380,6 +380,19 @@ public class PeckRelay : PeckEffect
     }
 }
 
+/// <summary>Shows the object made for the current state and hides the others, e.g. a knob's two positions.</summary>
+public class PeckEffectObjects : PeckEffect
+{
+    public PeckEffectObjects(IntPtr pointer) : base(pointer) { }
+    public Il2CppReferenceArray<GameObject> objectsPerState { get; set; } = new GameObject[0];
+
+    internal override void OnPeck(TrackedPeckState state, PeckContext context)
+    {
+        for (int i = 0; i < objectsPerState.Length; i++)
+            if (objectsPerState[i] != null) objectsPerState[i].SetActive(i == context.state);
+    }
+}
+
 /// <summary>A lamp of the game's houses.</summary>
 public class HouseLight : PeckEffect
 {

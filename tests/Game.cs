@@ -3,6 +3,7 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 
 namespace BigPuzzleSDK.Tests;
 
@@ -42,6 +43,29 @@ public sealed class Game : IDisposable
         w.Write(text);
     }
 
+    private string gameFiles = Bin;
+
+    /// <summary>
+    /// Later runs use a copy of the stand-in game whose world lacks the entries of these names: a lobby
+    /// where those areas are not loaded.
+    /// </summary>
+    public void WorldWithout(params string[] names)
+    {
+        gameFiles = Directory.CreateDirectory(Path.Combine(Folder, "gamefiles")).FullName;
+        foreach (string file in Directory.GetFiles(Bin))
+        {
+            string name = Path.GetFileName(file);
+            if (name.StartsWith("StandInGame.") || name.StartsWith("Mono.Cecil") || name is "GameStubs.dll" or "0Harmony.dll")
+                File.Copy(file, Path.Combine(gameFiles, name));
+        }
+        JsonNode world = JsonNode.Parse(File.ReadAllText(Path.Combine(Bin, "world.json")), null,
+            new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip });
+        JsonArray objects = world["objects"].AsArray();
+        foreach (JsonNode entry in objects.ToArray())
+            if (names.Contains((string)entry["name"])) objects.Remove(entry);
+        File.WriteAllText(Path.Combine(gameFiles, "world.json"), world.ToJsonString());
+    }
+
     public void Config(string text)
     {
         string dir = Path.Combine(Folder, "BepInEx", "config");
@@ -57,7 +81,7 @@ public sealed class Game : IDisposable
         string script = Path.Combine(Folder, $"script{Guid.NewGuid():N}.txt");
         File.WriteAllLines(script, commands.Append("quit"));
         var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-        foreach (string a in new[] { Path.Combine(Bin, "StandInGame.dll"), "--game", Folder, "--script", script }.Concat(options))
+        foreach (string a in new[] { Path.Combine(gameFiles, "StandInGame.dll"), "--game", Folder, "--script", script }.Concat(options))
             info.ArgumentList.Add(a);
         return Process.Start(info);
     }

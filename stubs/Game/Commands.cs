@@ -148,6 +148,7 @@ namespace StandInGame
                 AudioSource a => a.isPlaying ? "playing " + (a.clip != null ? a.clip.name : "?") : "silent",
                 ParticleSystem p => p.isPlaying ? "playing" : "stopped",
                 TMPro.TMP_Text t => "\"" + t.text + "\"",
+                ProgressDisplay d => $"{d.targetProgress.ToString("0.##", CultureInfo.InvariantCulture)} {d.state}",
                 Behaviour b => b.enabled ? "" : "disabled",
                 _ => "",
             };
