@@ -352,7 +352,8 @@ public class PuzzleSimPressSwitch(nint ptr) : MonoBehaviour(ptr)
 
     private void OnPressState(int value)
     {
-        Pressed();
+        // A release puts the press state back to 0; only a press counts.
+        if (value != 0) Pressed();
     }
 
     private void Update()
