@@ -146,8 +146,8 @@ public partial class PuzzleDisplay
             }
             catch (Exception) { }
             imageCount = count;
-            // A custom sheet carries nine images.
-            if (imageSet == PuzzleImageSet.Custom && customData != null && imageCount > 9) imageCount = 9;
+            // A custom sheet carries nine images, 1 to 9, after the blank 0.
+            if (imageSet == PuzzleImageSet.Custom && customData != null && imageCount > 10) imageCount = 10;
         }
 
         private void SyncImageSet()

@@ -112,19 +112,19 @@ public class PuzzleTelescope : MonoBehaviour
         var selfCollider = GetComponent<Collider>();
         if (selfCollider is not null) selfCollider.enabled = false;
 
-        // Only active children are collected here, unlike the searches above, which include
-        // inactive ones.
-        foreach (var found in copy.GetComponentsInChildren(Il2CppType.Of<PeckSwitch>(), false))
+        // Inactive children are included, as in the searches above: the whole puzzle is still
+        // inactive while it is built.
+        foreach (var found in copy.GetComponentsInChildren(Il2CppType.Of<PeckSwitch>(), true))
         {
             var sw = found is null ? null : found.TryCast<PeckSwitch>();
             if (sw is not null) switches.Add(sw);
         }
-        foreach (var found in copy.GetComponentsInChildren(Il2CppType.Of<TrackedPeckState>(), false))
+        foreach (var found in copy.GetComponentsInChildren(Il2CppType.Of<TrackedPeckState>(), true))
         {
             var s = found is null ? null : found.TryCast<TrackedPeckState>();
             if (s is not null) states.Add(s);
         }
-        foreach (var found in copy.GetComponentsInChildren(Il2CppType.Of<PlayerPose>(), false))
+        foreach (var found in copy.GetComponentsInChildren(Il2CppType.Of<PlayerPose>(), true))
         {
             var p = found is null ? null : found.TryCast<PlayerPose>();
             if (p is not null) poses.Add(p);

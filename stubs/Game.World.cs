@@ -88,7 +88,7 @@ public class SplitFlapGlyph : MonoBehaviour
     }
 }
 
-/// <summary>Plays a peg tile's tune when the tile is in the music player.</summary>
+/// <summary>Plays a peg tile's tune when the tile is set into the music player.</summary>
 public class PegTileMusicConnector : MonoBehaviour
 {
     public PegTileMusicConnector(IntPtr pointer) : base(pointer) { }
@@ -101,7 +101,9 @@ public class PegTileMusicConnector : MonoBehaviour
         propGroup = group;
         MusicPlayer player = GetComponentInParent<MusicPlayer>(true);
         string name = group.ToString();
-        if (player != null && name.StartsWith("PegTileA") && int.TryParse(name.Substring(8), out int n)) player.Index = n - 1;
+        if (player == null || !name.StartsWith("PegTileA") || !int.TryParse(name.Substring(8), out int n)) return;
+        player.Index = n - 1;
+        player.PlayCurrent();
     }
 }
 
@@ -112,7 +114,8 @@ public class AudioAsset : ScriptableObject
     public Il2CppReferenceArray<AudioClip> clips { get; set; } = new AudioClip[0];
 }
 
-public class MusicPlayer : MonoBehaviour
+/// <summary>Plays its current track when its state is pecked on.</summary>
+public class MusicPlayer : PeckEffect
 {
     public MusicPlayer(IntPtr pointer) : base(pointer) { }
 
@@ -140,6 +143,11 @@ public class MusicPlayer : MonoBehaviour
     {
         var clips = MusicConfig != null ? MusicConfig.clips : null;
         Play(clips != null && Index >= 0 && Index < clips.Length ? clips[Index] : null);
+    }
+
+    internal override void OnPeck(TrackedPeckState state, PeckContext context)
+    {
+        if (context.state != 0) PlayCurrent();
     }
 }
 

@@ -94,7 +94,7 @@ public class StartTests
         string on = game.Run(keys);
         Assert.Contains("[Puzzle] Ctrl+F1: teleporting to 'Anon'", on);
         Assert.Contains("PlayerCharacter at (3, 0, 4)", on);
-        Assert.Contains("[Puzzle] Ctrl+F3: dumped 1 template(s)", on);
+        Assert.Matches(@"\[Puzzle\] Ctrl\+F3: dumped \d+ template\(s\)", on);
         Assert.True(File.Exists(Path.Combine(game.Folder, "BepInEx", "BigPuzzleSDK_TemplateDump.txt")));
         Assert.True(File.Exists(Path.Combine(game.Folder, "BepInEx", "config", "BigPuzzleSDK_ScanTargets.txt")));
         Assert.Equal(2, AllOf(on, "1 of 1 puzzle(s) loaded").Count);

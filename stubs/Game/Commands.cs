@@ -142,12 +142,16 @@ namespace StandInGame
             {
                 TrackedPeckState s => $"state {s.currentPeckContext.state} ticket {s.ticket}",
                 PeckSwitch s => $"ticket {s.ticket}" + (s.playerHoldingThis != null ? " held" : ""),
+                PlayerPose p => $"ticket {p.ticket}" + (p.occupant != null ? " taken" : ""),
                 Renderer r => r.enabled ? "on" : "off",
                 Collider col => col.enabled ? "on" : "off",
-                Light l => (l.enabled ? "on" : "off") + $" {l.color} x{l.intensity.ToString("0.##", CultureInfo.InvariantCulture)}",
-                AudioSource a => a.isPlaying ? "playing " + (a.clip != null ? a.clip.name : "?") : "silent",
+                Light l => (l.enabled ? "on" : "off") + $" {l.color} x{l.intensity.ToString("0.##", CultureInfo.InvariantCulture)} range {l.range.ToString("0.##", CultureInfo.InvariantCulture)}"
+                    + (l.type == LightType.Spot ? $" angle {l.spotAngle.ToString("0.##", CultureInfo.InvariantCulture)}" : ""),
+                AudioSource a => (a.isPlaying ? "playing " + (a.clip != null ? a.clip.name : "?") : "silent") + (a.mute ? " muted" : ""),
                 ParticleSystem p => p.isPlaying ? "playing" : "stopped",
                 TMPro.TMP_Text t => "\"" + t.text + "\"",
+                PegTileRenderer p => p.hidden ? "hidden" : p.propGroup + (p.shownTexture >= 0 ? " from " + p.pegTileDataSet.materialPerTextureIndex[p.shownTexture].name : ""),
+                PropertyBlockHelper h => string.Join(" ", System.Linq.Enumerable.Select(h.colorSettings, c => c.propertyName + "=" + c.color)),
                 Behaviour b => b.enabled ? "" : "disabled",
                 _ => "",
             };
