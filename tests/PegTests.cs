@@ -86,6 +86,19 @@ public class PegTests
     }
 
     [Fact]
+    public void ACustomTileWithoutASheetShowsSetAOnTheDisplay()
+    {
+        using var game = new Game();
+        game.Pack("nosheet.puzzlepack", Kit.Puzzle("t.nosheet", "NoSheet", new[] { Display(0, 0), Tile(1, 4, 9) }), Kit.Bundle("", "Plain", "Tile"));
+
+        string log = game.Run("wait 3", "show NoSheet/Plain", "show PuzzleTile");
+
+        Assert.Contains("[PuzzleDisplay] 'Plain' is set to Custom but has no customSheet; showing set A.", log);
+        Assert.Equal(new[] { "PegTileA4 from PegTilesA" }, Kit.Faces(log, "NoSheet/Plain"));
+        Assert.Equal(new[] { "PegTileA4 from PegTilesA" }, Kit.Faces(log, "PuzzleTile"));
+    }
+
+    [Fact]
     public void ATileSpawnsLooseShowingItsSetAndImageOrItsSheet()
     {
         using var game = new Game();
