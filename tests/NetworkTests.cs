@@ -93,6 +93,64 @@ public class NetworkTests
     }
 
     [Fact]
+    public void ALateJoinerGetsTheSpawnedTileTheDealAndThenALightSwitchedOnTheHost()
+    {
+        var (host, client) = Two(g => g.Pack("deal.puzzlepack", Kit.Puzzle("t.deal", "Deal", new[]
+        {
+            Kit.S(0, "PuzzleDisplay"), Kit.S(1, "PuzzlePegTile", Kit.F("image", "int", "3")), Kit.S(2, "PuzzleLight"),
+            Kit.S(3, "PuzzleButton", Kit.Event("onPressed", Kit.Call("2|BigPuzzleSDK.PuzzleLight|0", "TurnOn"))),
+        }), Kit.Bundle("", "One", "Tile", "Lamp", "Button")));
+        using (host) using (client)
+        {
+            string port = Game.FreePort().ToString();
+            using Running h = host.Live("--port", port);
+            h.WaitFor("1 of 1 puzzle(s) loaded");
+            h.Send("wait 1", "show PuzzleTile");
+            using Running c = client.Live("--join", "127.0.0.1:" + port);
+            c.WaitFor(Built);
+            c.Send("wait 7", "show PuzzleTile", "show Deal/One", "show Deal/Lamp/VanillaLight");
+            c.WaitFor("show Deal/Lamp");
+            h.Send("hold Deal/Button");
+            c.Send("wait 1", "show Deal/Lamp/VanillaLight");
+            string clientLog = c.Finish(), hostLog = h.Finish();
+
+            string identity = System.Text.RegularExpressions.Regex.Match(hostLog, @"NetworkIdentity \(scene id B1[0-9A-F]+, net id \d+\)").Value;
+            Assert.NotEmpty(identity);
+            Assert.Contains("PuzzleTile at (1, 1, 0): " + identity, clientLog);
+            Assert.Contains("PegTileRenderer (PegTileA3 from PegTilesA)", Kit.Shown(clientLog, "Deal/One"));
+            string[] lamp = clientLog.Split("show Deal/Lamp/VanillaLight");
+            Assert.Contains("Light (off", lamp[1]);
+            Assert.Contains("Light (on", lamp[2]);
+        }
+    }
+
+    [Fact]
+    public void StateInAPartSwitchedOnLaterStillReachesTheClient()
+    {
+        const string bundle = """
+            { "assets": [ { "name": "puzzle", "children": [
+                { "name": "Button", "components": [ { "type": "MeshRenderer" }, { "type": "BoxCollider" } ] },
+                { "name": "Part", "active": false, "children": [
+                    { "name": "Inner", "components": [ { "type": "MeshRenderer" }, { "type": "BoxCollider" } ] } ] } ] } ] }
+            """;
+        var (host, client) = Two(g => g.Pack("part.puzzlepack", Kit.Puzzle("t.part", "Part", new[]
+        {
+            Kit.S(0, "PuzzleButton", Kit.Event("onPressed", Kit.Call("1|UnityEngine.GameObject|0", "SetActive", "bool", "1"))),
+            new { path = "1/0", typeName = "BigPuzzleSDK.PuzzleButton", enabled = true, fields = Array.Empty<object>() },
+        }), bundle));
+        using (host) using (client)
+        {
+            var (h, c) = host.HostFor(client);
+            c.WaitFor(Built);
+            h.Send("wait 1", "hold Part/Button", "wait 1", "release", "hold Part/Part/Inner");
+            c.Send("wait 4", "show Part/Part/Inner");
+            string clientLog = c.Finish();
+            h.Finish();
+            Assert.Contains("Sync_holder ButtonState at (0, 0, 0): TrackedPeckState (state 1", Kit.Shown(clientLog, "Part/Part/Inner"));
+        }
+    }
+
+    [Fact]
     public void CreatorKeysNeedEveryPlayerAndOnlyTheHostReloads()
     {
         var (host, client) = Two(g =>

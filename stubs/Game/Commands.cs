@@ -168,6 +168,7 @@ namespace StandInGame
                 TrackedPeckState s => $"state {s.currentPeckContext.state} ticket {s.ticket}",
                 PeckSwitch s => $"ticket {s.ticket}" + (s.playerHoldingThis != null ? " held" : ""),
                 PlayerPose p => $"ticket {p.ticket}" + (p.occupant != null ? " taken" : ""),
+                Mirror.NetworkIdentity n => $"scene id {n.sceneId:X}, net id {n.netId}",
                 Renderer r => (r.enabled ? "on" : "off") + Shaders(r),
                 Collider col => col.enabled ? "on" : "off",
                 Light l => (l.enabled ? "on" : "off") + $" {l.color} x{l.intensity.ToString("0.##", CultureInfo.InvariantCulture)} range {l.range.ToString("0.##", CultureInfo.InvariantCulture)}"
