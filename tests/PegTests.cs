@@ -54,6 +54,9 @@ internal static class Kit
 /// <summary>Split-flap displays, peg tiles, the pile, peg boards, sound pegs, circle pegs and the telescope.</summary>
 public class PegTests
 {
+    // What show prints of a prop, its network identity's ids left open.
+    private static string WithId(string shown) => Regex.Escape(shown).Replace("NetworkIdentity", @"NetworkIdentity\ \([^)]*\)");
+
     private static object Display(int child, int size, int copy = -1) => Kit.S(child, "PuzzleDisplay",
         copy < 0 ? new[] { Kit.F("size", "enum", size.ToString()) }
                  : new[] { Kit.F("size", "enum", size.ToString()), Kit.F("copyDisplay", "ref", $"{copy}|BigPuzzleSDK.PuzzleDisplay|0") });
@@ -107,8 +110,8 @@ public class PegTests
 
         string log = game.Run("wait 3", "show PuzzleTile", "pickup PuzzleTile", "show PuzzleTile");
 
-        Assert.Contains("PuzzleTile at (0, 1, 0): NetworkIdentity, Prop, Rigidbody, BoxCollider (on), MeshRenderer (on), PegTileRenderer (PegTileB4 from PegTilesB)", log);
-        Assert.Contains("PuzzleTile at (1, 1, 0): NetworkIdentity, Prop, Rigidbody, BoxCollider (on), MeshRenderer (on), PegTileRenderer (PegTileA2 from PegTile Custom)", log);
+        Assert.Matches(WithId("PuzzleTile at (0, 1, 0): NetworkIdentity, Prop, Rigidbody, BoxCollider (on), MeshRenderer (on), PegTileRenderer (PegTileB4 from PegTilesB)"), log);
+        Assert.Matches(WithId("PuzzleTile at (1, 1, 0): NetworkIdentity, Prop, Rigidbody, BoxCollider (on), MeshRenderer (on), PegTileRenderer (PegTileA2 from PegTile Custom)"), log);
     }
 
     [Fact]
@@ -205,9 +208,9 @@ public class PegTests
         string log = game.Run("wait 3", "show VanillaCirclePeg", "pickup VanillaCirclePeg", "pin " + home, "show VanillaCirclePeg",
             "pickup VanillaCirclePeg", "pin " + home + " (1)", "wait 1", "show Eggs", "pickup " + home + "/VanillaCirclePeg", "wait 1", "show Eggs");
 
-        Assert.Contains("VanillaCirclePeg at (1, 1, 0): NetworkIdentity, Prop, Rigidbody, MeshRenderer (on), PropertyBlockHelper (_RColor=RGBA(0.000, 0.000, 1.000, 1.000) _LayerTint=RGBA(0.000, 0.000, 1.000, 1.000))", log);
+        Assert.Matches(WithId("VanillaCirclePeg at (1, 1, 0): NetworkIdentity, Prop, Rigidbody, MeshRenderer (on), PropertyBlockHelper (_RColor=RGBA(0.000, 0.000, 1.000, 1.000) _LayerTint=RGBA(0.000, 0.000, 1.000, 1.000))"), log);
         // A white peg keeps the game's own colours.
-        Assert.Contains("VanillaCirclePeg at (2, 1, 0): NetworkIdentity, Prop, Rigidbody, MeshRenderer (on), PropertyBlockHelper (_RColor=RGBA(0.800, 0.100, 0.100, 1.000) _LayerTint=RGBA(0.900, 0.200, 0.200, 1.000))", log);
+        Assert.Matches(WithId("VanillaCirclePeg at (2, 1, 0): NetworkIdentity, Prop, Rigidbody, MeshRenderer (on), PropertyBlockHelper (_RColor=RGBA(0.800, 0.100, 0.100, 1.000) _LayerTint=RGBA(0.900, 0.200, 0.200, 1.000))"), log);
         string[] shows = log.Split("show Eggs\n");
         Assert.Contains("  Full at", shows[1]);
         Assert.Contains("  NotFull (inactive)", shows[1]);
