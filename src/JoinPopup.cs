@@ -487,11 +487,12 @@ namespace BigPuzzleSDK
             {
             }
 
-            // These are reset even if Destroy threw, so the next Tick goes back to waiting for
-            // pending lines.
+            // These are reset even if Destroy threw. The lines go too: the game has moved past the
+            // screen they were for, so they never come back on another one.
             root = null;
             menu = null;
             open = false;
+            pending = null;
         }
 
         private static Transform FindChild(Transform parent, string name)

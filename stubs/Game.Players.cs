@@ -276,8 +276,34 @@ public class PlayerCountSwapper : MonoBehaviour
 public class PasswordMenu : MonoBehaviour
 {
     public PasswordMenu(IntPtr pointer) : base(pointer) { }
+
     public TMPro.TMP_InputField passwordField { get; set; }
-    public void Cancel() => gameObject.SetActive(false);
+    [NonSerialized] internal string expected;
+    [NonSerialized] internal Action confirmed, cancelled;
+
+    /// <summary>Shows the screen for a lobby with this password.</summary>
+    internal void Ask(string password, Action onConfirmed, Action onCancelled)
+    {
+        expected = password;
+        confirmed = onConfirmed;
+        cancelled = onCancelled;
+        gameObject.SetActive(true);
+    }
+
+    /// <summary>The player confirms what is typed in the field: the right password goes on, a wrong one stays here.</summary>
+    internal bool Confirm()
+    {
+        if (passwordField.text != expected) return false;
+        gameObject.SetActive(false);
+        confirmed?.Invoke();
+        return true;
+    }
+
+    public void Cancel()
+    {
+        gameObject.SetActive(false);
+        cancelled?.Invoke();
+    }
 }
 
 /// <summary>What the player chose to do: click a target, hold a switch, take or put down a prop, sit.</summary>

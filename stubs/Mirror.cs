@@ -186,8 +186,8 @@ namespace Mirror
         public static readonly Il2CppSystem.Collections.Generic.Dictionary<ushort, NetworkMessageDelegate> handlers = new();
         public static readonly Dictionary<uint, NetworkIdentity> spawned = new Dictionary<uint, NetworkIdentity>();
 
-        /// <summary>A player joined or left: the game answers these.</summary>
-        public static Action<NetworkConnectionToClient> OnConnected, OnDisconnected;
+        /// <summary>A player joined, is ready (authenticated and in the world) or left: the game answers these.</summary>
+        public static Action<NetworkConnectionToClient> OnConnected, OnReady, OnDisconnected;
 
         private static uint lastNetId;
         private static int lastConnectionId;
@@ -201,12 +201,14 @@ namespace Mirror
             localConnection = new LocalConnectionToClient();
             connections[0] = localConnection;
             NetworkClient.StartLocal(localConnection);
-            // A client that is ready gets every object spawned so far.
+            // An authenticated client that is ready gets every object spawned so far.
             handlers[MessageIds.Ready] = new NetworkMessageDelegate((conn, reader, channel) =>
             {
+                if (!conn.isAuthenticated || conn.isReady) return;
                 conn.isReady = true;
                 foreach (NetworkIdentity identity in spawned.Values)
                     if (identity != null) SendSpawnMessage(identity, conn);
+                OnReady?.Invoke((NetworkConnectionToClient)conn);
             });
             if (port <= 0) return;
             listener = new TcpListener(IPAddress.Parse(address), port);
@@ -348,21 +350,27 @@ namespace Mirror
             connection = toServer;
         }
 
-        /// <summary>Joins a host over the loopback link and tells it this client is ready.</summary>
+        /// <summary>Connects to a host over the loopback link.</summary>
         public static void Connect(string address, int port)
         {
             var client = new TcpClient();
             client.Connect(address, port);
-            var conn = new NetworkConnection { isReady = true };
+            var conn = new NetworkConnection();
             conn.link = new StandIn.Link(client,
                 bytes => inbox.Enqueue(() => Receive(bytes)),
-                () => inbox.Enqueue(() => { active = false; OnDisconnected?.Invoke(); }));
+                () => inbox.Enqueue(() => { active = false; connection = null; OnDisconnected?.Invoke(); }));
             connection = conn;
             active = true;
             RegisterBuiltIns();
+        }
+
+        /// <summary>Tells the host this client is in the world (after it was let in).</summary>
+        public static void Ready()
+        {
+            connection.isReady = true;
             var w = new NetworkWriter();
             w.WriteUShort(MessageIds.Ready);
-            conn.Send(w.ToArraySegment(), 0);
+            connection.Send(w.ToArraySegment(), 0);
         }
 
         private static void RegisterBuiltIns()

@@ -183,7 +183,8 @@ namespace StandIn
                     {
                         string typeName = c.GetProperty("type").GetString();
                         Type type = FindType(typeName) ?? throw new InvalidDataException($"unknown component type '{typeName}' on '{name}'");
-                        Component component = typeof(Transform).IsAssignableFrom(type) ? go.transform : Engine.AttachUnwoken(go, type);
+                        Component component = type == typeof(RectTransform) ? go.transform.ToRectTransform()
+                            : typeof(Transform).IsAssignableFrom(type) ? go.transform : Engine.AttachUnwoken(go, type);
                         if (c.TryGetProperty("fields", out JsonElement fields)) toFill.Add((component, fields));
                     }
                 if (e.TryGetProperty("children", out JsonElement children))

@@ -88,5 +88,6 @@ namespace TMPro
     public class TMP_InputField : Selectable
     {
         public TMP_InputField(IntPtr pointer) : base(pointer) { }
+        public string text { get; set; } = "";
     }
 }

@@ -42,7 +42,7 @@ public class NetworkTests
             c.Send(show);
             string clientLog = c.Finish(), hostLog = h.Finish();
 
-            Assert.Contains("[SDK] A player (connection 1) doesn't match the host: they don't have 'C'", hostLog);
+            Assert.Contains("[SDK] Player (connection 1) doesn't match the host: they don't have 'C'", hostLog);
             Assert.Contains("[SDK] this PC doesn't match the host: you don't have 'C'", clientLog);
             Assert.Contains("[Puzzle] built 2 of the host's 3 puzzle(s): Anon, A; 1 missing or a different version here; network ids 1000-", clientLog);
             // A is built at the host's numbers.
@@ -65,7 +65,7 @@ public class NetworkTests
             c.Send("wait 2", "show A");
             string clientLog = c.Finish(), hostLog = h.Finish();
 
-            Assert.Contains("[SDK] A player (connection 1) has the same SDK and puzzles as the host.", hostLog);
+            Assert.Contains("[SDK] Player (connection 1) has the same SDK and puzzles as the host.", hostLog);
             Assert.Contains("[SDK] this PC has the same SDK and puzzles as the host.", clientLog);
             string[] shows = clientLog.Split("show A");
             Assert.Contains("ButtonState at (0, 1, 0): TrackedPeckState (state 0", shows[1]);

@@ -40,7 +40,8 @@ namespace StandInGame
             try
             {
                 // A client's action goes to the host, which carries it out, as the game's commands do.
-                if (actions.Contains(words[0]) && Mirror.NetworkClient.active && !Mirror.NetworkServer.active)
+                if (actions.Contains(words[0]) && Mirror.NetworkClient.active && !Mirror.NetworkServer.active
+                    && World.Find(rest)?.GetComponent<UnityEngine.UI.Button>() == null)
                 {
                     var w = new Mirror.NetworkWriter();
                     w.WriteUShort(PlayerAction);
@@ -56,7 +57,8 @@ namespace StandInGame
                     case "show": Show(rest); break;
                     case "walk": Walk(rest); break;
                     case "press":
-                    case "poke": Me.UseCastableTarget(At<CastableTarget>(rest)); break;
+                    case "poke": Press(rest); break;
+                    case "password": Password(rest); break;
                     case "hold": Me.HoldSwitch(At<PeckSwitch>(rest)); break;
                     case "release": Me.ReleaseSwitch(); break;
                     case "pickup": Me.PickUp(At<Prop>(rest)); break;
@@ -88,6 +90,24 @@ namespace StandInGame
 
         private GameObject Player => actingPlayer != null ? actingPlayer : Mirror.NetworkClient.localPlayer.gameObject;
         private PlayerDecisions Me => Player.GetComponent<PlayerDecisions>();
+
+        /// <summary>A click on what is at the path: a button of the screen, or a target in the world.</summary>
+        private void Press(string path)
+        {
+            UnityEngine.UI.Button button = Need(path).GetComponent<UnityEngine.UI.Button>();
+            if (button != null && button.isActiveAndEnabled) button.onClick.Invoke();
+            else Me.UseCastableTarget(At<CastableTarget>(path));
+            Program.Step();
+        }
+
+        /// <summary>Types the password on the password screen and confirms it.</summary>
+        private void Password(string text)
+        {
+            PasswordMenu menu = At<PasswordMenu>("Menus");
+            menu.passwordField.text = text;
+            if (!menu.Confirm()) log.LogInfo("wrong password");
+            Program.Step();
+        }
 
         /// <summary>"x y z": the local player walks there.</summary>
         private void Walk(string to)

@@ -29,7 +29,7 @@ namespace StandInGame
 
         public static int Main(string[] args)
         {
-            string folder = "game", script = null, address = "127.0.0.1", join = null;
+            string folder = "game", script = null, address = "127.0.0.1", join = null, password = null, name = "Player";
             int port = 7777;
             for (int i = 0; i < args.Length; i++)
             {
@@ -41,8 +41,10 @@ namespace StandInGame
                     case "--address": address = args[++i]; break;
                     case "--port": port = int.Parse(args[++i]); break;
                     case "--join": join = args[++i]; break;
+                    case "--password": password = args[++i]; break;
+                    case "--name": name = args[++i]; break;
                     default:
-                        Console.Error.WriteLine("usage: StandInGame [--game folder] [--script file] [--fast] [--address ip] [--port n] [--join ip:port]");
+                        Console.Error.WriteLine("usage: StandInGame [--game folder] [--script file] [--fast] [--address ip] [--port n] [--password text] [--join ip:port] [--name player]");
                         return 2;
                 }
             }
@@ -60,19 +62,21 @@ namespace StandInGame
             if (join != null)
             {
                 string[] hostPort = join.Split(':');
-                NetworkClient.Connect(hostPort[0], hostPort.Length > 1 ? int.Parse(hostPort[1]) : port);
                 NetworkClient.OnDisconnected = () => game.LogWarning("the host closed the connection");
-                game.LogInfo($"joined the host at {join}");
+                Lobby.Join(hostPort[0], hostPort.Length > 1 ? int.Parse(hostPort[1]) : port, name, game);
+                game.LogInfo($"joining the host at {join}");
             }
             else
             {
-                NetworkServer.OnConnected = conn =>
+                NetworkServer.OnConnected = conn => game.LogInfo($"a player connected (connection {conn.connectionId})");
+                NetworkServer.OnReady = conn =>
                 {
                     game.LogInfo($"a player joined (connection {conn.connectionId})");
                     World.SpawnPlayer(conn);
                 };
                 NetworkServer.OnDisconnected = conn => game.LogInfo($"a player left (connection {conn.connectionId})");
                 NetworkServer.StartHost(address, port);
+                Lobby.Host(password);
                 NetworkServer.handlers[Commands.PlayerAction] = new NetworkMessageDelegate((conn, reader, channel) => commands.RunAs(conn.identity, reader.ReadString()));
                 game.LogInfo(port > 0 ? $"hosting on {address}:{port}" : "hosting, with no listener for other players");
             }
