@@ -197,8 +197,8 @@ public class ValidatorDisplay : MonoBehaviour
     public void SetDisplay(ValidatorState state) => shown = state;
 }
 
-/// <summary>The counting machine: dials set a value, the display shows it.</summary>
-public class CountingMachine : MonoBehaviour
+/// <summary>The counting machine: dials set a value, the display shows it. Its dials work once it is primed.</summary>
+public class CountingMachine : PeckEffect
 {
     public CountingMachine(IntPtr pointer) : base(pointer) { }
 
@@ -206,7 +206,17 @@ public class CountingMachine : MonoBehaviour
     public int currentValue { get; set; }
     public bool primed { get; private set; }
 
-    public void ServerPrime() => primed = true;
+    public void ServerPrime()
+    {
+        primed = true;
+        foreach (CastableTarget dial in GetComponentsInChildren<CastableTarget>(true)) dial.enabled = true;
+    }
+
+    internal override void OnPeck(TrackedPeckState state, PeckContext context)
+    {
+        currentValue = context.state;
+        if (countingDisplay != null) countingDisplay.SetValue(context.state);
+    }
 }
 
 public class CountingDisplay : MonoBehaviour
@@ -308,11 +318,27 @@ public class PeckEffectTimer : PeckEffect
     }
 }
 
+/// <summary>The networked timer: runs from a peck on until its end time, then presses its finish switch.</summary>
 public class PeckEffectTimerNetworked : PeckEffect
 {
     public PeckEffectTimerNetworked(IntPtr pointer) : base(pointer) { }
     public bool timerActive { get; set; }
     public double endTime { get; set; }
+    public float duration { get; set; } = 1f;
+    public PeckSwitch onFinish { get; set; }
+
+    internal override void OnPeck(TrackedPeckState state, PeckContext context)
+    {
+        timerActive = context.state != 0;
+        endTime = Time.time + duration;
+    }
+
+    private void Update()
+    {
+        if (!timerActive || Time.time < endTime) return;
+        timerActive = false;
+        if (onFinish != null) onFinish.Peck(null);
+    }
 }
 
 /// <summary>Plays its particle system (and sound) when its state is pecked on.</summary>

@@ -176,6 +176,8 @@ namespace StandInGame
                 ParticleSystem p => p.isPlaying ? "playing" : "stopped",
                 TMPro.TMP_Text t => "\"" + t.text + "\"",
                 ProgressDisplay d => $"{d.targetProgress.ToString("0.##", CultureInfo.InvariantCulture)} {d.state}",
+                ValidatorDisplay v => v.shown.ToString(),
+                CountingDisplay d => d.currentValue.ToString(CultureInfo.InvariantCulture),
                 PegTileRenderer p => p.hidden ? "hidden" : p.propGroup + (p.shownTexture >= 0 ? " from " + p.pegTileDataSet.materialPerTextureIndex[p.shownTexture].name : ""),
                 PropertyBlockHelper h => string.Join(" ", System.Linq.Enumerable.Select(h.colorSettings, c => c.propertyName + "=" + c.color)),
                 Behaviour b => b.enabled ? "" : "disabled",
