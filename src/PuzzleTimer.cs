@@ -117,8 +117,13 @@ namespace BigPuzzleSDK
             copy.transform.localRotation = Quaternion.identity;
             // The original may be switched off, the copy must be on.
             copy.SetActive(true);
-            // Keeps the original's world scale.
-            copy.transform.localScale = timerScale;
+            // Keeps the original's world scale: divided by this object's world scale, as the other copies
+            // do. A zero axis keeps the raw scale to avoid dividing by zero.
+            Vector3 ownScale = transform.lossyScale;
+            copy.transform.localScale = new Vector3(
+                Mathf.Approximately(ownScale.x, 0f) ? timerScale.x : timerScale.x / ownScale.x,
+                Mathf.Approximately(ownScale.y, 0f) ? timerScale.y : timerScale.y / ownScale.y,
+                Mathf.Approximately(ownScale.z, 0f) ? timerScale.z : timerScale.z / ownScale.z);
 
             // The copy's own timer scripts are switched off and their texts kept, and every renderer on
             // the copy is shown.
