@@ -311,6 +311,8 @@ public class BigPuzzleEditor : MonoBehaviour
         PuzzleAudio.Tick();
         SyncedValue.Tick();
         SyncedVars.Tick();
+        SyncedStore.Tick();
+        PlayerCommands.Tick();
         SdkHandshake.Tick();
 
         // The host's own puzzle list arrived (or changed): build it here.
