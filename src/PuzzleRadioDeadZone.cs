@@ -106,6 +106,8 @@ public class PuzzleRadioDeadZone : MonoBehaviour
             if (kvp.Value.Radio == null || !kvp.Value.Radio.gameObject.activeInHierarchy)
                 (gone ??= new System.Collections.Generic.List<System.IntPtr>()).Add(kvp.Key);
 
+        // Its exit is no longer counted, so a radio forgotten while still dead would stay silent.
+        if (gone != null) foreach (System.IntPtr key in gone) if (inside[key].Radio != null) SetDead(inside[key].Radio, false);
         if (gone != null) foreach (System.IntPtr key in gone) inside.Remove(key);
     }
 
