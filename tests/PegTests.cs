@@ -126,8 +126,8 @@ public class PegTests
         Assert.Contains("[PuzzlePile] 'Deal': 1 tile(s) for 2 display flap(s), so 1 flap(s) stay blank and the puzzle can't be solved.", log);
         Assert.Contains("[PuzzlePile] 'Deal': 1 sound peg(s) for 2 answer speaker(s), so 1 speaker(s) stay silent and the puzzle can't be solved.", log);
         Assert.Equal(new[] { "PegTileA5 from PegTilesA", "PegTileBlank from PegTilesA" }, Kit.Faces(log, "Deal/Two").Order());
-        Assert.Single(StartTests.AllOf(log, "AudioSource (playing PegTileTune7)\n"));
-        Assert.Single(StartTests.AllOf(log, "AudioSource (playing PegTileTune1 muted)\n"));
+        Assert.Single(Regex.Matches(log, @"AudioSource \(playing PegTileTune7 at [\d.]+s\)\n"));
+        Assert.Single(Regex.Matches(log, @"AudioSource \(playing PegTileTune1 at [\d.]+s muted\)\n"));
         // With a start switch nothing is dealt until the puzzle starts.
         Assert.DoesNotContain("[PuzzlePile] 'Later'", log);
         Assert.Equal(new[] { "PegTileBlank from PegTilesA" }, Kit.Faces(log, "Later/One"));
@@ -183,8 +183,8 @@ public class PegTests
         string log = game.Run("wait 3", "show Sounds/Speaker", "show Wind/Speaker", "show VanillaSoundPeg", "press VanillaSoundPeg", "show VanillaSoundPeg",
             "pickup VanillaSoundPeg", "pin Sounds/Board/" + Kit.Slot0, "wait 1", "show Sounds", "press VanillaSoundPeg", "show VanillaSoundPeg");
 
-        Assert.Contains("VanillaSoundPegAnswer at (0, 1, 0): MeshRenderer (on), PegTileMusicConnector, MusicPlayer, AudioSource (playing PegTileTune3)\n", Kit.Shown(log, "Sounds/Speaker"));
-        Assert.Contains("VanillaSoundPegAnswer at (0, 1, 0): MeshRenderer (on), PegTileMusicConnector, MusicPlayer, AudioSource (playing Chime)\n", Kit.Shown(log, "Wind/Speaker"));
+        Assert.Matches(@"VanillaSoundPegAnswer at \(0, 1, 0\): MeshRenderer \(on\), PegTileMusicConnector, MusicPlayer, AudioSource \(playing PegTileTune3 at [\d.]+s\)\n", Kit.Shown(log, "Sounds/Speaker"));
+        Assert.Matches(@"VanillaSoundPegAnswer at \(0, 1, 0\): MeshRenderer \(on\), PegTileMusicConnector, MusicPlayer, AudioSource \(playing Chime at [\d.]+s\)\n", Kit.Shown(log, "Wind/Speaker"));
         string[] pegs = log.Split("show VanillaSoundPeg\n");
         Assert.Contains("AudioSource (silent)", pegs[1]);
         Assert.Contains("AudioSource (playing PegTileTune3)", pegs[2]);

@@ -66,6 +66,7 @@ namespace StandInGame
                     case "look": Me.Sit(At<PlayerPose>(rest)); break;
                     case "stand": Me.Stand(); break;
                     case "use": Use(rest != "up"); break;
+                    case "volume": Volume(rest); break;
                     case "save": SaveManager.instance.WriteCurrentSaveData(); break;
                     case "delete-save": SaveManager.instance.Delete(SaveManager.instance.currentData); break;
                     default: log.LogWarning($"unknown command '{words[0]}'"); break;
@@ -111,6 +112,16 @@ namespace StandInGame
             Program.Step();
         }
 
+        /// <summary>"master 5" or "sfx 3": the player moves that slider of the game's sound settings (0 to 10).</summary>
+        private void Volume(string slider)
+        {
+            string[] w = slider.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            SettingsWardrobe settings = Object.FindObjectOfType<SettingsWardrobe>();
+            if (w[0] == "sfx") settings.ApplyVolumeSfx(int.Parse(w[1]));
+            else settings.ApplyVolume(int.Parse(w[1]));
+            Program.Step();
+        }
+
         /// <summary>"ctrl+F2": the modifiers are held while the key goes down for a frame and up again.</summary>
         private void Key(string combo)
         {
@@ -151,7 +162,8 @@ namespace StandInGame
         {
             sb.Append(' ', depth * 2).Append(go.name)
               .Append(go.activeSelf ? "" : " (inactive)")
-              .Append(" at ").Append(go.transform.position.ToString("0.##"));
+              .Append(" at ").Append(go.transform.position.ToString("0.##"))
+              .Append(go.layer != 0 ? " layer " + go.layer : "");
             var parts = new List<string>();
             foreach (Component c in go.GetComponents<Component>())
                 if (!(c is Transform)) parts.Add(Component(c));
@@ -167,16 +179,22 @@ namespace StandInGame
             {
                 TrackedPeckState s => $"state {s.currentPeckContext.state} ticket {s.ticket}",
                 PeckSwitch s => $"ticket {s.ticket}" + (s.playerHoldingThis != null ? " held" : ""),
-                PlayerPose p => $"ticket {p.ticket}" + (p.occupant != null ? " taken" : ""),
-                Renderer r => (r.enabled ? "on" : "off") + Shaders(r),
-                Collider col => col.enabled ? "on" : "off",
+                PlayerPose p => $"ticket {p.ticket}" + (p.animatorPoseId != 0 ? $" pose {p.animatorPoseId} facing {p.transform.eulerAngles.y.ToString("0.##", CultureInfo.InvariantCulture)}" : "")
+                    + (p.occupant != null ? " taken" : ""),
+                Renderer r => (r.enabled ? "on" : "off") + Shaders(r) + Materials(r),
+                Collider col => (col.enabled ? "on" : "off") + (col.sharedMaterial != null ? " " + col.sharedMaterial.name : "")
+                    + (col is BoxCollider box && box.center != Vector3.zero ? $" centre {box.center.ToString("0.##")} size {box.size.ToString("0.##")}" : ""),
                 Light l => (l.enabled ? "on" : "off") + $" {l.color} x{l.intensity.ToString("0.##", CultureInfo.InvariantCulture)} range {l.range.ToString("0.##", CultureInfo.InvariantCulture)}"
                     + (l.type == LightType.Spot ? $" angle {l.spotAngle.ToString("0.##", CultureInfo.InvariantCulture)}" : ""),
-                AudioSource a => (a.isPlaying ? "playing " + (a.clip != null ? a.clip.name : "?") : "silent") + (a.mute ? " muted" : ""),
+                AudioSource a => (a.isPlaying ? "playing " + (a.clip != null ? a.clip.name : "?") + (a.loop ? $" at {a.time.ToString("0.##", CultureInfo.InvariantCulture)}s" : "") : "silent")
+                    + (a.mute ? " muted" : "") + (a.volume != 1f ? $" volume {a.volume.ToString("0.##", CultureInfo.InvariantCulture)}" : "") + (a.spatialBlend < 1f ? " 2D" : ""),
                 ParticleSystem p => p.isPlaying ? "playing" : "stopped",
                 TMPro.TMP_Text t => "\"" + t.text + "\"",
                 ProgressDisplay d => $"{d.targetProgress.ToString("0.##", CultureInfo.InvariantCulture)} {d.state}",
                 PegTileRenderer p => p.hidden ? "hidden" : p.propGroup + (p.shownTexture >= 0 ? " from " + p.pegTileDataSet.materialPerTextureIndex[p.shownTexture].name : ""),
+                LobbyDoor d => d.isOpen ? "open" : "closed",
+                AudioDynamicReverb v => v.currentZone == null ? "no zone" : $"in zone: room {v.currentZone._roomSize} outdoorness {v.currentZone._outdoorness} time {v.currentZone._reverbTime} diffusion {v.currentZone._diffusion}",
+                RadioVoiceAssigner v => v.isInDeadZone ? "in a dead zone" : "on air",
                 PropertyBlockHelper h => string.Join(" ", System.Linq.Enumerable.Select(h.colorSettings, c => c.propertyName + "=" + c.color)),
                 Behaviour b => b.enabled ? "" : "disabled",
                 _ => "",
@@ -191,6 +209,15 @@ namespace StandInGame
             foreach (Material m in r.sharedMaterials)
                 if (m != null && m.shader != null) names.Add(m.shader.name + (m.shader.inBundle ? " from the bundle" : ""));
             return names.Count > 0 ? ", shader " + string.Join(", ", names) : "";
+        }
+
+        /// <summary>The materials with no shader, as the stand-in world's own are, by name.</summary>
+        private static string Materials(Renderer r)
+        {
+            var names = new List<string>();
+            foreach (Material m in r.sharedMaterials)
+                if (m != null && m.shader == null) names.Add(m.name);
+            return names.Count > 0 ? ", material " + string.Join(", ", names) : "";
         }
     }
 }

@@ -41,8 +41,10 @@ namespace StandInGame
                     case "--address": address = args[++i]; break;
                     case "--port": port = int.Parse(args[++i]); break;
                     case "--join": join = args[++i]; break;
+                    // The lobby's size, as its host set it up: 2, 3 or 4 players.
+                    case "--players": PlayerCountSwapper.playerCount = (PlayerCountSwapper.PlayerCount)int.Parse(args[++i]); break;
                     default:
-                        Console.Error.WriteLine("usage: StandInGame [--game folder] [--script file] [--fast] [--address ip] [--port n] [--join ip:port]");
+                        Console.Error.WriteLine("usage: StandInGame [--game folder] [--script file] [--fast] [--address ip] [--port n] [--join ip:port] [--players 2|3|4]");
                         return 2;
                 }
             }
