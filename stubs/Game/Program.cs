@@ -43,8 +43,10 @@ namespace StandInGame
                     case "--join": join = args[++i]; break;
                     case "--password": password = args[++i]; break;
                     case "--name": name = args[++i]; break;
+                    // The lobby's size, as its host set it up: 2, 3 or 4 players.
+                    case "--players": PlayerCountSwapper.playerCount = (PlayerCountSwapper.PlayerCount)int.Parse(args[++i]); break;
                     default:
-                        Console.Error.WriteLine("usage: StandInGame [--game folder] [--script file] [--fast] [--address ip] [--port n] [--password text] [--join ip:port] [--name player]");
+                        Console.Error.WriteLine("usage: StandInGame [--game folder] [--script file] [--fast] [--address ip] [--port n] [--password text] [--join ip:port] [--name player] [--players 2|3|4]");
                         return 2;
                 }
             }
