@@ -43,7 +43,6 @@ namespace StandIn
 
         public static readonly HashSet<KeyCode> KeysHeld = new HashSet<KeyCode>();
         public static readonly HashSet<KeyCode> KeysDown = new HashSet<KeyCode>();
-        public static readonly HashSet<KeyCode> KeysUp = new HashSet<KeyCode>();
 
         /// <summary>Where a message or an invoked method threw; Unity logs it and carries on.</summary>
         public static Action<string> OnException = text => Debug.LogError(text);
@@ -189,8 +188,6 @@ namespace StandIn
         internal static void Cancel(MonoBehaviour target, string method) =>
             invocations.RemoveAll(i => i.target == (object)target && (method == null || i.method == method));
 
-        internal static bool IsScheduled(MonoBehaviour target, string method) =>
-            invocations.Exists(i => i.target == (object)target && i.method == method);
 
         private static void RunInvocations()
         {
@@ -284,7 +281,6 @@ namespace StandIn
             foreach (Object o in pendingDestroy.ToArray()) DestroyNow(o);
             pendingDestroy.Clear();
             KeysDown.Clear();
-            KeysUp.Clear();
         }
 
         private static bool Running(Behaviour b) => !b.destroyed && b.enabled && b.gameObject.activeInHierarchy && b.gameObject.scene.IsValid();

@@ -378,7 +378,6 @@ public class PeckEffectAudio : PeckEffect
 {
     public PeckEffectAudio(IntPtr pointer) : base(pointer) { }
 
-    public PeckTransformReference audioTransform { get; set; }
     public Il2CppReferenceArray<PeckAudioOutcome> outcomesPerState { get; set; } = new PeckAudioOutcome[0];
 
     internal override void OnPeck(TrackedPeckState state, PeckContext context)

@@ -98,10 +98,6 @@ namespace Il2CppInterop.Runtime.Injection
                 if (!injected.Add(type)) throw new InvalidOperationException($"Type {type.FullName} is already registered in il2cpp");
         }
 
-        public static bool IsTypeRegisteredInIl2Cpp(Type type)
-        {
-            lock (injected) return injected.Contains(type);
-        }
     }
 }
 

@@ -256,10 +256,6 @@ namespace Mirror
             while (inbox.TryDequeue(out Action a)) a();
         }
 
-        public static void SendToAll(ArraySegment<byte> message)
-        {
-            foreach (var entry in connections) entry.Value.Send(message, 0);
-        }
 
         public static void SendToReady(ArraySegment<byte> message)
         {
@@ -331,7 +327,6 @@ namespace Mirror
     public static class NetworkClient
     {
         public static bool active { get; private set; }
-        public static bool isConnected => connection != null;
         public static NetworkConnection connection { get; private set; }
         public static NetworkIdentity localPlayer { get; set; }
         public static readonly Il2CppSystem.Collections.Generic.Dictionary<ulong, NetworkIdentity> spawnableObjects = new();

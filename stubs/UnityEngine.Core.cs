@@ -22,7 +22,6 @@ namespace UnityEngine
             set => objectName = value ?? "";
         }
 
-        public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() => (int)(long)Pointer;
 
@@ -80,9 +79,6 @@ namespace UnityEngine
             return null;
         }
     }
-
-    [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
 
     public sealed class GameObject : Object
     {
@@ -261,7 +257,6 @@ namespace UnityEngine
         public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.Schedule(this, methodName, time, repeatRate);
         public void CancelInvoke() => Engine.Cancel(this, null);
         public void CancelInvoke(string methodName) => Engine.Cancel(this, methodName);
-        public bool IsInvoking(string methodName) => Engine.IsScheduled(this, methodName);
 
         public static void print(object message) => Debug.Log(message);
     }
@@ -294,8 +289,6 @@ namespace UnityEngine
             parentRef.children.Insert(Math.Clamp(index, 0, parentRef.children.Count), this);
         }
 
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
 
@@ -358,10 +351,7 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
 
         public bool IsChildOf(Transform other)
         {
@@ -467,9 +457,7 @@ namespace UnityEngine
         public static double unscaledTimeAsDouble { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float realtimeSinceStartup => unscaledTime;
         public static int frameCount { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
     }
 
     public enum KeyCode
@@ -485,7 +473,6 @@ namespace UnityEngine
     {
         public static bool GetKey(KeyCode key) => Engine.KeysHeld.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Engine.KeysDown.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => Engine.KeysUp.Contains(key);
     }
 
     public struct LayerMask
@@ -532,7 +519,6 @@ namespace UnityEngine.SceneManagement
         public string path => data != null ? "Assets/Scenes/" + data.name + ".unity" : null;
         public int buildIndex => data != null ? Engine.Scenes.IndexOf(data) : -1;
         public bool isLoaded => data != null && data.loaded;
-        public int rootCount => data?.roots.Count ?? 0;
         public int handle => data?.handle ?? 0;
         public bool IsValid() => data != null;
 
@@ -549,6 +535,5 @@ namespace UnityEngine.SceneManagement
     {
         public static int sceneCount => Engine.Scenes.Count;
         public static Scene GetSceneAt(int index) => new Scene(Engine.Scenes[index]);
-        public static Scene GetActiveScene() => new Scene(Engine.ActiveScene);
     }
 }

@@ -106,24 +106,18 @@ namespace UnityEngine
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
         public float mass { get; set; } = 1f;
-        public bool detectCollisions { get; set; } = true;
-        public void WakeUp() { }
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) =>
             linearVelocity += mode == ForceMode.VelocityChange ? force : force / Mathf.Max(mass, 0.0001f);
     }
 
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
 
-    public enum PhysicsMaterialCombine { Average = 0, Minimum = 2, Multiply = 1, Maximum = 3 }
 
     public class PhysicsMaterial : Object
     {
         public PhysicsMaterial(IntPtr pointer) : base(pointer) { }
         public PhysicsMaterial() : base(IntPtr.Zero) { }
         public PhysicsMaterial(string name) : base(IntPtr.Zero) { this.name = name; }
-        public float dynamicFriction { get; set; }
-        public float staticFriction { get; set; }
-        public float bounciness { get; set; }
     }
 }
 

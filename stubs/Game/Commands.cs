@@ -164,7 +164,6 @@ namespace StandInGame
             StandIn.Engine.KeysDown.Add(key);
             Program.Step();
             StandIn.Engine.KeysHeld.Remove(key);
-            StandIn.Engine.KeysUp.Add(key);
             Program.Step();
             foreach (KeyCode k in held) StandIn.Engine.KeysHeld.Remove(k);
         }
