@@ -93,13 +93,14 @@ public class NetworkTests
     }
 
     [Fact]
-    public void ALateJoinerGetsTheSpawnedTileTheDealAndThenALightSwitchedOnTheHost()
+    public void ALateJoinerGetsTheSpawnedTileTheDealAndThenALightAndATimerStartedOnTheHost()
     {
         var (host, client) = Two(g => g.Pack("deal.puzzlepack", Kit.Puzzle("t.deal", "Deal", new[]
         {
             Kit.S(0, "PuzzleDisplay"), Kit.S(1, "PuzzlePegTile", Kit.F("image", "int", "3")), Kit.S(2, "PuzzleLight"),
-            Kit.S(3, "PuzzleButton", Kit.Event("onPressed", Kit.Call("2|BigPuzzleSDK.PuzzleLight|0", "TurnOn"))),
-        }), Kit.Bundle("", "One", "Tile", "Lamp", "Button")));
+            Kit.S(3, "PuzzleButton", Kit.Event("onPressed", Kit.Call("2|BigPuzzleSDK.PuzzleLight|0", "TurnOn"), Kit.Call("4|BigPuzzleSDK.PuzzleTimer|0", "StartTimer"))),
+            Kit.S(4, "PuzzleTimer"),
+        }), Kit.Bundle("", "One", "Tile", "Lamp", "Button", "Timer")));
         using (host) using (client)
         {
             string port = Game.FreePort().ToString();
@@ -111,7 +112,7 @@ public class NetworkTests
             c.Send("wait 7", "show PuzzleTile", "show Deal/One", "show Deal/Lamp/VanillaLight");
             c.WaitFor("show Deal/Lamp");
             h.Send("hold Deal/Button");
-            c.Send("wait 1", "show Deal/Lamp/VanillaLight");
+            c.Send("wait 2", "show Deal/Lamp/VanillaLight", "show Deal/Timer/VanillaTimer/textFront");
             string clientLog = c.Finish(), hostLog = h.Finish();
 
             string identity = System.Text.RegularExpressions.Regex.Match(hostLog, @"NetworkIdentity \(scene id B1[0-9A-F]+, net id \d+\)").Value;
@@ -121,6 +122,7 @@ public class NetworkTests
             string[] lamp = clientLog.Split("show Deal/Lamp/VanillaLight");
             Assert.Contains("Light (off", lamp[1]);
             Assert.Contains("Light (on", lamp[2]);
+            Assert.Matches(@"textFront at \(4, 1\.5, 0\): TextMeshProUGUI \(""00:5\d""\)", Kit.Shown(clientLog, "Deal/Timer/VanillaTimer/textFront"));
         }
     }
 
