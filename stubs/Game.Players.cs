@@ -121,9 +121,13 @@ public class PlayerNetworking : NetworkBehaviour
         !reference.shellReference.isEmpty && LobbyNetworking.TicketOffice.instance != null
         && LobbyNetworking.TicketOffice.instance.tickets.TryGetValue(reference.shellReference.ticket, out var t) ? t as T : null;
 
-    /// <summary>The player pressed use while holding something.</summary>
+    /// <summary>The player pressed use while holding something: the held prop's use switch is pecked.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CmdDudUseHeld() { }
+    public void CmdDudUseHeld()
+    {
+        Prop held = playerCharacter != null && playerCharacter.hands != null ? playerCharacter.hands.heldProp : null;
+        if (held != null && held.useHeldSwitch != null) held.useHeldSwitch.Peck(playerCharacter);
+    }
 
     /// <summary>The held item changed: the character shows it in hand.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -333,7 +337,7 @@ public class PlayerDecisions : MonoBehaviour
     {
         Drop();
         Mirror.NetworkIdentity identity = prop.GetComponent<Mirror.NetworkIdentity>();
-        if (identity != null) Net.NetworkplayerHeldInformation = new PlayerHeldInformation { heldType = PlayerHeldInformation.HeldType.Prop, identity = identity };
+        if (identity != null && identity.netId != 0) Net.NetworkplayerHeldInformation = new PlayerHeldInformation { heldType = PlayerHeldInformation.HeldType.Prop, identity = identity };
         else prop.SetHeld(Me);
     }
 

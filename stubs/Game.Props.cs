@@ -12,6 +12,7 @@ public enum PropGroup
     PegTileBlank,
     PegTileA1, PegTileA2, PegTileA3, PegTileA4, PegTileA5, PegTileA6, PegTileA7, PegTileA8, PegTileA9,
     PegTileB1, PegTileB2, PegTileB3, PegTileB4, PegTileB5, PegTileB6, PegTileB7, PegTileB8, PegTileB9,
+    WallHook, PackHanger,
 }
 
 public enum SaveableHomeName { NONE = 0 }

@@ -143,6 +143,7 @@ namespace Mirror
         public ulong sceneId;
         public uint assetId;
         [NonSerialized] private uint id;
+        [NonSerialized] internal bool hasSpawned;
 
         public uint netId { get => id; internal set => id = value; }
         public bool isLocalPlayer => NetworkClient.localPlayer == this;
@@ -272,6 +273,7 @@ namespace Mirror
             if (identity == null) throw new InvalidOperationException("SpawnObject " + obj.name + " has no NetworkIdentity. Please add a NetworkIdentity to " + obj.name);
             if (identity.netId != 0) return;
             identity.netId = ++lastNetId;
+            identity.hasSpawned = true;
             identity.connectionToClient = owner;
             if (owner != null) owner.identity = identity;
             // The host's own client shares the server's objects.

@@ -178,6 +178,10 @@ namespace StandInGame
                 ProgressDisplay d => $"{d.targetProgress.ToString("0.##", CultureInfo.InvariantCulture)} {d.state}",
                 PegTileRenderer p => p.hidden ? "hidden" : p.propGroup + (p.shownTexture >= 0 ? " from " + p.pegTileDataSet.materialPerTextureIndex[p.shownTexture].name : ""),
                 PropertyBlockHelper h => string.Join(" ", System.Linq.Enumerable.Select(h.colorSettings, c => c.propertyName + "=" + c.color)),
+                Prop p => (string.Join(" ", System.Linq.Enumerable.Select(p.customHomes, h => "home " + h.propGroup))
+                    + (p.propAudio != null ? " sound " + p.propAudio.name : "")).Trim(),
+                Rigidbody r => r.mass != 1f ? "mass " + r.mass.ToString("0.##", CultureInfo.InvariantCulture) : "",
+                Animator a => string.Join(" ", System.Linq.Enumerable.Concat(System.Linq.Enumerable.Select(a.integers, i => i.Key + "=" + i.Value), a.triggers)),
                 Behaviour b => b.enabled ? "" : "disabled",
                 _ => "",
             };
