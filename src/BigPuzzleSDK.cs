@@ -116,6 +116,7 @@ public class Plugin : BasePlugin
         HeldJoinFix.InstallHook(harmony);
         LobbyData.Install(harmony);
         SdkJoinGate.Install(harmony);
+        ItemUse.Install(harmony);
 
         // IL2CPP needs a type registered before it can attach to a GameObject.
         // Base classes from this assembly are registered first.
@@ -312,6 +313,8 @@ public class BigPuzzleEditor : MonoBehaviour
         SyncedValue.Tick();
         SyncedVars.Tick();
         SdkHandshake.Tick();
+        ItemUse.Tick();
+        ItemUseAnimation.Tick();
 
         // The host's own puzzle list arrived (or changed): build it here.
         if (HostPuzzleQueue.puzzles != null) BuildHostPuzzles();

@@ -141,6 +141,8 @@ namespace BigPuzzleSDK
         private static bool Allowed(Prop prop, PropHome home)
         {
             if (prop == null || home == null) return true;
+            // A script's hook decides for its own home, and keeps props it lets hang off the game's.
+            if (PuzzleHook.Decide(prop, home, out bool hooked)) return hooked;
             // Empty sets mean every pair is on the same side, so this only skips the work the
             // pointer checks would do anyway.
             if (moddedProps.Count == 0 && moddedHomes.Count == 0) return true;

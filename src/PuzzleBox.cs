@@ -124,15 +124,16 @@ public partial class PuzzleBox(System.IntPtr ptr) : MonoBehaviour(ptr)
         Component trackedPeckStateComponent = door.gameObject.GetComponent(Il2CppType.Of<TrackedPeckState>());
         lidState = trackedPeckStateComponent != null ? trackedPeckStateComponent.TryCast<TrackedPeckState>() : null;
 
-        // Every switch on the copy, not just the first.
-        foreach (Component sc in copy.GetComponentsInChildren(Il2CppType.Of<PeckSwitch>(), false))
+        // Every switch on the copy, not just the first; inactive ones too, as the whole puzzle is
+        // still inactive while it is built.
+        foreach (Component sc in copy.GetComponentsInChildren(Il2CppType.Of<PeckSwitch>(), true))
         {
             PeckSwitch switchRef = sc != null ? sc.TryCast<PeckSwitch>() : null;
             if (switchRef != null) switches.Add(switchRef);
         }
 
         // Every tracked state on the copy.
-        foreach (Component sc in copy.GetComponentsInChildren(Il2CppType.Of<TrackedPeckState>(), false))
+        foreach (Component sc in copy.GetComponentsInChildren(Il2CppType.Of<TrackedPeckState>(), true))
         {
             TrackedPeckState stateRef = sc != null ? sc.TryCast<TrackedPeckState>() : null;
             if (stateRef != null) states.Add(stateRef);

@@ -239,9 +239,9 @@ public class PuzzleGourdVice : MonoBehaviour
         var col = GetComponent<Collider>();
         if (col != null) col.enabled = false;
 
-        // Inactive switches and states are left out here, while inactive holding places are
-        // included, so the counts depend on what is active at setup.
-        foreach (var c in copy.GetComponentsInChildren(Il2CppType.Of<PeckSwitch>(), false))
+        // Inactive children are included, as for the holding places: the whole puzzle is still
+        // inactive while it is built.
+        foreach (var c in copy.GetComponentsInChildren(Il2CppType.Of<PeckSwitch>(), true))
 {
     var ps = c != null ? c.TryCast<PeckSwitch>() : null;
     if (ps == null) continue;
@@ -255,7 +255,7 @@ public class PuzzleGourdVice : MonoBehaviour
     if (ps.name == LaunchSwitchName) launchState = state;
 }
 
-foreach (var c in copy.GetComponentsInChildren(Il2CppType.Of<TrackedPeckState>(), false))
+foreach (var c in copy.GetComponentsInChildren(Il2CppType.Of<TrackedPeckState>(), true))
 {
     var state = c != null ? c.TryCast<TrackedPeckState>() : null;
     if (state == null) continue;

@@ -68,6 +68,7 @@ namespace BigPuzzleSDK
                 // whether it is one-way or two-way; its one-way form is then made by MakeOneWay.
                 if (this is PuzzleNoItemsGate pg && pg.blindMask) return "PuzzleNoItemsGate BlindMask";
                 if (this is PuzzleNoItemsGate tg && !tg.oneWay) return "PuzzleNoItemsGate TwoWay";
+                if (this is PuzzleHook hook) return hook.UsesPackHanger ? "PuzzleHook PackHanger" : "PuzzleHook";
                 return this is PuzzleVanillaItem v && v.itemType == PuzzleVanillaItemType.BuoyRed ? "PuzzleBuoyLight Red"
                      : this is PuzzleVanillaItem b && b.itemType == PuzzleVanillaItemType.Buoy ? "PuzzleBuoyLight"
                      : this is PuzzleVanillaItem p ? "PuzzleVanillaItem " + (p.itemType == PuzzleVanillaItemType.CowbellBig ? "Cowbell"
@@ -260,6 +261,8 @@ namespace BigPuzzleSDK
                 NetItems.Prepare(pieceGo, held.id);
                 props.Add(held);
             }
+            // the kind of game item its prop is, for the hooks that take that kind
+            if (this is PuzzleVanillaItem kind) PuzzleHook.NoteKind(FirstProp(out _), kind.itemType);
             // the copy itself is only activated here when it has no identity of its own
             if (copy.GetComponent<NetworkIdentity>() == null)
                 copy.SetActive(true);
@@ -270,6 +273,14 @@ namespace BigPuzzleSDK
                 var r = c != null ? c.TryCast<Renderer>() : null;
                 if (r != null)
                     r.enabled = true;
+            }
+
+            // a hook lets go of the props it carries, and an invisible hook's renderers go off
+            // again
+            if (this is PuzzleHook hk)
+            {
+                hk.SetupHook(copy);
+                hk.Prepare();
             }
 
             // hide the placeholder original
@@ -582,6 +593,7 @@ namespace BigPuzzleSDK
             if (this is PuzzleItem pi) pi.Watch();
             if (this is PuzzleVanillaItem vi) { vi.Watch(); vi.ApplyPending(); vi.ApplyLight(); vi.WatchFlare(); vi.WatchTorch(); vi.WatchColor(); }
             if (this is PuzzleFireworkLauncher pf) pf.WatchFired();
+            if (this is PuzzleHook hk) hk.Watch();
             // Called from every copy's Update, so it runs once per copy each frame.
             FlareSweep.Tick();
             // pieces that became active since (e.g. spawned by the network) get their renderers shown

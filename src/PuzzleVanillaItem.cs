@@ -227,6 +227,14 @@ public class PuzzleVanillaItem : PuzzleVanillaCopy, ISavedHeld
         return false;
     }
 
+    // on a buoy pedestal of either colour, within the same five levels
+    private static bool OnPedestal(Transform t)
+    {
+        for (int i = 0; i < 5 && t != null; i++, t = t.parent)
+            if (t.name.StartsWith("buoypedestal")) return true;
+        return false;
+    }
+
     private static bool IsOff(Prop p)
     {
         try
@@ -396,7 +404,8 @@ public class PuzzleVanillaItem : PuzzleVanillaCopy, ISavedHeld
             {
                 var p = o != null ? o.TryCast<Prop>() : null;
                 if (p == null || !p.gameObject.scene.IsValid() || p.gameObject.name.StartsWith("BuoyLight")) continue;
-                if (IsOurs(p)) continue;
+                // Only a buoy is copied in: a prop sitting on a buoy pedestal.
+                if (IsOurs(p) || !OnPedestal(p.transform)) continue;
                 if (p.transform.IsChildOf(copy.transform)) continue;
                 // anyBuoy is the first candidate of either colour. A lit buoy of the right colour
                 // is kept only until an unlit one turns up, which ends the search.
