@@ -49,13 +49,14 @@ internal static class Kit
         Regex.Matches(Shown(log, path), @"PegTileRenderer \(([^)]*)\)").Select(m => m.Groups[1].Value).ToList();
 
     internal const string Slot0 = "VanillaPegBoard/PegSlots/PegSlot0/PegSlotHome";
+
+    /// <summary>What show prints of a prop, as a pattern: its network identity's ids left open.</summary>
+    internal static string WithId(string shown) => Regex.Escape(shown).Replace("NetworkIdentity", @"NetworkIdentity\ \([^)]*\)");
 }
 
 /// <summary>Split-flap displays, peg tiles, the pile, peg boards, sound pegs, circle pegs and the telescope.</summary>
 public class PegTests
 {
-    // What show prints of a prop, its network identity's ids left open.
-    private static string WithId(string shown) => Regex.Escape(shown).Replace("NetworkIdentity", @"NetworkIdentity\ \([^)]*\)");
 
     private static object Display(int child, int size, int copy = -1) => Kit.S(child, "PuzzleDisplay",
         copy < 0 ? new[] { Kit.F("size", "enum", size.ToString()) }
@@ -110,8 +111,8 @@ public class PegTests
 
         string log = game.Run("wait 3", "show PuzzleTile", "pickup PuzzleTile", "show PuzzleTile");
 
-        Assert.Matches(WithId("PuzzleTile at (0, 1, 0): NetworkIdentity, Prop, Rigidbody, BoxCollider (on), MeshRenderer (on), PegTileRenderer (PegTileB4 from PegTilesB)"), log);
-        Assert.Matches(WithId("PuzzleTile at (1, 1, 0): NetworkIdentity, Prop, Rigidbody, BoxCollider (on), MeshRenderer (on), PegTileRenderer (PegTileA2 from PegTile Custom)"), log);
+        Assert.Matches(Kit.WithId("PuzzleTile at (0, 1, 0): NetworkIdentity, Prop, Rigidbody, BoxCollider (on), MeshRenderer (on), PegTileRenderer (PegTileB4 from PegTilesB)"), log);
+        Assert.Matches(Kit.WithId("PuzzleTile at (1, 1, 0): NetworkIdentity, Prop, Rigidbody, BoxCollider (on), MeshRenderer (on), PegTileRenderer (PegTileA2 from PegTile Custom)"), log);
     }
 
     [Fact]
@@ -208,9 +209,9 @@ public class PegTests
         string log = game.Run("wait 3", "show VanillaCirclePeg", "pickup VanillaCirclePeg", "pin " + home, "show VanillaCirclePeg",
             "pickup VanillaCirclePeg", "pin " + home + " (1)", "wait 1", "show Eggs", "pickup " + home + "/VanillaCirclePeg", "wait 1", "show Eggs");
 
-        Assert.Matches(WithId("VanillaCirclePeg at (1, 1, 0): NetworkIdentity, Prop, Rigidbody, MeshRenderer (on), PropertyBlockHelper (_RColor=RGBA(0.000, 0.000, 1.000, 1.000) _LayerTint=RGBA(0.000, 0.000, 1.000, 1.000))"), log);
+        Assert.Matches(Kit.WithId("VanillaCirclePeg at (1, 1, 0): NetworkIdentity, Prop, Rigidbody, MeshRenderer (on), PropertyBlockHelper (_RColor=RGBA(0.000, 0.000, 1.000, 1.000) _LayerTint=RGBA(0.000, 0.000, 1.000, 1.000))"), log);
         // A white peg keeps the game's own colours.
-        Assert.Matches(WithId("VanillaCirclePeg at (2, 1, 0): NetworkIdentity, Prop, Rigidbody, MeshRenderer (on), PropertyBlockHelper (_RColor=RGBA(0.800, 0.100, 0.100, 1.000) _LayerTint=RGBA(0.900, 0.200, 0.200, 1.000))"), log);
+        Assert.Matches(Kit.WithId("VanillaCirclePeg at (2, 1, 0): NetworkIdentity, Prop, Rigidbody, MeshRenderer (on), PropertyBlockHelper (_RColor=RGBA(0.800, 0.100, 0.100, 1.000) _LayerTint=RGBA(0.900, 0.200, 0.200, 1.000))"), log);
         string[] shows = log.Split("show Eggs\n");
         Assert.Contains("  Full at", shows[1]);
         Assert.Contains("  NotFull (inactive)", shows[1]);

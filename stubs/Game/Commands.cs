@@ -218,6 +218,10 @@ namespace StandInGame
                 AudioDynamicReverb v => v.currentZone == null ? "no zone" : $"in zone: room {v.currentZone._roomSize} outdoorness {v.currentZone._outdoorness} time {v.currentZone._reverbTime} diffusion {v.currentZone._diffusion}",
                 RadioVoiceAssigner v => v.isInDeadZone ? "in a dead zone" : "on air",
                 PropertyBlockHelper h => string.Join(" ", System.Linq.Enumerable.Select(h.colorSettings, c => c.propertyName + "=" + c.color)),
+                Prop p => (string.Join(" ", System.Linq.Enumerable.Select(p.customHomes, h => "home " + h.propGroup))
+                    + (p.propAudio != null ? " sound " + p.propAudio.name : "")).Trim(),
+                Rigidbody r => r.mass != 1f ? "mass " + r.mass.ToString("0.##", CultureInfo.InvariantCulture) : "",
+                Animator a => string.Join(" ", System.Linq.Enumerable.Concat(System.Linq.Enumerable.Select(a.integers, i => i.Key + "=" + i.Value), a.triggers)),
                 Behaviour b => b.enabled ? "" : "disabled",
                 _ => "",
             };
