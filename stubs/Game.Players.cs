@@ -111,10 +111,11 @@ public class PlayerNetworking : NetworkBehaviour
         held = newHeld;
         switchHeld = refs[0];
         pose = refs[1];
+        // Values sent again (the host marked the player changed) run their hooks too.
         if (initialState) return;
-        if (oldHeld.heldType != newHeld.heldType || oldHeld.identityNetId != newHeld.identityNetId) OnSetHeld(oldHeld, newHeld);
-        if (!oldSwitch.Equals(refs[0])) OnSetHeldSwitch(oldSwitch, refs[0]);
-        if (!oldPose.Equals(refs[1])) OnSetPose(oldPose, refs[1]);
+        OnSetHeld(oldHeld, newHeld);
+        OnSetHeldSwitch(oldSwitch, refs[0]);
+        OnSetPose(oldPose, refs[1]);
     }
 
     private static T Ticketed<T>(ShellReferenceWithActionNumber reference) where T : class =>
@@ -133,7 +134,8 @@ public class PlayerNetworking : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSetHeld(PlayerHeldInformation oldValue, PlayerHeldInformation newValue)
     {
-        Prop prop = newValue?.GetProp();
+        Prop before = oldValue?.GetProp(), prop = newValue?.GetProp();
+        if (before != null && before != prop && before.exclusiveHolder == playerCharacter) before.SetLoose();
         if (prop != null && playerCharacter != null) prop.SetHeld(playerCharacter);
     }
 

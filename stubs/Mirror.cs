@@ -399,8 +399,9 @@ namespace Mirror
             bool owned = reader.ReadBool();
             Vector3 position = reader.ReadVector3();
             Quaternion rotation = reader.ReadQuaternion();
-            NetworkIdentity identity = null;
-            if (sceneId != 0)
+            // An object already spawned here is only brought up to date.
+            spawned.TryGetValue(netId, out NetworkIdentity identity);
+            if (identity == null && sceneId != 0)
             {
                 if (!spawnableObjects.TryGetValue(sceneId, out identity) || identity == null)
                 {
@@ -410,7 +411,7 @@ namespace Mirror
                 spawnableObjects.Remove(sceneId);
                 identity.gameObject.SetActive(true);
             }
-            else if (prefabs.TryGetValue(assetId, out GameObject prefab))
+            else if (identity == null && prefabs.TryGetValue(assetId, out GameObject prefab))
                 identity = UnityEngine.Object.Instantiate(prefab, position, rotation).GetComponent<NetworkIdentity>();
             if (identity == null) return;
             identity.netId = netId;

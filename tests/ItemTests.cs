@@ -84,7 +84,7 @@ public class ItemTests
         { "name": "On", "active": false }
         """;
 
-    private static string LampBundle => "{ \"assets\": [ " + Model + ", { \"name\": \"puzzle\", \"children\": [ " + Lamp + " ] } ] }";
+    internal static string LampBundle => "{ \"assets\": [ " + Model + ", { \"name\": \"puzzle\", \"children\": [ " + Lamp + " ] } ] }";
 
     [Fact]
     public void TheCustomItemIsTheCowbellWithTheCreatorsModelAndFiresPickedUpAndDropped()

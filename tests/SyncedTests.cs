@@ -73,4 +73,40 @@ public class SyncedTests
         c.WaitFor("[Creator] table k=2");
         c.Finish();
     }
+
+    [Fact]
+    public void ALateJoinerSeesAHeldItemAndAClientsUseRunsOnTheHostAndShowsForTheOthers()
+    {
+        using Game host = new(), client = new();
+        foreach (Game g in new[] { host, client })
+            g.Pack("i.puzzlepack", Kit.Puzzle("t.i", "I", new[] { Kit.S(0, "PuzzleItem", Kit.F("useAnimation", "enum", "30"),
+                Kit.Event("onUse", Kit.Mark(1, true)), Kit.Event("onRelease", Kit.Mark(1, false))) }), ItemTests.LampBundle);
+        string port = Game.FreePort().ToString();
+        using Running h = host.Live("--port", port);
+        h.WaitFor("1 of 1 puzzle(s) loaded");
+        h.Send("pickup VanillaItem", "show me");
+        h.WaitFor("show me");
+        string hostId = System.Text.RegularExpressions.Regex.Match(h.Log, @"net id (\d+)\)").Groups[1].Value;
+        using Running c = client.Live("--join", "127.0.0.1:" + port);
+        c.WaitFor("built 1 of the host's 1 puzzle(s)");
+        c.Send("wait 7", "show player " + hostId, "show me");
+        c.WaitFor("show me");
+        string clientId = System.Text.RegularExpressions.Regex.Match(c.Log[c.Log.LastIndexOf("show me")..], @"net id (\d+)\)").Groups[1].Value;
+        h.Send("drop", "wait 0.5");
+        c.Send("wait 1", "pickup VanillaItem", "wait 1", "use", "wait 1", "show I/On");
+        c.WaitFor("show I/On");
+        h.Send("show I/On", "show player " + clientId);
+        h.WaitFor("show player " + clientId);
+        c.Send("use up", "wait 1");
+        h.Send("wait 2", "show I/On");
+        string clientLog = c.Finish(), hostLog = h.Finish();
+
+        Assert.Contains("  Hands at ", Kit.Shown(clientLog, "player " + hostId));
+        Assert.Contains("    VanillaItem at", Kit.Shown(clientLog, "player " + hostId));
+        Assert.Contains("On at", Kit.Shown(clientLog, "I/On"));
+        string[] on = hostLog.Split("show I/On");
+        Assert.StartsWith("\nOn at", on[1]);
+        Assert.StartsWith("\nOn (inactive)", on[2]);
+        Assert.Contains("Animator (BrandishStateId=30)", Kit.Shown(hostLog, "player " + clientId));
+    }
 }

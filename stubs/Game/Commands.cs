@@ -81,9 +81,11 @@ namespace StandInGame
             return true;
         }
 
-        /// <summary>The object at a scene path; "me" is this player.</summary>
+        /// <summary>The object at a scene path; "me" is this player, "player N" the player with net id N.</summary>
         private GameObject Need(string path) =>
-            (path == "me" ? Player : World.Find(path)) ?? throw new ArgumentException($"nothing at '{path}'");
+            (path == "me" ? Player
+             : path.StartsWith("player ") && Mirror.NetworkClient.spawned.TryGetValue(uint.Parse(path.Substring(7)), out var player) ? player.gameObject
+             : World.Find(path)) ?? throw new ArgumentException($"nothing at '{path}'");
 
         /// <summary>The first active component of the type at the path or below it.</summary>
         private T At<T>(string path) where T : Component =>
