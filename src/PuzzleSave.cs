@@ -480,7 +480,7 @@ internal static partial class PuzzleSave
         if (prop.exclusiveHolder != null || prop.isInInventory) return Held;
         PropHome home = prop.currentHome;
         if (home == null) return Lost;
-        foreach (var plinth in TowerSlots())
+        foreach (var plinth in TowerSlots(false))
             if (plinth != null && plinth.Home != null && plinth.Home.Pointer == home.Pointer) return Tower;
         return Lost;
     }
@@ -537,10 +537,10 @@ internal static partial class PuzzleSave
 
     /// <summary>
     /// The plinths gourds go up to. Where an active tower has its button, the
-    /// button's own slots; otherwise the free, active plinths of the first
-    /// active tower found.
+    /// button's own slots; otherwise the active plinths of the first active
+    /// tower found, only the free ones unless `free` is false.
     /// </summary>
-    private static List<PuzzleGourdPlinth> TowerSlots()
+    private static List<PuzzleGourdPlinth> TowerSlots(bool free = true)
     {
         foreach (var b in TowerButton.all)
         {
@@ -555,7 +555,7 @@ internal static partial class PuzzleSave
             if (sdk == null || sdk.puzzleType != PuzzleType.Tower || !sdk.gameObject.activeInHierarchy) continue;
             var found = new List<PuzzleGourdPlinth>();
             foreach (var p in sdk.GetComponentsInChildren<PuzzleGourdPlinth>(false))
-                if (p != null && !p.HasGourd) found.Add(p);
+                if (p != null && !(free && p.HasGourd)) found.Add(p);
             return found;
         }
         return new List<PuzzleGourdPlinth>();
