@@ -15,7 +15,7 @@ namespace StandInGame
         /// <summary>The message that carries a client player's action to the host.</summary>
         internal const ushort PlayerAction = 21;
 
-        private static readonly HashSet<string> actions = new HashSet<string> { "press", "poke", "hold", "release", "pickup", "drop", "pin", "sit", "look", "stand", "walk" };
+        private static readonly HashSet<string> actions = new HashSet<string> { "press", "poke", "hold", "release", "pickup", "drop", "pin", "sit", "look", "stand", "walk", "write" };
 
         private readonly ManualLogSource log;
         private GameObject actingPlayer;
@@ -69,6 +69,7 @@ namespace StandInGame
                     case "stand": Me.Stand(); break;
                     case "use": Use(rest != "up"); break;
                     case "volume": Volume(rest); break;
+                    case "write": Write(rest); break;
                     case "save": SaveManager.instance.WriteCurrentSaveData(); break;
                     case "delete-save": SaveManager.instance.Delete(SaveManager.instance.currentData); break;
                     default: log.LogWarning($"unknown command '{words[0]}'"); break;
@@ -107,6 +108,16 @@ namespace StandInGame
             PasswordMenu menu = At<PasswordMenu>("Menus");
             menu.passwordField.text = text;
             if (!menu.Confirm()) log.LogInfo("wrong password");
+            Program.Step();
+        }
+
+        /// <summary>"path text": the player writes the text on the sign at the path.</summary>
+        private void Write(string pathAndText)
+        {
+            string[] w = pathAndText.Split(' ', 2);
+            PeckEffectTextInput sign = At<PeckEffectTextInput>(w[0]);
+            sign.NetworknetworkedText = w.Length > 1 ? w[1] : "";
+            sign.RefreshText();
             Program.Step();
         }
 
