@@ -121,6 +121,13 @@ public sealed class Game : IDisposable
     }
 }
 
+/// <summary>
+/// The tests that run two players share the machine's time with each other only: two game processes in
+/// real time each.
+/// </summary>
+[CollectionDefinition("Two players")]
+public class TwoPlayers { }
+
 /// <summary>A game process and its log so far.</summary>
 public sealed class Running : IDisposable
 {

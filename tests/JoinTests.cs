@@ -1,6 +1,7 @@
 namespace BigPuzzleSDK.Tests;
 
 /// <summary>Joining a world: the lobby's puzzle list, the join popup, the join gate and the host's notices.</summary>
+[Collection("Two players")]
 public class JoinTests
 {
     private static string Bundle(string marker) => StartTests.Bundle.Replace("\"Spot\"", "\"" + marker + "\"");

@@ -3,6 +3,7 @@ using System.Text.Json;
 namespace BigPuzzleSDK.Tests;
 
 /// <summary>Two players, each a game process: the handshake, the host's puzzles on the client, state in step.</summary>
+[Collection("Two players")]
 public class NetworkTests
 {
     // A hold button whose onPressed switches the puzzle's Spot off.

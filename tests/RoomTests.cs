@@ -1,6 +1,7 @@
 namespace BigPuzzleSDK.Tests;
 
 /// <summary>Doors, glass, soundproof walls, seats, gates, the intercom and pieces shown by lobby size.</summary>
+[Collection("Two players")]
 public class RoomTests
 {
     /// <summary>What each show command printed, in order.</summary>

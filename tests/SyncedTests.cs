@@ -1,6 +1,7 @@
 namespace BigPuzzleSDK.Tests;
 
 /// <summary>A creator's synced variables, and the text channel they ride on.</summary>
+[Collection("Two players")]
 public class SyncedTests
 {
     private static void Install(Game game)
@@ -89,11 +90,11 @@ public class SyncedTests
         string hostId = System.Text.RegularExpressions.Regex.Match(h.Log, @"net id (\d+)\)").Groups[1].Value;
         using Running c = client.Live("--join", "127.0.0.1:" + port);
         c.WaitFor("built 1 of the host's 1 puzzle(s)");
-        c.Send("wait 7", "show player " + hostId, "show me");
+        c.Send("wait 10", "show player " + hostId, "show me");
         c.WaitFor("show me");
         string clientId = System.Text.RegularExpressions.Regex.Match(c.Log[c.Log.LastIndexOf("show me")..], @"net id (\d+)\)").Groups[1].Value;
         h.Send("drop", "wait 0.5");
-        c.Send("wait 1", "pickup VanillaItem", "wait 1", "use", "wait 1", "show I/On");
+        c.Send("wait 1", "pickup VanillaItem", "wait 3", "use", "wait 2", "show I/On");
         c.WaitFor("show I/On");
         h.Send("show I/On", "show player " + clientId);
         h.WaitFor("show player " + clientId);
