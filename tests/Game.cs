@@ -122,10 +122,10 @@ public sealed class Game : IDisposable
 }
 
 /// <summary>
-/// The tests that run two players share the machine's time with each other only: two game processes in
-/// real time each.
+/// The tests that run two players run on their own, so two game processes in real time have the machine to
+/// themselves.
 /// </summary>
-[CollectionDefinition("Two players")]
+[CollectionDefinition("Two players", DisableParallelization = true)]
 public class TwoPlayers { }
 
 /// <summary>A game process and its log so far.</summary>

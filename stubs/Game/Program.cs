@@ -126,7 +126,7 @@ namespace StandInGame
                 double left = lastFrame + FrameSeconds - clock.Elapsed.TotalSeconds;
                 if (left > 0) Thread.Sleep((int)Math.Ceiling(left * 1000));
                 double now = clock.Elapsed.TotalSeconds;
-                delta = (float)Math.Min(now - lastFrame, 0.25);
+                delta = (float)Math.Min(now - lastFrame, 1.0);
                 lastFrame = now;
             }
             Engine.Frame(delta);
