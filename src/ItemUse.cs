@@ -152,12 +152,7 @@ internal static class ItemUse
         if (!SdkHandshake.HasSameVersion(connectionId)) return;
         string[] parts = text.Split('|');
         if (parts.Length < 3 || !ulong.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out ulong id)) return;
-        PuzzlePlayer sender = null;
-        foreach (PuzzlePlayer player in PlayerRoster.View)
-        {
-            var conn = player.Networking != null ? player.Networking.connectionToClient : null;
-            if (conn != null && conn.connectionId == connectionId) { sender = player; break; }
-        }
+        PuzzlePlayer sender = PlayerRoster.WithConnection(connectionId);
         foreach (PuzzleItem item in PuzzleItem.Items())
         {
             if (item.ItemId != id) continue;

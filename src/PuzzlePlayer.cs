@@ -50,6 +50,17 @@ internal static class PlayerRoster
         }
     }
 
+    /// <summary>On the host: the listed player on that connection, or null for an unknown one.</summary>
+    internal static PuzzlePlayer WithConnection(int connectionId)
+    {
+        foreach (PuzzlePlayer player in View)
+        {
+            var conn = player.Networking != null ? player.Networking.connectionToClient : null;
+            if (conn != null && conn.connectionId == connectionId) return player;
+        }
+        return null;
+    }
+
     internal static PlayerCharacter LocalCharacter()
     {
         var local = NetworkClient.localPlayer;

@@ -137,19 +137,9 @@ internal static class SyncedStore
         // Events for keys this host has no link for are dropped.
         if (!live.TryGetValue(Uri.UnescapeDataString(parts[1]), out SyncedLink? link)) return;
 
-        PuzzlePlayer? sender = null;
         // The sender must match a listed player by connection; from an unknown connection nothing
         // is passed on.
-        foreach (PuzzlePlayer player in PlayerRoster.View)
-        {
-            PlayerNetworking net = player.Networking;
-            NetworkConnectionToClient? connection = net != null ? net.connectionToClient : null;
-            if (connection != null && connection.connectionId == connectionId)
-            {
-                sender = player;
-                break;
-            }
-        }
+        PuzzlePlayer? sender = PlayerRoster.WithConnection(connectionId);
         if (sender == null) return;
 
         link.ReceiveFromClient(sender, Uri.UnescapeDataString(parts[2]));
