@@ -94,15 +94,15 @@ public class Plugin : BasePlugin
 
     internal static ManualLogSource log;
 
-    // Turns on the creator keys (ctrl+F1 teleport, ctrl+F2 reload).
+    // Turns on the creator keys (ctrl+F1 teleport, ctrl+F2 reload, ctrl+F3 template dump).
     internal static ConfigEntry<bool> devKeys;
 
     public override void Load()
     {
         log = Log;
         devKeys = Config.Bind("Creator", "DevKeys", false,
-            "Turns on the puzzle creator keys: Ctrl+F1 teleports to a puzzle's debugTeleport, Ctrl+F2 reloads every puzzle (host only, for everyone). Leave off when just playing.");
-        if (devKeys.Value) log.LogInfo("[Puzzle] Creator keys on: Ctrl+F1 teleport, Ctrl+F2 reload.");
+            "Turns on the puzzle creator keys: Ctrl+F1 teleports to a puzzle's debugTeleport, Ctrl+F2 reloads every puzzle (host only, for everyone), Ctrl+F3 dumps the game's templates to BepInEx/BigPuzzleSDK_TemplateDump.txt. Leave off when just playing.");
+        if (devKeys.Value) log.LogInfo("[Puzzle] Creator keys on: Ctrl+F1 teleport, Ctrl+F2 reload, Ctrl+F3 template dump.");
 
         Harmony harmony = new Harmony("garnetor.BigPuzzleSDK");
 

@@ -189,6 +189,7 @@ namespace BigPuzzleSDK
             gotHostList = false;
             fallbackTries = 0;
             nextFallback = Time.unscaledTime + 1f;
+            connectedAt = Time.unscaledTime;
         }
 
         private static void OnHostList(NetworkConnection conn, NetworkReader reader, int channelId)

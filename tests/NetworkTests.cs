@@ -167,12 +167,14 @@ public class NetworkTests
             c.WaitFor(Built);
             c.Send("wait 1", "key ctrl+F2");
             c.WaitFor("Ctrl+F2: only the host can reload the puzzles.");
-            h.Send("key ctrl+F2");
+            h.Send("wait 10", "key ctrl+F2");
             c.WaitFor("[Puzzle] the host reloaded the puzzles; reloading here too");
             c.WaitFor(Built, times: 2);
             string clientLog = c.Finish(), hostLog = h.Finish();
             Assert.Equal(2, StartTests.AllOf(hostLog, "1 of 1 puzzle(s) loaded").Count);
             Assert.Equal(2, StartTests.AllOf(clientLog, Built).Count);
+            // The client's wait for the host's list starts over with the reload, not with the connection.
+            Assert.DoesNotContain("still waiting for the host's list", clientLog);
 
             host.Config("[Creator]\nDevKeys = false\n");
             (h, c) = host.HostFor(client);
