@@ -68,7 +68,9 @@ namespace BigPuzzleSDK
                 if (safe == null) throw new MissingMethodException("PropHome.IsSafeToPlace not found");
                 // Without this hook, a refused pair is still stopped by the pin prefixes, so the
                 // gourd is dropped rather than shown as placeable.
-                harmony.Patch(safe, postfix: new HarmonyMethod(typeof(ModGourd).GetMethod(
+                harmony.Patch(safe, prefix: new HarmonyMethod(typeof(ModGourd).GetMethod(
+                    nameof(SafeToPlacePrefix), BindingFlags.NonPublic | BindingFlags.Static)),
+                    postfix: new HarmonyMethod(typeof(ModGourd).GetMethod(
                     nameof(SafeToPlacePostfix), BindingFlags.NonPublic | BindingFlags.Static)));
             }
             catch (Exception e)
@@ -121,6 +123,9 @@ namespace BigPuzzleSDK
             }
             catch (Exception) { }
         }
+
+        /// <summary>Lets a prop a script's hook takes hang on it before the game checks the home.</summary>
+        private static void SafeToPlacePrefix(PropHome __instance, Prop prop) => PuzzleHook.Prime(prop, __instance);
 
         /// <summary>
         /// Turns a home's acceptance of a prop into a refusal when the modded rule

@@ -129,20 +129,25 @@ public class ItemTests
     {
         using var game = new Game();
         game.Pack("h.puzzlepack", Kit.Puzzle("t.h", "H", new[] {
-            Kit.S(0, "PuzzleHook", Kit.F("acceptedVanilla", "enum", "0"), Kit.F("defaultItem", "ref", "1|BigPuzzleSDK.PuzzleVanillaItem|0"),
+            Kit.S(0, "PuzzleHook", Kit.F("acceptedVanilla", "enum", "1024"), Kit.F("defaultItem", "ref", "1|BigPuzzleSDK.PuzzleVanillaItem|0"),
                 new { name = "acceptedCustom", kind = "ref", isArray = true, items = new[] { "2|BigPuzzleSDK.PuzzleItem|0" } }),
             Item(1, 12), Kit.S(2, "PuzzleItem"), Item(3, 13),
-            Kit.S(4, "PuzzleHook", Kit.F("hookType", "enum", "1"), Kit.F("defaultItem", "ref", "5|BigPuzzleSDK.PuzzleVanillaItem|0")), Item(5, 16) }),
-            Kit.Bundle("", "Hook", "Permo", "Bell", "Spare", "Pack", "Backpack"));
+            Kit.S(4, "PuzzleHook", Kit.F("hookType", "enum", "1"), Kit.F("defaultItem", "ref", "5|BigPuzzleSDK.PuzzleVanillaItem|0")), Item(5, 16),
+            Item(6, 10) }),
+            Kit.Bundle("", "Hook", "Permo", "Bell", "Spare", "Pack", "Backpack", "Kettle"));
 
         string log = game.Run("wait 3", "show H/Hook", "show H/Pack", "pickup H/Hook", "drop", "pickup VanillaVanillaItem", "pin H/Hook",
-            "drop", "pickup VanillaItem", "pin H/Hook", "show H/Hook");
+            "drop", "pickup VanillaItem", "pin H/Hook", "show H/Hook", "pickup H/Hook", "drop", "pickup VanillaVanillaItem", "pin H/Hook",
+            "show H/Hook");
         string[] shows = Shows(log);
 
         Assert.Matches(Kit.WithId("WallHookHome at (0, 1, 0): PropHome\n      VanillaVanillaItem at (0, 1, 0): NetworkIdentity, Prop"), shows[0]);
         Assert.Matches(Kit.WithId("PackHanger home at (4, 1, 0): PropHome\n      VanillaVanillaItem at (4, 1, 0): NetworkIdentity, Prop"), shows[1]);
-        // A spare sign would hang on a wall hook, but this one takes no game items but its own.
-        Assert.Contains("the held prop does not go into 'H/Hook'", log);
+        // A spare sign would hang on a wall hook, but this one takes only kettles of the game's items, and its own.
+        Assert.Single(StartTests.AllOf(log, "the held prop does not go into 'H/Hook'"));
         Assert.Contains("WallHookHome at (0, 1, 0): PropHome\n      VanillaItem at (0, 1, 0)", shows[2]);
+        // A kettle, which no wall hook takes in the game, hangs on a hook that accepts kettles.
+        Assert.Matches(Kit.WithId("WallHookHome at (0, 1, 0): PropHome\n      VanillaVanillaItem at (0, 1, 0): NetworkIdentity, Prop"), shows[3]);
+        Assert.Contains("KettleModel", shows[3]);
     }
 }
