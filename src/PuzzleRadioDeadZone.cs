@@ -94,17 +94,21 @@ public class PuzzleRadioDeadZone : MonoBehaviour
         SetDead(radio, false);
     }
 
-    /// <summary>Forget radios that were destroyed or deactivated.</summary>
+    /// <summary>Forget radios that were destroyed, or whose prop that entered was destroyed or deactivated.</summary>
     private void Update()
     {
         if (inside.Count == 0) return;
 
         System.Collections.Generic.List<System.IntPtr> gone = null;
         // Keys are gathered first and removed afterwards, because the dictionary cannot be changed
-        // while it is being enumerated.
+        // while it is being enumerated. The prop is looked at, not the radio's voice, which switching
+        // the radio off deactivates while the prop stays inside.
         foreach (System.Collections.Generic.KeyValuePair<System.IntPtr, (RadioVoiceAssigner Radio, int Count)> kvp in inside)
-            if (kvp.Value.Radio == null || !kvp.Value.Radio.gameObject.activeInHierarchy)
+        {
+            Prop body = kvp.Value.Radio != null ? kvp.Value.Radio.GetComponentInParent<Prop>(true) : null;
+            if (body == null || !body.gameObject.activeInHierarchy)
                 (gone ??= new System.Collections.Generic.List<System.IntPtr>()).Add(kvp.Key);
+        }
 
         // Its exit is no longer counted, so a radio forgotten while still dead would stay silent.
         if (gone != null) foreach (System.IntPtr key in gone) if (inside[key].Radio != null) SetDead(inside[key].Radio, false);

@@ -11,7 +11,7 @@ public class LightTests
         // Two circle peg boards give the events: filling and emptying them.
         game.Pack("lamps.puzzlepack", Kit.Puzzle("t.lamps", "Lamps", new[] {
             Kit.S(0, "PuzzleCirclePegBoard",
-                Kit.Event("onFull", Kit.Call(lamp, "TurnOn"), Kit.Call(lamp, "SetColor", "string", "#3366FF"), Kit.Call(spot, "TurnOn"),
+                Kit.Event("onFull", Kit.Call(lamp, "TurnOn"), Kit.Call(lamp, "SetColor", "string", "#40C080"), Kit.Call(spot, "TurnOn"),
                     Kit.Call(spot, "SetColor", "string", "purple"), Kit.Call(spot, "SetColor", "string", "FF8800"), Kit.Call(spot, "SetColor", "string", "nope")),
                 Kit.Event("onNotFull", Kit.Call(lamp, "TurnOff"))),
             Kit.S(1, "PuzzleCirclePegBoard", Kit.Event("onFull", Kit.Call(lamp, "StartParty")), Kit.Event("onNotFull", Kit.Call(lamp, "StopParty"))),
@@ -35,13 +35,14 @@ public class LightTests
         Assert.StartsWith("Light at (2, 1.4, 0): Light (off RGBA(1.000, 0.400, 0.300, 1.000) x1.2 range 5)\n", lamps[1]);
         Assert.Contains("Light at (3, 1, 0): Light (off RGBA(1.000, 1.000, 1.000, 1.000) x2 range 8 angle 25)\n", lamps[1]);
         Assert.Contains("LampState at (2, 1, 0): TrackedPeckState (state 1", lamps[1]);
-        Assert.Contains("Light at (2, 1.4, 0): Light (on RGBA(0.200, 0.400, 1.000, 1.000) x3 range 5)", lamps[1]);
-        Assert.Contains("PropertyBlockHelper (_EmissiveColor=RGBA(0.400, 0.800, 2.000, 1.000))", lamps[1]);
+        Assert.Contains("Light at (2, 1.4, 0): Light (on RGBA(0.251, 0.753, 0.502, 1.000) x3 range 5)", lamps[1]);
+        // The shade keeps its built strength (2) for a colour whose brightest channel is below 1, across repaints.
+        Assert.Contains("PropertyBlockHelper (_EmissiveColor=RGBA(0.502, 1.506, 1.004, 1.000))", lamps[1]);
         Assert.Contains("[PuzzleLight] 'Spot': 'nope' is not a colour like #FF0000", lamps[1]);
         Assert.Contains("Light at (3, 1, 0): Light (on RGBA(1.000, 0.533, 0.000, 1.000) x2 range 8 angle 25)", lamps[1]);
         // In a party the colour wanders and the light dims and breathes; stopping fades back to the chosen colour.
-        Assert.DoesNotContain("RGBA(0.200, 0.400, 1.000, 1.000) x3", lamps[2]);
-        Assert.StartsWith("Light at (2, 1.4, 0): Light (on RGBA(0.200, 0.400, 1.000, 1.000) x3 range 5)", lamps[3]);
-        Assert.StartsWith("Light at (2, 1.4, 0): Light (off RGBA(0.200, 0.400, 1.000, 1.000) x3 range 5)", lamps[4]);
+        Assert.DoesNotContain("RGBA(0.251, 0.753, 0.502, 1.000) x3", lamps[2]);
+        Assert.StartsWith("Light at (2, 1.4, 0): Light (on RGBA(0.251, 0.753, 0.502, 1.000) x3 range 5)", lamps[3]);
+        Assert.StartsWith("Light at (2, 1.4, 0): Light (off RGBA(0.251, 0.753, 0.502, 1.000) x3 range 5)", lamps[4]);
     }
 }

@@ -33,12 +33,15 @@ public class SoundTests
 
         string[] shows = RoomTests.Shows(game.Run("wait 3", "pickup LandmarksPlayerCountAny/MusicalHoliday/PositionerMusicGarden/BroadcastStation/FmRadioProp",
             "walk 10 0 0", "wait 0.5", voice, "walk 0 0 0", "wait 0.5", voice,
-            "walk 10 0 0", "wait 0.5", "press " + radio, "wait 0.5", "walk 0 0 0", "wait 0.5", "press " + radio, "wait 0.5", voice));
+            "walk 10 0 0", "wait 0.5", "press " + radio, "wait 0.5", "press " + radio, "wait 0.5", voice,
+            "press " + radio, "wait 0.5", "walk 0 0 0", "wait 0.5", "press " + radio, "wait 0.5", voice));
 
         Assert.Contains("RadioVoice at (10.3, 1.2, 0.4): RadioVoiceAssigner (in a dead zone)", shows[0]);
         Assert.Contains("RadioVoice at (0.3, 1.2, 0.4): RadioVoiceAssigner (on air)", shows[1]);
-        // Switched off inside, the zone forgets it: it must not stay silent once it is out and on again.
-        Assert.Contains("RadioVoice at (0.3, 1.2, 0.4): RadioVoiceAssigner (on air)", shows[2]);
+        // Switched off and on again inside, it stays silent.
+        Assert.Contains("RadioVoice at (10.3, 1.2, 0.4): RadioVoiceAssigner (in a dead zone)", shows[2]);
+        // Switched off inside, it must not stay silent once it is out and on again.
+        Assert.Contains("RadioVoice at (0.3, 1.2, 0.4): RadioVoiceAssigner (on air)", shows[3]);
     }
 
     [Fact]
