@@ -152,11 +152,14 @@ public class CastableOutcome : Il2CppSystem.Object
     public PropHome propHome { get; set; }
     public PeckSwitch peckSwitch { get; set; }
     public PlayerPose playerPose { get; set; }
+    /// <summary>The game's rule for a no-items turnstile: a player holding an item is not let through.</summary>
+    public bool emptyHandsOnly { get; set; }
 
     /// <summary>Whether the outcome applies for this player now: a home needs a prop that may go in.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool MatchesConditions(PlayerCharacter playerCharacter)
     {
+        if (emptyHandsOnly && playerCharacter != null && playerCharacter.hands != null && playerCharacter.hands.heldProp != null) return false;
         if (propHome != null)
         {
             Prop held = playerCharacter != null && playerCharacter.hands != null ? playerCharacter.hands.heldProp : null;

@@ -1,7 +1,8 @@
 // Stand-in for Mirror, the game's networking library: the server and client state, connections, raw
 // messages dispatched by their ushort id to the handler tables, readers and writers, spawning (scene
-// objects by sceneId, others from registered prefabs) and the network clock. Two game processes talk
-// over one loopback TCP link (StandIn.Link); the host is also its own client, as in Mirror's host mode.
+// objects by sceneId, others from registered prefabs) and the network clock, which a client sets from the
+// host's. Two game processes talk over one loopback TCP link (StandIn.Link); the host is also its own
+// client, as in Mirror's host mode.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -176,7 +177,7 @@ namespace Mirror
     /// <summary>The messages Mirror itself sends, by id.</summary>
     internal static class MessageIds
     {
-        internal const ushort Spawn = 1, Destroy = 2, Ready = 3, SyncVars = 4;
+        internal const ushort Spawn = 1, Destroy = 2, Ready = 3, SyncVars = 4, Time = 5;
     }
 
     public static class NetworkServer
@@ -207,6 +208,11 @@ namespace Mirror
             {
                 if (!conn.isAuthenticated || conn.isReady) return;
                 conn.isReady = true;
+                // The client's network clock follows the host's.
+                var time = new NetworkWriter();
+                time.WriteUShort(MessageIds.Time);
+                time.WriteULong(BitConverter.DoubleToUInt64Bits(NetworkTime.time));
+                conn.Send(time.ToArraySegment(), 0);
                 foreach (NetworkIdentity identity in spawned.Values)
                     if (identity != null) SendSpawnMessage(identity, conn);
                 OnReady?.Invoke((NetworkConnectionToClient)conn);
@@ -381,6 +387,8 @@ namespace Mirror
                 bool initial = reader.ReadBool();
                 if (index >= 0 && index < behaviours.Length) behaviours[index].DeserializeSyncVars(reader, initial);
             });
+            handlers[MessageIds.Time] = new NetworkMessageDelegate((conn, reader, channel) =>
+                NetworkTime.offset = BitConverter.UInt64BitsToDouble(reader.ReadULong()) - Time.unscaledTimeAsDouble);
             handlers[MessageIds.Destroy] = new NetworkMessageDelegate((conn, reader, channel) =>
             {
                 if (spawned.Remove(reader.ReadUInt(), out NetworkIdentity identity) && identity != null)

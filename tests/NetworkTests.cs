@@ -128,6 +128,33 @@ public class NetworkTests
     }
 
     [Fact]
+    public void ALoopingSoundPlaysAtTheSamePlaceOnTheHostAndOnALateJoiner()
+    {
+        var (host, client) = Two(g => g.Pack("hum.puzzlepack", Kit.Puzzle("t.hum", "Hum", Array.Empty<object>()), """
+            { "assets": [ { "name": "Hum", "type": "AudioClip", "fields": { "length": 10 } },
+              { "name": "puzzle", "children": [ { "name": "Hum", "components": [ { "type": "AudioSource", "fields": { "clip": { "asset": "Hum" }, "loop": true } } ] } ] } ] }
+            """));
+        using (host) using (client)
+        {
+            string port = Game.FreePort().ToString();
+            using Running h = host.Live("--port", port);
+            h.WaitFor("1 of 1 puzzle(s) loaded");
+            using Running c = client.Live("--join", "127.0.0.1:" + port);
+            c.WaitFor(Built);
+            Thread.Sleep(1000);
+            h.Send("show Hum/Hum");
+            c.Send("show Hum/Hum");
+            string clientLog = c.Finish(), hostLog = h.Finish();
+
+            // Both players place the loop by the host's clock, so at the same moment it is at the same place.
+            static double At(string log) => double.Parse(System.Text.RegularExpressions.Regex.Match(log, @"playing Hum at ([\d.]+)s").Groups[1].Value,
+                System.Globalization.CultureInfo.InvariantCulture);
+            double apart = Math.Abs(At(hostLog) - At(clientLog));
+            Assert.True(Math.Min(apart, 10 - apart) < 0.3, $"host at {At(hostLog)} s, client at {At(clientLog)} s");
+        }
+    }
+
+    [Fact]
     public void StateInAPartSwitchedOnLaterStillReachesTheClient()
     {
         const string bundle = """

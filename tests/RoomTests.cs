@@ -129,10 +129,13 @@ public class RoomTests
             Kit.S(2, "PuzzleNoItemsGate", Kit.F("blindMask", "bool", "1")),
             Kit.S(3, "PuzzleNoItemsGate", Kit.F("blindMask", "bool", "1"), Kit.F("oneWay", "bool", "0")) }),
             Kit.Bundle("", "Plain", "Both", "Blind", "BlindBoth"));
-        const string blind = "Gates/Blind/VanillaNoItemsGate";
+        const string blind = "Gates/Blind/VanillaNoItemsGate", plain = "Gates/Plain/VanillaNoItemsGate";
 
         string log = game.Run("wait 3", "show Gates", "press " + blind + "/PoseEntryCastableTarget Front", "wait 1",
-            "show " + blind + "/TurnstilePose FrontToBack", "stand", "press " + blind + "/PoseEntryCastableTarget Back");
+            "show " + blind + "/TurnstilePose FrontToBack", "stand", "press " + blind + "/PoseEntryCastableTarget Back",
+            "pickup LandmarksNonChallenge/SpawnCourtyardandHubPlatform/Positioner/TeachingArea/Positioner/ObjectsTeaching/PickUp/bellshelf/CowBellLargeProp",
+            "press " + plain + "/PoseEntryCastableTarget Front", "show " + plain + "/TurnstilePose FrontToBack",
+            "drop", "press " + plain + "/PoseEntryCastableTarget Front", "show " + plain + "/TurnstilePose FrontToBack");
         string gates = Shows(log)[0];
 
         Assert.Single(StartTests.AllOf(gates[..gates.IndexOf("  Both")], "PoseEntryCastableTarget"));
@@ -143,6 +146,9 @@ public class RoomTests
         Assert.Contains("PoseEntryCastableTarget Back at (3, 1, 0)", gates);
         Assert.Matches(@"TurnstilePose FrontToBack at \(2, 1, 0\): PlayerPose \(ticket 1\d\d\d taken\)", Shows(log)[1]);
         Assert.Contains("no CastableTarget at 'Gates/Blind/VanillaNoItemsGate/PoseEntryCastableTarget Back'", log);
+        // The turnstile's own rule: a player carrying the cowbell is not let through, an empty-handed one is.
+        Assert.Matches(@"TurnstilePose FrontToBack at \(0, 1, 0\): PlayerPose \(ticket 1\d\d\d\)\n", Shows(log)[2]);
+        Assert.Matches(@"TurnstilePose FrontToBack at \(0, 1, 0\): PlayerPose \(ticket 1\d\d\d taken\)", Shows(log)[3]);
     }
 
     [Fact]
