@@ -18,9 +18,13 @@ public class JoinTests
         h.WaitFor("hosting on");
         using Running c = client.Live("--join", "127.0.0.1:" + port);
         c.WaitFor("[JoinPopup] shown over the password screen");
-        c.Send("show BigPuzzleSDK Join Popup", "press BigPuzzleSDK Join Popup/CancelButton (SDK)", "wait 1", "show Menus/PasswordMenu");
+        c.Send("password pw", "show BigPuzzleSDK Join Popup", "press BigPuzzleSDK Join Popup/CancelButton (SDK)", "wait 1", "show Menus/PasswordMenu");
         string log = c.Finish();
         h.Finish();
+
+        // The popup locks the password field under it: nothing typed there gets the player in.
+        Assert.Contains("the password field can't be typed into", log);
+        Assert.Contains("wrong password", log);
 
         Assert.Contains("[LobbyData] (read before joining) SDK data found in the lobby: BWSDK1, SDK 1.0.0, 2 puzzle(s)", log);
         Assert.Contains("[LobbyData] this PC is missing 1 of the host's puzzle(s) and has 1 out of date (Beta).", log);

@@ -104,11 +104,12 @@ namespace StandInGame
             Program.Step();
         }
 
-        /// <summary>Types the password on the password screen and confirms it.</summary>
+        /// <summary>Types the password on the password screen, if its field can be typed into, and confirms it.</summary>
         private void Password(string text)
         {
             PasswordMenu menu = At<PasswordMenu>("Menus");
-            menu.passwordField.text = text;
+            if (menu.passwordField.interactable) menu.passwordField.text = text;
+            else log.LogInfo("the password field can't be typed into");
             if (!menu.Confirm()) log.LogInfo("wrong password");
             Program.Step();
         }
