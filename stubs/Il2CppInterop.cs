@@ -89,13 +89,18 @@ namespace Il2CppInterop.Runtime.Injection
 {
     public static class ClassInjector
     {
-        private static readonly HashSet<Type> injected = new HashSet<Type>();
+        private static readonly Dictionary<string, Type> injected = new Dictionary<string, Type>();
 
-        /// <summary>Notes the type; a type registered twice is an error, as in the real injector.</summary>
+        /// <summary>Notes the type by its full name, as the real injector keys its classes: the same type again is no
+        /// error, another type under a full name already taken is refused.</summary>
         public static void RegisterTypeInIl2Cpp(Type type)
         {
             lock (injected)
-                if (!injected.Add(type)) throw new InvalidOperationException($"Type {type.FullName} is already registered in il2cpp");
+            {
+                if (injected.TryGetValue(type.FullName, out Type known) && known != type)
+                    throw new InvalidOperationException($"Type {type.FullName} is already registered in il2cpp");
+                injected[type.FullName] = type;
+            }
         }
 
     }
