@@ -296,18 +296,21 @@ public class TimerAnimation : MonoBehaviour
     public float animationSpeed { get; set; } = 1f;
 }
 
-/// <summary>Counts down once its state is pecked on, then presses its finish switch.</summary>
+/// <summary>Counts down once its state is pecked on (to the state it runs in, where it has one), then presses its finish switch.</summary>
 public class PeckEffectTimer : PeckEffect
 {
     public PeckEffectTimer(IntPtr pointer) : base(pointer) { }
 
     public float duration { get; set; } = 1f;
     public PeckSwitch onFinish { get; set; }
+    /// <summary>The state the timer runs in; -1, any state but 0.</summary>
+    public int runningState { get; set; } = -1;
     [NonSerialized] private float endsAt = -1f;
 
     internal override void OnPeck(TrackedPeckState state, PeckContext context)
     {
-        endsAt = context.state != 0 ? Time.time + duration : -1f;
+        bool runs = runningState < 0 ? context.state != 0 : context.state == runningState;
+        endsAt = runs ? Time.time + duration : -1f;
     }
 
     private void Update()

@@ -174,17 +174,18 @@ public class ButtonTests
         using var game = new Game();
         object Sim(string path, string group, params object[] more) =>
             Script(path, "PuzzleSimPressSwitch", new object[] { Field("group", "string", group), Field("activeSeconds", "float", "1"),
-                Field("timeoutSeconds", "float", "1") }.Concat(more).ToArray());
+                Field("timeoutSeconds", "float", "2") }.Concat(more).ToArray());
         game.Pack("m.puzzlepack", Puzzle("M", [],
             Sim("0", "a", Event("onSuccess", Show(4, 1))), Sim("1", "a", Event("onSuccess", Show(5, 1))), Sim("2", "c"), Sim("3", "c")),
             Bundle("A", "B", "C", "D", "-WonA", "-WonB"));
         const string C = "M/C/VanillaSimPressSwitch/StateSystem";
 
         string[] shows = Shows(game.Run("wait 3", "press M/A", "wait 0.5", "press M/B", "wait 0.2", "show M",
-            "hold M/C", "wait 0.2", "show " + C, "wait 2", "show " + C, "wait 2", "show " + C, "release", "wait 0.5", "show " + C));
+            "hold M/C", "wait 0.2", "show " + C, "wait 1.3", "show " + C, "wait 2", "show " + C, "release", "wait 0.5", "show " + C));
 
         Assert.Equal(2, StartTests.AllOf(shows[0], "\n      StateSystem at (0, 0, 0): TrackedPeckState (state 3").Count);
         Assert.Contains("  WonA at (0, 0, 0)\n  WonB at (0, 0, 0)", shows[0]);
+        // The copy's own timers run the pack's times: timed out after 1 s, off 2 s later.
         Assert.Contains("(state 1", shows[1]);
         Assert.Contains("(state 2", shows[2]);
         Assert.Contains("(state 0", shows[3]);
