@@ -23,7 +23,6 @@ public class LobbyModification : Il2CppSystem.Object
 /// <summary>What the game makes of a lobby it found.</summary>
 public class LobbyInfo : Il2CppSystem.Object
 {
-    public string name { get; set; }
     public bool hasPassword { get; set; }
 }
 
@@ -61,7 +60,6 @@ public class EOSPrivateLobbyManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public LobbyInfo ConvertToLobbyInfo(LobbyDetails details) => new LobbyInfo
     {
-        name = LobbyDetailsExtensions.TryGetStringAttribute(details, "name"),
         hasPassword = LobbyDetailsExtensions.TryGetStringAttribute(details, "password") != null,
     };
 }

@@ -155,9 +155,6 @@ namespace Il2CppSystem
 
         public string Name => SystemType.Name;
         public string FullName => SystemType.FullName;
-        public string Namespace => SystemType.Namespace;
-        public Type BaseType => SystemType.BaseType == null ? null : Wrap(SystemType.BaseType);
-        public bool IsAssignableFrom(Type other) => other != null && SystemType.IsAssignableFrom(other.SystemType);
         public override string ToString() => FullName;
     }
 

@@ -148,7 +148,6 @@ namespace Mirror
 
         public uint netId { get => id; internal set => id = value; }
         public bool isLocalPlayer => NetworkClient.localPlayer == this;
-        public bool isServer => NetworkServer.active && id != 0;
         public NetworkConnectionToClient connectionToClient { get; internal set; }
     }
 
@@ -158,7 +157,6 @@ namespace Mirror
 
         public NetworkIdentity netIdentity => GetComponent<NetworkIdentity>();
         public bool isLocalPlayer => netIdentity != null && netIdentity.isLocalPlayer;
-        public bool isServer => NetworkServer.active;
         public NetworkConnectionToClient connectionToClient => netIdentity?.connectionToClient;
 
         /// <summary>Marks the behaviour's synced values as changed: the host sends them to every client again.</summary>

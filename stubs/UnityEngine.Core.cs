@@ -282,13 +282,6 @@ namespace UnityEngine
         public Transform GetChild(int index) => children[index];
         public int GetSiblingIndex() => parentRef != null ? parentRef.children.IndexOf(this) : Engine.RootIndex(gameObject);
 
-        public void SetSiblingIndex(int index)
-        {
-            if (parentRef == null) return;
-            parentRef.children.Remove(this);
-            parentRef.children.Insert(Math.Clamp(index, 0, parentRef.children.Count), this);
-        }
-
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
 
