@@ -469,7 +469,7 @@ public class PuzzleLight : MonoBehaviour
     List<PropertyBlockHelper> glowHelpers = new();
 
     /// <summary>The strength of each helper's emissive row as built, by helper and row.</summary>
-    Dictionary<string, float> builtLevels = new();
+    Dictionary<(IntPtr helper, int row), float> builtLevels = new();
 
     List<PeckSwitch> switches = new();
     List<TrackedPeckState> states = new();
@@ -692,9 +692,8 @@ public class PuzzleLight : MonoBehaviour
                     // An HDR emissive row keeps its strength as built. A built value of (3, 1, 0)
                     // gives a level of 3, and the new colour is scaled by 3. Rows at or below 1 are
                     // scaled by 1. The level is remembered the first time, not read from a repaint.
-                    string key = helper.Pointer + "|" + i;
-                    if (!builtLevels.TryGetValue(key, out float level))
-                        builtLevels[key] = level = Mathf.Max(1f, Mathf.Max(old.r, Mathf.Max(old.g, old.b)));
+                    if (!builtLevels.TryGetValue((helper.Pointer, i), out float level))
+                        builtLevels[(helper.Pointer, i)] = level = Mathf.Max(1f, Mathf.Max(old.r, Mathf.Max(old.g, old.b)));
                     row.color = new Color(color.r * level, color.g * level, color.b * level, old.a);
                     settings[i] = row;
                 }

@@ -159,12 +159,9 @@ public class CastableOutcome : Il2CppSystem.Object
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool MatchesConditions(PlayerCharacter playerCharacter)
     {
-        if (emptyHandsOnly && playerCharacter != null && playerCharacter.hands != null && playerCharacter.hands.heldProp != null) return false;
-        if (propHome != null)
-        {
-            Prop held = playerCharacter != null && playerCharacter.hands != null ? playerCharacter.hands.heldProp : null;
-            return held != null && propHome.IsSafeToPlace(held);
-        }
+        Prop held = playerCharacter != null && playerCharacter.hands != null ? playerCharacter.hands.heldProp : null;
+        if (emptyHandsOnly && held != null) return false;
+        if (propHome != null) return held != null && propHome.IsSafeToPlace(held);
         return peckSwitch != null || playerPose != null;
     }
 }

@@ -149,8 +149,8 @@ public class NetworkTests
             // Both players place the loop by the host's clock, so at the same moment it is at the same place.
             static double At(string log) => double.Parse(System.Text.RegularExpressions.Regex.Match(log, @"playing Hum at ([\d.]+)s").Groups[1].Value,
                 System.Globalization.CultureInfo.InvariantCulture);
-            double apart = Math.Abs(At(hostLog) - At(clientLog));
-            Assert.True(Math.Min(apart, 10 - apart) < 0.3, $"host at {At(hostLog)} s, client at {At(clientLog)} s");
+            double hostAt = At(hostLog), clientAt = At(clientLog), apart = Math.Abs(hostAt - clientAt);
+            Assert.True(Math.Min(apart, 10 - apart) < 0.3, $"host at {hostAt} s, client at {clientAt} s");
         }
     }
 
