@@ -85,7 +85,7 @@ public class NetworkTests
             string port = Game.FreePort().ToString();
             using Running h = host.Live("--port", port);
             h.WaitFor("1 of 1 puzzle(s) loaded");
-            h.Send("hold A/Button");
+            h.Send("wait 1", "hold A/Button");
             using Running c = client.Live("--join", "127.0.0.1:" + port);
             c.WaitFor(Built);
             c.Send("wait 4", "show A/Button/VanillaButton/ButtonSwitch");

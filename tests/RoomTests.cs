@@ -112,7 +112,7 @@ public class RoomTests
         string port = Game.FreePort().ToString();
         using Running h = host.Live("--port", port);
         h.WaitFor("1 of 1 puzzle(s) loaded");
-        h.Send("sit Seats/Chair/SeatPose");
+        h.Send("wait 1", "sit Seats/Chair/SeatPose");
         using Running c = client.Live("--join", "127.0.0.1:" + port);
         c.WaitFor("built 1 of the host's 1 puzzle(s)");
         c.Send("wait 2", "show Seats/Chair/SeatPose");

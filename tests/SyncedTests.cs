@@ -65,6 +65,7 @@ public class SyncedTests
         string port = Game.FreePort().ToString();
         using Running h = host.Live("--port", port);
         h.WaitFor("1 of 1 puzzle(s) loaded");
+        h.Send("wait 1");
         h.Send(Press("Bump"));
         h.Send(Press("Bump"));
         h.WaitFor("[Creator] score 2");
@@ -85,7 +86,7 @@ public class SyncedTests
         string port = Game.FreePort().ToString();
         using Running h = host.Live("--port", port);
         h.WaitFor("1 of 1 puzzle(s) loaded");
-        h.Send("pickup VanillaItem", "show me");
+        h.Send("wait 1", "pickup VanillaItem", "show me");
         h.WaitFor("show me");
         string hostId = System.Text.RegularExpressions.Regex.Match(h.Log, @"net id (\d+)\)").Groups[1].Value;
         using Running c = client.Live("--join", "127.0.0.1:" + port);
