@@ -40,6 +40,9 @@ public class PuzzlePokeButton(System.IntPtr ptr) : PuzzleButtonBase(ptr)
 
     // The allocated ticket ids, one per PeckSwitch then one per TrackedPeckState.
     private System.Collections.Generic.List<ushort> ticketIds = new();
+    // The numbers the copied parts came with, kept by the first AssignTickets pass before it
+    // writes theirs over them: the slots that Start moves the parts out of.
+    private readonly System.Collections.Generic.List<ushort> originalTickets = new();
 
     internal static readonly System.Collections.Generic.Dictionary<int, PuzzlePokeButton> byTarget = new();
     private int targetId;
@@ -193,9 +196,10 @@ public class PuzzlePokeButton(System.IntPtr ptr) : PuzzleButtonBase(ptr)
         int index = 0;
         foreach (var swt in switches)
         {
-            // Register runs before the ticket is overwritten, so swt.ticket still holds the id the
-            // cloned component came with.
-            if (register) Register(swt.Cast<LobbyNetworking.ITicketed>(), swt.ticket, ticketIds[index]);
+            // The first pass keeps the id the cloned component came with before overwriting it,
+            // and Register gets that id.
+            if (!register) originalTickets.Add(swt.ticket);
+            if (register) Register(swt.Cast<LobbyNetworking.ITicketed>(), originalTickets[index], ticketIds[index]);
             swt.useTicket = true;
             swt.ticket = ticketIds[index];
             swt.shellReference = new SeaShell.ShellReference(ticketIds[index]);
@@ -203,7 +207,8 @@ public class PuzzlePokeButton(System.IntPtr ptr) : PuzzleButtonBase(ptr)
         }
         foreach (var st in states)
         {
-            if (register) Register(st.Cast<LobbyNetworking.ITicketed>(), st.ticket, ticketIds[index]);
+            if (!register) originalTickets.Add(st.ticket);
+            if (register) Register(st.Cast<LobbyNetworking.ITicketed>(), originalTickets[index], ticketIds[index]);
             st.ticket = ticketIds[index];
             st.shellReference = new SeaShell.ShellReference(ticketIds[index]);
             index++;

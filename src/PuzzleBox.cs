@@ -35,6 +35,9 @@ public partial class PuzzleBox(System.IntPtr ptr) : MonoBehaviour(ptr)
 
     // Ticket ids allocated for this box's switches and states, in that order.
     private System.Collections.Generic.List<ushort> ticketIds = new();
+    // The numbers the copied parts came with, kept by the first AssignTickets pass before it
+    // writes theirs over them: the slots that Start moves the parts out of.
+    private readonly System.Collections.Generic.List<ushort> originalTickets = new();
 
     /// <summary>True while this box's lid is held open.</summary>
     public bool IsOpen => open;
@@ -197,9 +200,10 @@ public partial class PuzzleBox(System.IntPtr ptr) : MonoBehaviour(ptr)
         int i = 0;
         foreach (PeckSwitch sw in switches)
         {
-            // Register before overwriting sw.ticket, because Register needs the old ticket to find
-            // and remove the stale entry.
-            if (register) Register(sw.Cast<LobbyNetworking.ITicketed>(), sw.ticket, ticketIds[i]);
+            // Register needs the old ticket to find and remove the stale entry: the first pass
+            // keeps it before overwriting sw.ticket.
+            if (!register) originalTickets.Add(sw.ticket);
+            if (register) Register(sw.Cast<LobbyNetworking.ITicketed>(), originalTickets[i], ticketIds[i]);
             sw.useTicket = true;
             sw.ticket = ticketIds[i];
             // Keep the object's shell reference in step with its ticket.
@@ -208,7 +212,8 @@ public partial class PuzzleBox(System.IntPtr ptr) : MonoBehaviour(ptr)
         }
         foreach (TrackedPeckState st in states)
         {
-            if (register) Register(st.Cast<LobbyNetworking.ITicketed>(), st.ticket, ticketIds[i]);
+            if (!register) originalTickets.Add(st.ticket);
+            if (register) Register(st.Cast<LobbyNetworking.ITicketed>(), originalTickets[i], ticketIds[i]);
             st.ticket = ticketIds[i];
             st.shellReference = new(ticketIds[i]);
             i++;

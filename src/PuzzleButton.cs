@@ -29,6 +29,9 @@ public class PuzzleButton : PuzzleButtonBase
     // The numbers this button's networked pieces use, handed out by Tickets.Allocate once the pieces
     // have been copied in, switches first and then states.
     private List<ushort> ticketIds = new List<ushort>();
+    // The numbers the copied parts came with, kept by the first AssignTickets pass before it
+    // writes theirs over them: the slots that Start moves the parts out of.
+    private readonly List<ushort> originalTickets = new List<ushort>();
     /// <summary>
     /// The held state seen on the previous Update. It also backs IsHeld.
     /// </summary>
@@ -105,8 +108,8 @@ public class PuzzleButton : PuzzleButtonBase
 
         // Hand out the numbers and record them on the pieces; Start registers them.
         ticketIds = Tickets.Allocate(switches.Count + states.Count);
-        // This pass only writes the numbers onto the pieces. Start later calls AssignTickets(true)
-        // to move them in the ticket office.
+        // This pass only keeps the pieces' own numbers and writes the new ones onto them. Start
+        // later calls AssignTickets(true) to move them in the ticket office.
         AssignTickets(false);
 
         if (mainSwitch != null)
@@ -141,9 +144,10 @@ public class PuzzleButton : PuzzleButtonBase
         int n = 0;
         foreach (PeckSwitch sw in switches)
         {
-            // Register must read sw.ticket before the next lines overwrite it, because that value
-            // is the slot being vacated.
-            if (register) Register(sw.Cast<LobbyNetworking.ITicketed>(), sw.ticket, ticketIds[n]);
+            // The first pass keeps sw.ticket before the next lines overwrite it, because that value
+            // is the slot Register vacates.
+            if (!register) originalTickets.Add(sw.ticket);
+            if (register) Register(sw.Cast<LobbyNetworking.ITicketed>(), originalTickets[n], ticketIds[n]);
             sw.useTicket = true;
             sw.ticket = ticketIds[n];
             sw.shellReference = new SeaShell.ShellReference(ticketIds[n]);
@@ -151,8 +155,9 @@ public class PuzzleButton : PuzzleButtonBase
         }
         foreach (TrackedPeckState st in states)
         {
-            // Same order as for switches: read the old ticket, then overwrite it.
-            if (register) Register(st.Cast<LobbyNetworking.ITicketed>(), st.ticket, ticketIds[n]);
+            // Same order as for switches: keep the old ticket, then overwrite it.
+            if (!register) originalTickets.Add(st.ticket);
+            if (register) Register(st.Cast<LobbyNetworking.ITicketed>(), originalTickets[n], ticketIds[n]);
             st.ticket = ticketIds[n];
             st.shellReference = new SeaShell.ShellReference(ticketIds[n]);
             n++;

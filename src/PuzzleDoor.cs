@@ -32,6 +32,9 @@ public class PuzzleDoor : MonoBehaviour
     private readonly List<PeckSwitch> switches = new();
     private readonly List<TrackedPeckState> states = new();
     private List<ushort> ticketIds = new();
+    // The numbers the copied parts came with, kept by the first AssignTickets pass before it
+    // writes theirs over them: the slots that Start moves the parts out of.
+    private readonly List<ushort> originalTickets = new();
 
     public PuzzleDoor(IntPtr ptr) : base(ptr) { }
 
@@ -195,7 +198,8 @@ public class PuzzleDoor : MonoBehaviour
         int n = 0;
         foreach (PeckSwitch s in switches)
         {
-            if (register) Register(s.Cast<ITicketed>(), s.ticket, ticketIds[n]);
+            if (!register) originalTickets.Add(s.ticket);
+            if (register) Register(s.Cast<ITicketed>(), originalTickets[n], ticketIds[n]);
             s.useTicket = true;
             s.ticket = ticketIds[n];
             s.shellReference = new SeaShell.ShellReference(ticketIds[n]);
@@ -203,7 +207,8 @@ public class PuzzleDoor : MonoBehaviour
         }
         foreach (TrackedPeckState s in states)
         {
-            if (register) Register(s.Cast<ITicketed>(), s.ticket, ticketIds[n]);
+            if (!register) originalTickets.Add(s.ticket);
+            if (register) Register(s.Cast<ITicketed>(), originalTickets[n], ticketIds[n]);
             s.ticket = ticketIds[n];
             s.shellReference = new SeaShell.ShellReference(ticketIds[n]);
             n++;

@@ -30,6 +30,9 @@ public class PuzzleGourdPlinth : MonoBehaviour
         private TrackedPeckState buttonedState;
         private TrackedPeckState flapState;
         private List<ushort> ticketIds = new();
+        // The numbers the copied parts came with, kept by the first AssignTickets pass before it
+        // writes theirs over them: the slots that Start moves the parts out of.
+        private readonly List<ushort> originalTickets = new();
         private PropHome home;
 
         private bool applied;
@@ -187,8 +190,9 @@ public class PuzzleGourdPlinth : MonoBehaviour
             var index = 0;
             foreach (var sw in switches)
             {
+                if (!register) originalTickets.Add(sw.ticket);
                 if (register)
-                    Register(sw.Cast<ITicketed>(), sw.ticket, ticketIds[index]);
+                    Register(sw.Cast<ITicketed>(), originalTickets[index], ticketIds[index]);
                 sw.useTicket = true;
                 sw.ticket = ticketIds[index];
                 sw.shellReference = new SeaShell.ShellReference(ticketIds[index]);
@@ -197,8 +201,9 @@ public class PuzzleGourdPlinth : MonoBehaviour
 
             foreach (var state in states)
             {
+                if (!register) originalTickets.Add(state.ticket);
                 if (register)
-                    Register(state.Cast<ITicketed>(), state.ticket, ticketIds[index]);
+                    Register(state.Cast<ITicketed>(), originalTickets[index], ticketIds[index]);
                 state.ticket = ticketIds[index];
                 state.shellReference = new SeaShell.ShellReference(ticketIds[index]);
                 index++;

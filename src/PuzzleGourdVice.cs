@@ -36,6 +36,9 @@ public class PuzzleGourdVice : MonoBehaviour
     private List<PeckSwitch> switches = new List<PeckSwitch>();
     private List<TrackedPeckState> states = new List<TrackedPeckState>();
     private List<ushort> ticketIds = new List<ushort>();
+    // The numbers the copied parts came with, kept by the first AssignTickets pass before it
+    // writes theirs over them: the slots that Start moves the parts out of.
+    private readonly List<ushort> originalTickets = new List<ushort>();
     private float arrivedAt = -1f;
     private LobbyDoor victoryDoor;
     /// <summary>Whether this vice has been opened this round.</summary>
@@ -317,9 +320,10 @@ foreach (var c in copy.GetComponentsInChildren(Il2CppType.Of<TrackedPeckState>()
         foreach (var s in switches)
         {
             // With register set, the switch's entry is moved from its template number to its own
-            // number before the number itself changes, since Register needs the old one to find
-            // and drop the entry.
-            if (register) Register(s.Cast<LobbyNetworking.ITicketed>(), s.ticket, ticketIds[n]);
+            // number. Register needs the old one to find and drop the entry, so the first pass keeps
+            // it before the number itself changes.
+            if (!register) originalTickets.Add(s.ticket);
+            if (register) Register(s.Cast<LobbyNetworking.ITicketed>(), originalTickets[n], ticketIds[n]);
             // Each copy gets its own number rather than the template's.
             s.useTicket = true;
             s.ticket = ticketIds[n];
@@ -328,7 +332,8 @@ foreach (var c in copy.GetComponentsInChildren(Il2CppType.Of<TrackedPeckState>()
         }
         foreach (var s in states)
         {
-            if (register) Register(s.Cast<LobbyNetworking.ITicketed>(), s.ticket, ticketIds[n]);
+            if (!register) originalTickets.Add(s.ticket);
+            if (register) Register(s.Cast<LobbyNetworking.ITicketed>(), originalTickets[n], ticketIds[n]);
             s.ticket = ticketIds[n];
             s.shellReference = new SeaShell.ShellReference(ticketIds[n]);
             n++;

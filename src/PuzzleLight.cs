@@ -134,6 +134,9 @@ public class PuzzleLight : MonoBehaviour
     public Color CurrentColor => color;
 
     List<ushort> ticketIds = new();
+    // The numbers the copied parts came with, kept by the first AssignTickets pass before it
+    // writes theirs over them: the slots that Start moves the parts out of.
+    readonly List<ushort> originalTickets = new();
 
     internal void SetupLight(int index)
     {
@@ -278,7 +281,8 @@ public class PuzzleLight : MonoBehaviour
         int i = 0;
         foreach (var sw in switches)
         {
-            if (register) Register(sw.Cast<LobbyNetworking.ITicketed>(), sw.ticket, ticketIds[i]);
+            if (!register) originalTickets.Add(sw.ticket);
+            if (register) Register(sw.Cast<LobbyNetworking.ITicketed>(), originalTickets[i], ticketIds[i]);
             sw.useTicket = true;
             sw.ticket = ticketIds[i];
             sw.shellReference = new SeaShell.ShellReference(ticketIds[i]);
@@ -286,7 +290,8 @@ public class PuzzleLight : MonoBehaviour
         }
         foreach (var st in states)
         {
-            if (register) Register(st.Cast<LobbyNetworking.ITicketed>(), st.ticket, ticketIds[i]);
+            if (!register) originalTickets.Add(st.ticket);
+            if (register) Register(st.Cast<LobbyNetworking.ITicketed>(), originalTickets[i], ticketIds[i]);
             st.ticket = ticketIds[i];
             st.shellReference = new SeaShell.ShellReference(ticketIds[i]);
             i++;

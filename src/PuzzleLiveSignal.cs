@@ -26,6 +26,9 @@ namespace BigPuzzleSDK
         private readonly List<PeckSwitch> switches = new();
         private readonly List<TrackedPeckState> states = new();
         private List<ushort> ticketIds = new();
+        // The numbers the copied parts came with, kept by the first AssignTickets pass before it
+        // writes theirs over them: the slots that Start moves the parts out of.
+        private readonly List<ushort> originalTickets = new();
         private TrackedPeckState lampState;
         private Light lamp;
         private bool on;
@@ -140,9 +143,10 @@ namespace BigPuzzleSDK
             int at = 0;
             foreach (PeckSwitch peck in switches)
             {
-                // Registering reads the old ticket before it is overwritten, so this call has to
-                // stay ahead of the assignment.
-                if (register) Register(peck.Cast<ITicketed>(), peck.ticket, ticketIds[at]);
+                // Registering needs the old ticket, which the first pass keeps before it is
+                // overwritten.
+                if (!register) originalTickets.Add(peck.ticket);
+                if (register) Register(peck.Cast<ITicketed>(), originalTickets[at], ticketIds[at]);
                 peck.useTicket = true;
                 peck.ticket = ticketIds[at];
                 peck.shellReference = new ShellReference(ticketIds[at]);
@@ -150,8 +154,9 @@ namespace BigPuzzleSDK
             }
             foreach (TrackedPeckState state in states)
             {
-                // As with switches, the old ticket must be read before it is replaced.
-                if (register) Register(state.Cast<ITicketed>(), state.ticket, ticketIds[at]);
+                // As with switches, the old ticket is kept before it is replaced.
+                if (!register) originalTickets.Add(state.ticket);
+                if (register) Register(state.Cast<ITicketed>(), originalTickets[at], ticketIds[at]);
                 state.ticket = ticketIds[at];
                 state.shellReference = new ShellReference(ticketIds[at]);
                 at++;

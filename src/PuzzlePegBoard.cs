@@ -73,6 +73,9 @@ public class PuzzlePegBoard(nint ptr) : MonoBehaviour(ptr)
     private string[]? currentSound = new string[0];
     private PropGroup[] currentGroup = new PropGroup[0];
     private List<ushort> ticketIds = [];
+    // The numbers the copied parts came with, kept by the first AssignTickets pass before it
+    // writes theirs over them: the slots that Start moves the parts out of.
+    private readonly List<ushort> originalTickets = [];
 
     internal void SetupBoard(int index)
     {
@@ -204,9 +207,10 @@ public class PuzzlePegBoard(nint ptr) : MonoBehaviour(ptr)
         int n = 0;
         foreach (PeckSwitch s in switches)
         {
-            // Register is called before s.ticket is overwritten, so it still receives the old
-            // ticket and can drop that entry.
-            if (register) Register(s.Cast<LobbyNetworking.ITicketed>(), s.ticket, ticketIds[n]);
+            // The first pass keeps s.ticket before overwriting it, so Register still receives the
+            // old ticket and can drop that entry.
+            if (!register) originalTickets.Add(s.ticket);
+            if (register) Register(s.Cast<LobbyNetworking.ITicketed>(), originalTickets[n], ticketIds[n]);
             s.useTicket = true;
             s.ticket = ticketIds[n];
             s.shellReference = new SeaShell.ShellReference(ticketIds[n]);
@@ -214,7 +218,8 @@ public class PuzzlePegBoard(nint ptr) : MonoBehaviour(ptr)
         }
         foreach (TrackedPeckState st in states)
         {
-            if (register) Register(st.Cast<LobbyNetworking.ITicketed>(), st.ticket, ticketIds[n]);
+            if (!register) originalTickets.Add(st.ticket);
+            if (register) Register(st.Cast<LobbyNetworking.ITicketed>(), originalTickets[n], ticketIds[n]);
             st.ticket = ticketIds[n];
             st.shellReference = new SeaShell.ShellReference(ticketIds[n]);
             n++;

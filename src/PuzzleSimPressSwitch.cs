@@ -73,6 +73,9 @@ public class PuzzleSimPressSwitch(nint ptr) : MonoBehaviour(ptr)
     private readonly List<PeckSwitch> switches = new();
     private readonly List<TrackedPeckState> states = new();
     private List<ushort> ticketIds = new();
+    // The numbers the copied parts came with, kept by the first AssignTickets pass before it
+    // writes theirs over them: the slots that Start moves the parts out of.
+    private readonly List<ushort> originalTickets = new();
     private Phase phase = Phase.Off;
 
     internal void SetupSwitch(int index)
@@ -270,8 +273,9 @@ public class PuzzleSimPressSwitch(nint ptr) : MonoBehaviour(ptr)
         
         foreach (var peckSwitch in switches)
         {
+            if (!register) originalTickets.Add(peckSwitch.ticket);
             if (register)
-                Register(peckSwitch.Cast<ITicketed>(), peckSwitch.ticket, ticketIds[i]);
+                Register(peckSwitch.Cast<ITicketed>(), originalTickets[i], ticketIds[i]);
 
             peckSwitch.useTicket = true;
             peckSwitch.ticket = ticketIds[i];
@@ -281,8 +285,9 @@ public class PuzzleSimPressSwitch(nint ptr) : MonoBehaviour(ptr)
 
         foreach (var trackedState in states)
         {
+            if (!register) originalTickets.Add(trackedState.ticket);
             if (register)
-                Register(trackedState.Cast<ITicketed>(), trackedState.ticket, ticketIds[i]);
+                Register(trackedState.Cast<ITicketed>(), originalTickets[i], ticketIds[i]);
 
             trackedState.ticket = ticketIds[i];
             trackedState.shellReference = new ShellReference(ticketIds[i]);

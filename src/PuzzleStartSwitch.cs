@@ -50,6 +50,9 @@ public class PuzzleStartSwitch : MonoBehaviour
     readonly List<PeckSwitch> switches = new();
     readonly List<TrackedPeckState> states = new();
     List<ushort> ticketIds = new();
+    // The numbers the copied parts came with, kept by the first AssignTickets pass before it
+    // writes theirs over them: the slots that Start moves the parts out of.
+    readonly List<ushort> originalTickets = new();
 
     public PuzzleStartSwitch(IntPtr p) : base(p) { }
 
@@ -185,9 +188,10 @@ public class PuzzleStartSwitch : MonoBehaviour
         // in that order, so the list must hold at least switches.Count + states.Count ids.
         foreach (var sw in switches)
         {
-            // Register runs before the ticket is overwritten, so the old id is still known and can
-            // be dropped from the map.
-            if (register) Register(sw.Cast<ITicketed>(), sw.ticket, ticketIds[k]);
+            // The first pass keeps the old id before the ticket is overwritten, so Register can
+            // drop it from the map.
+            if (!register) originalTickets.Add(sw.ticket);
+            if (register) Register(sw.Cast<ITicketed>(), originalTickets[k], ticketIds[k]);
             sw.useTicket = true;
             sw.ticket = ticketIds[k];
             sw.shellReference = new SeaShell.ShellReference(ticketIds[k]);
@@ -195,7 +199,8 @@ public class PuzzleStartSwitch : MonoBehaviour
         }
         foreach (var state in states)
         {
-            if (register) Register(state.Cast<ITicketed>(), state.ticket, ticketIds[k]);
+            if (!register) originalTickets.Add(state.ticket);
+            if (register) Register(state.Cast<ITicketed>(), originalTickets[k], ticketIds[k]);
             state.ticket = ticketIds[k];
             state.shellReference = new SeaShell.ShellReference(ticketIds[k]);
             k++;

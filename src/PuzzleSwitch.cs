@@ -28,6 +28,9 @@ public class PuzzleSwitch : MonoBehaviour
     private readonly List<TrackedPeckState> states = new();
     private TrackedPeckState switchState;
     private List<ushort> ticketIds = new();
+    // The numbers the copied parts came with, kept by the first AssignTickets pass before it
+    // writes theirs over them: the slots that Start moves the parts out of.
+    private readonly List<ushort> originalTickets = new();
     internal bool on;
     private float quietUntil;
 
@@ -170,9 +173,10 @@ public class PuzzleSwitch : MonoBehaviour
         int n = 0;
         foreach (var p in switches)
         {
-            // Register must run before the ticket is overwritten, because it needs the old ticket
-            // to remove the old entry.
-            if (register) Register(p.Cast<LobbyNetworking.ITicketed>(), p.ticket, ticketIds[n]);
+            // Register needs the old ticket to remove the old entry, so the first pass keeps it
+            // before the ticket is overwritten.
+            if (!register) originalTickets.Add(p.ticket);
+            if (register) Register(p.Cast<LobbyNetworking.ITicketed>(), originalTickets[n], ticketIds[n]);
             p.useTicket = true;
             p.ticket = ticketIds[n];
             p.shellReference = new SeaShell.ShellReference(ticketIds[n]);
@@ -180,7 +184,8 @@ public class PuzzleSwitch : MonoBehaviour
         }
         foreach (var t in states)
         {
-            if (register) Register(t.Cast<LobbyNetworking.ITicketed>(), t.ticket, ticketIds[n]);
+            if (!register) originalTickets.Add(t.ticket);
+            if (register) Register(t.Cast<LobbyNetworking.ITicketed>(), originalTickets[n], ticketIds[n]);
             t.ticket = ticketIds[n];
             t.shellReference = new SeaShell.ShellReference(ticketIds[n]);
             n++;

@@ -208,6 +208,9 @@ public class PuzzleTelescope : MonoBehaviour
     }
 
     private List<ushort> ticketIds = new();
+    // The numbers the copied parts came with, kept by the first AssignTickets pass before it
+    // writes theirs over them: the slots that Start moves the parts out of.
+    private readonly List<ushort> originalTickets = new();
 
     private float reseatUntil;
     private float nextReseat;
@@ -273,7 +276,8 @@ public class PuzzleTelescope : MonoBehaviour
             // If fewer ids were allocated than components, the rest keep their copied ids and no
             // error is raised.
             if (slot >= ticketIds.Count) return;
-            if (register) Register(sw.Cast<LobbyNetworking.ITicketed>(), sw.ticket, ticketIds[slot]);
+            if (!register) originalTickets.Add(sw.ticket);
+            if (register) Register(sw.Cast<LobbyNetworking.ITicketed>(), originalTickets[slot], ticketIds[slot]);
             sw.useTicket = true;
             sw.ticket = ticketIds[slot];
             sw.shellReference = new SeaShell.ShellReference(ticketIds[slot]);
@@ -282,7 +286,8 @@ public class PuzzleTelescope : MonoBehaviour
         foreach (var state in states)
         {
             if (slot >= ticketIds.Count) return;
-            if (register) Register(state.Cast<LobbyNetworking.ITicketed>(), state.ticket, ticketIds[slot]);
+            if (!register) originalTickets.Add(state.ticket);
+            if (register) Register(state.Cast<LobbyNetworking.ITicketed>(), originalTickets[slot], ticketIds[slot]);
             state.ticket = ticketIds[slot];
             state.shellReference = new SeaShell.ShellReference(ticketIds[slot]);
             slot++;
@@ -290,11 +295,12 @@ public class PuzzleTelescope : MonoBehaviour
         foreach (var pose in poses)
         {
             if (slot >= ticketIds.Count) return;
+            if (!register) originalTickets.Add(pose.ticket);
             if (register)
             {
                 LobbyNetworking.ITicketed? poseTicket = null;
                 try { poseTicket = pose.TryCast<LobbyNetworking.ITicketed>(); } catch (Exception) { }
-                if (poseTicket is not null) Register(poseTicket, pose.ticket, ticketIds[slot]);
+                if (poseTicket is not null) Register(poseTicket, originalTickets[slot], ticketIds[slot]);
             }
             pose.ticket = ticketIds[slot];
             pose.shellReference = new SeaShell.ShellReference(ticketIds[slot]);

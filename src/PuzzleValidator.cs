@@ -51,6 +51,9 @@ namespace BigPuzzleSDK
         private readonly List<PeckSwitch> switches = new List<PeckSwitch>();
         private readonly List<TrackedPeckState> states = new List<TrackedPeckState>();
         private List<ushort> ticketIds = new List<ushort>();
+        // The numbers the copied parts came with, kept by the first AssignTickets pass before it
+        // writes theirs over them: the slots that Start moves the parts out of.
+        private readonly List<ushort> originalTickets = new List<ushort>();
 
         // Whether the screen should be on: the puzzle wants it and the puzzle above it is on.
         private bool Wanted()
@@ -164,9 +167,10 @@ namespace BigPuzzleSDK
             int n = 0;
             foreach (PeckSwitch t in switches)
             {
-                // Registered before t.ticket is overwritten, because the old ticket is needed to
-                // remove the stale entry.
-                if (register) Register(t.Cast<LobbyNetworking.ITicketed>(), t.ticket, ticketIds[n]);
+                // The old ticket is needed to remove the stale entry, so the first pass keeps it
+                // before t.ticket is overwritten.
+                if (!register) originalTickets.Add(t.ticket);
+                if (register) Register(t.Cast<LobbyNetworking.ITicketed>(), originalTickets[n], ticketIds[n]);
                 t.useTicket = true;
                 t.ticket = ticketIds[n];
                 t.shellReference = new SeaShell.ShellReference(ticketIds[n]);
@@ -174,7 +178,8 @@ namespace BigPuzzleSDK
             }
             foreach (TrackedPeckState t in states)
             {
-                if (register) Register(t.Cast<LobbyNetworking.ITicketed>(), t.ticket, ticketIds[n]);
+                if (!register) originalTickets.Add(t.ticket);
+                if (register) Register(t.Cast<LobbyNetworking.ITicketed>(), originalTickets[n], ticketIds[n]);
                 t.ticket = ticketIds[n];
                 t.shellReference = new SeaShell.ShellReference(ticketIds[n]);
                 n++;

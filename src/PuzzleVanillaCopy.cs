@@ -27,6 +27,7 @@ namespace BigPuzzleSDK
         readonly List<PlayerPose> poses = new List<PlayerPose>(); // poses of the copy that get their own ids
         readonly List<PropHome> homes = new List<PropHome>(); // homes of the copy that get their own ids
         List<ushort> ticketIds = new List<ushort>(); // ids handed out for the shells above, in order
+        readonly List<ushort> originalTickets = new List<ushort>(); // ids the shells came with, kept before the first pass overwrites them
         readonly List<HeldProp> props = new List<HeldProp>(); // the networked pieces of the copy
         sealed class HeldProp
         {
@@ -420,8 +421,9 @@ namespace BigPuzzleSDK
                 if (i >= ticketIds.Count) break;
                 // Only active shells are registered. Inactive ones still get the new ticket
                 // written, and RegisterAgain can register them later.
+                if (!register) originalTickets.Add(ps.ticket);
                 if (register && IsAwake(ps))
-                    Register(ps.TryCast<ITicketed>(), ps.ticket, ticketIds[i]);
+                    Register(ps.TryCast<ITicketed>(), originalTickets[i], ticketIds[i]);
                 ps.useTicket = true;
                 ps.ticket = ticketIds[i];
                 ps.shellReference = new ShellReference(ticketIds[i]);
@@ -430,8 +432,9 @@ namespace BigPuzzleSDK
             foreach (var s in states)
             {
                 if (i >= ticketIds.Count) break;
+                if (!register) originalTickets.Add(s.ticket);
                 if (register && IsAwake(s))
-                    Register(s.TryCast<ITicketed>(), s.ticket, ticketIds[i]);
+                    Register(s.TryCast<ITicketed>(), originalTickets[i], ticketIds[i]);
                 s.ticket = ticketIds[i];
                 s.shellReference = new ShellReference(ticketIds[i]);
                 i++;
@@ -439,8 +442,9 @@ namespace BigPuzzleSDK
             foreach (var pose in poses)
             {
                 if (i >= ticketIds.Count) break;
+                if (!register) originalTickets.Add(pose.ticket);
                 if (register && IsAwake(pose))
-                    Register(TryTicketed(pose), pose.ticket, ticketIds[i]);
+                    Register(TryTicketed(pose), originalTickets[i], ticketIds[i]);
                 pose.ticket = ticketIds[i];
                 pose.shellReference = new ShellReference(ticketIds[i]);
                 i++;
@@ -448,8 +452,9 @@ namespace BigPuzzleSDK
             foreach (var home in homes)
             {
                 if (i >= ticketIds.Count) break;
+                if (!register) originalTickets.Add(home._ticket_k__BackingField);
                 if (register && IsAwake(home))
-                    Register(TryTicketed(home), home._ticket_k__BackingField, ticketIds[i]);
+                    Register(TryTicketed(home), originalTickets[i], ticketIds[i]);
                 home._ticket_k__BackingField = ticketIds[i];
                 home.shellReference = new ShellReference(ticketIds[i]);
                 i++;
