@@ -353,6 +353,8 @@ public class PuzzleSimPressSwitch(nint ptr) : MonoBehaviour(ptr)
         if (!all.Contains(this)) all.Add(this);
     }
 
+    private void OnDisable() { all.Remove(this); }
+
     private void OnDestroy() { all.Remove(this); }
 
     private void OnPressState(int value)

@@ -169,19 +169,21 @@ public class ButtonTests
     }
 
     [Fact]
-    public void SwitchesOfAGroupPressedTogetherSucceedAndALonePressTimesOutWhateverItsRelease()
+    public void SwitchesOfAGroupPressedTogetherSucceedWithoutAHiddenOneAndALonePressTimesOutWhateverItsRelease()
     {
         using var game = new Game();
         object Sim(string path, string group, params object[] more) =>
             Script(path, "PuzzleSimPressSwitch", new object[] { Field("group", "string", group), Field("activeSeconds", "float", "1"),
                 Field("timeoutSeconds", "float", "2") }.Concat(more).ToArray());
         game.Pack("m.puzzlepack", Puzzle("M", [],
-            Sim("0", "a", Event("onSuccess", Show(4, 1))), Sim("1", "a", Event("onSuccess", Show(5, 1))), Sim("2", "c"), Sim("3", "c")),
-            Bundle("A", "B", "C", "D", "-WonA", "-WonB"));
+            Sim("0", "a", Event("onSuccess", Show(4, 1))), Sim("1", "a", Event("onSuccess", Show(5, 1))), Sim("2", "c"), Sim("3", "c"),
+            Sim("6", "e", Event("onSuccess", Show(9, 1))), Sim("7", "e"), Sim("8", "e"), Script("10", "PuzzlePokeButton", Event("onPressed", Show(8, 0)))),
+            Bundle("A", "B", "C", "D", "-WonA", "-WonB", "E", "F", "G", "-WonE", "Hide"));
         const string C = "M/C/VanillaSimPressSwitch/StateSystem";
 
         string[] shows = Shows(game.Run("wait 3", "press M/A", "wait 0.5", "press M/B", "wait 0.2", "show M",
-            "hold M/C", "wait 0.2", "show " + C, "wait 1.3", "show " + C, "wait 2", "show " + C, "release", "wait 0.5", "show " + C));
+            "hold M/C", "wait 0.2", "show " + C, "wait 1.3", "show " + C, "wait 2", "show " + C, "release", "wait 0.5", "show " + C,
+            "poke M/Hide", "wait 0.3", "press M/E", "wait 0.2", "press M/F", "wait 0.2", "show M/WonE"));
 
         Assert.Equal(2, StartTests.AllOf(shows[0], "\n      StateSystem at (0, 0, 0): TrackedPeckState (state 3").Count);
         Assert.Contains("  WonA at (0, 0, 0)\n  WonB at (0, 0, 0)", shows[0]);
@@ -191,6 +193,8 @@ public class ButtonTests
         Assert.Contains("(state 0", shows[3]);
         // Letting go of the switch is no second press.
         Assert.Contains("(state 0", shows[4]);
+        // A switch of the group hidden before the presses does not hold the rest back.
+        Assert.Contains("WonE at (0, 0, 0)", shows[5]);
     }
 
     /// <summary>A press-in-order game begun from the Go button: lights L1, L2 paired with B1, B2, its bars and markers.</summary>
