@@ -192,7 +192,7 @@ public class PuzzleTelescope : MonoBehaviour
             // here and is skipped.
             foreach (var go in doomed)
             {
-                if (go is null || go == copy) continue;
+                if (go == null || go == copy) continue;
                 UnityEngine.Object.DestroyImmediate(go);
             }
         }
