@@ -149,8 +149,9 @@ namespace BigPuzzleSDK
                 }
                 int v = input != null ? input.Value : 0;     // resting again after solving/failing
                 // After a verdict, dialling a different number returns to the resting screen;
-                // dialling back to the checked value keeps the verdict.
-                if (v != lastValue) { lastValue = v; if ((result == Correct || result == Incorrect) && v != checkedValue) SetResult(None); }
+                // dialling back to the checked value keeps the verdict. A number dialled while
+                // counting is looked at once the verdict is in.
+                if (v != lastValue && result != Checking) { lastValue = v; if ((result == Correct || result == Incorrect) && v != checkedValue) SetResult(None); }
             }
             // Decide what to show, then push it to the digits/lights only when it changes.
             int goal = Mathf.Clamp(shownAnswer, 0, MaxAnswer);
