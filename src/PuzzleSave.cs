@@ -102,6 +102,8 @@ internal static partial class PuzzleSave
         {
             string uid = __0?.filenameUid;
             if (string.IsNullOrEmpty(uid)) return;
+            // Made safe as CurrentUid makes it, so this is the name the file was written under.
+            foreach (char bad in Path.GetInvalidFileNameChars()) uid = uid.Replace(bad, '_');
             string file = FileFor(uid);
             if (File.Exists(file))
             {
