@@ -206,13 +206,14 @@ internal static class SyncedStore
                     continue;
                 }
 
-                // HashSet.Add is false for a client already synced, so the full set of values goes
-                // out only once per join.
-                if (!synced.Add(id)) continue;   // already has every value
+                // A client is marked synced once the full set of values has gone out, so it goes
+                // out only once per join, and again after a send that failed partway.
+                if (synced.Contains(id)) continue;   // already has every value
 
                 // a newly synced client gets every value kept so far
                 foreach (var kv in values)
                     PlayerCommands.SendText(conn, Pack(kv.Key, kv.Value.name, kv.Value.value));
+                synced.Add(id);
             }
 
             synced.RemoveWhere(id => !present.Contains(id));   // the people who left
