@@ -32,7 +32,7 @@ internal class SyncedValue
         public int lastPolled = int.MinValue;
     }
     private static readonly Dictionary<nint, HostWatch> hostWatches = new Dictionary<nint, HostWatch>();
-    private static readonly List<nint> pendingWatches = new List<nint>();
+    private static readonly HashSet<nint> pendingWatches = new HashSet<nint>();
     private static readonly HashSet<SyncedValue> dirty = new HashSet<SyncedValue>();
     private static readonly List<SyncedValue> toRegister = new List<SyncedValue>();
     internal Action<int> onChanged;
