@@ -159,6 +159,10 @@ internal static class NativeBundle
     [DllImport("GameAssembly", CallingConvention = CallingConvention.Cdecl)]
     private static extern IntPtr il2cpp_gchandle_get_target(IntPtr gchandle);
 
+    // IL2CPP export that frees a GC handle, once the object it refers to has been read.
+    [DllImport("GameAssembly", CallingConvention = CallingConvention.Cdecl)]
+    private static extern void il2cpp_gchandle_free(IntPtr gchandle);
+
     private static T Resolve<T>(string name) where T : Delegate
     {
         // Throws instead of returning null so TryEach logs the missing icall by type and moves on
@@ -181,8 +185,9 @@ internal static class NativeBundle
             var handle = del(ref wrapper, 0, 0);
             if (handle == IntPtr.Zero) return null;
             // The icall returns a GC handle rather than the object, so it must be resolved to the
-            // object pointer before it is wrapped.
+            // object pointer before it is wrapped, and then freed.
             var obj = il2cpp_gchandle_get_target(handle);
+            il2cpp_gchandle_free(handle);
             return obj == IntPtr.Zero ? null : new AssetBundle(obj);
         }
         finally { Marshal.FreeHGlobal(pathPtr); }
@@ -204,7 +209,10 @@ internal static class NativeBundle
             // m_CachedPtr is the native pointer to the bundle; if the wrapper has none, this
             // passes zero to native code.
             var handle = del(bundle.m_CachedPtr, ref wrapper, type.Pointer);
-            return handle == IntPtr.Zero ? IntPtr.Zero : il2cpp_gchandle_get_target(handle);
+            if (handle == IntPtr.Zero) return IntPtr.Zero;
+            var obj = il2cpp_gchandle_get_target(handle);
+            il2cpp_gchandle_free(handle);
+            return obj;
         }
         finally { Marshal.FreeHGlobal(namePtr); }
     }
